@@ -1,0 +1,15 @@
+using System;
+
+namespace Sony.Norraro.Core.TopLists
+{
+    [Flags]
+    public enum TopListType
+    {
+        TopPlaylists = 1,
+        TopPlaylistsAdded3Days = 2,
+        TopPlaylistsAdded7Days = 4,
+        TopPlaylistsAdded1Month = 8,
+        TopPlaylistsAdded3Month = 16
+
+    }
+}

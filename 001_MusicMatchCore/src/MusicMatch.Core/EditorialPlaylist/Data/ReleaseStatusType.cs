@@ -1,0 +1,9 @@
+namespace Sony.Norraro.Core.TopLists
+{
+    public enum TrackReleaseType
+    {
+        Both,
+        Frontline,
+        Catalog
+    }
+}

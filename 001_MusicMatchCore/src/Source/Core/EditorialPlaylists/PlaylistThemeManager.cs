@@ -1,0 +1,11 @@
+namespace Sony.Norraro.Core.EditorialPlaylists
+{
+    using Sony.Norraro.Contracts.Entities;
+    using Sony.Norraro.DistributedCaching;
+
+
+
+    class PlaylistThemeManager
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Sony.Norraro.AdminAPI.ViewModels.PlaylistCuration
+{
+    using Sony.Norraro.Contracts.Entities;
+
+    public class MoodagentPlaylistRecommendationViewModel : PaginatedContent<PlaylistCurationMoodagentAnalysis>
+    {
+        public PlaylistCurationTrackItemViewModel Track { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Sony.Norraro.AdminAPI.ViewModels
+{
+    public class SpotifyUriViewModel
+    {
+        public string SpotifyLink { get; set; }
+    }
+}

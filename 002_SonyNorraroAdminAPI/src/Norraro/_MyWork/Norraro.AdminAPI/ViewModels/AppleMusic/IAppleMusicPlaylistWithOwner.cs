@@ -1,0 +1,19 @@
+using System.ComponentModel;
+using Newtonsoft.Json;
+using Sony.Norraro.AdminAPI.ViewModels.AppleMusic;
+using Sony.Norraro.AdminAPI.ViewModels.Editorial;
+
+namespace Sony.Norraro.AdminAPI.ViewModels.AppleMusic
+{
+    public interface IAppleMusicPlaylistWithOwner
+    {
+        [JsonProperty("owner")]
+        [DisplayName("Owner Information")]
+        [BuzzOwnerViewModelConverter]
+        BuzzOwnerViewModel Owner { get; set; }
+
+        [JsonProperty("curatorId")]
+        [DisplayName("Curator ID")]
+        long? CuratorId { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Sony.Norraro.AdminAPI.Modules.EditorialPlaylist
+{
+	public class PlaylistCategoryPostObject
+	{
+		public List<string> Ids { get; set; }
+	}
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Sony.Norraro.AdminAPI.ViewModels
+{
+    public class SpotifyArtistReferenceViewModel
+    {
+        public string Name { get; set; }
+        public string Uri { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Sony.Norraro.AppleMusic.Streams
+{
+    public enum AppleS3FileType
+    {
+        StreamsTracks = 0,
+        StreamsSummary = 1,
+        StreamsContainers = 2,
+        StreamsContainerTracks = 3,
+        Demographics = 4,
+        Unknown
+    }
+}

@@ -1,0 +1,7 @@
+ namespace Sony.Norraro.AppleMusic.BestOfTheWeek.Caching
+{
+    internal class BestOfTheWeekCacheKeys
+    {
+        internal const string PlaylistReferences = "BotW_PlaylistReferences";
+    }
+}

@@ -1,0 +1,8 @@
+namespace Sony.Norraro.Contracts.Entities
+{
+    public enum PersonalizationStatusChange
+    {
+        SetAsNotPersonalized,
+        SetAsPersonalized
+    }
+}

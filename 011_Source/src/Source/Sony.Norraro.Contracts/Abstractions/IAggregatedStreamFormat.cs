@@ -1,0 +1,7 @@
+namespace Sony.Norraro.Contracts.Abstractions
+{
+    public interface IAggregatedStreamFormat
+    {
+        int DistributerId { get; set; }
+    }
+}

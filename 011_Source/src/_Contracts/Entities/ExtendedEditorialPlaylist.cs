@@ -1,0 +1,9 @@
+namespace Sony.Norraro.Contracts.Entities
+{
+    public class ExtendedEditorialPlaylist
+    {
+        public EditorialPlaylist EditorialPlaylist { get; set; }
+
+        public EditorialPlaylistAttributes Attributes { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Sony.Norraro.DeezerAPI.Model
+{
+    public class CreateResponse
+    {
+
+        public int ID { get; set; }
+    }
+}

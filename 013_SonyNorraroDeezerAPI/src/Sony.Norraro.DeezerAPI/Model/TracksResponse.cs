@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using System.Net.Http;
+using Flurl;
+using Newtonsoft.Json;
+
+
+
+namespace Sony.Norraro.DeezerAPI.Model
+{
+    public class TracksResponse
+    {
+        public List<TrackItem> data { get; set; }
+    }
+}

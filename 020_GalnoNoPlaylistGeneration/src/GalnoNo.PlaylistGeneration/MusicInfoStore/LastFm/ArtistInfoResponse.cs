@@ -1,0 +1,7 @@
+namespace Sony.Norraro.PlaylistGeneration.MusicInfoStore.LastFm
+{
+    public class ArtistInfoResponse
+    {
+        public Artist Artist { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Sony.Norraro.PlaylistGeneration.MusicInfoStore.LastFm
+{
+    public class ArtistSearchResponse
+    {
+        public ArtistSearchResults Results { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Sony.Norraro.PlaylistGeneration.MusicInfoStore.LastFm
+{
+    public class ArtistSearchResults
+    {
+        public Artistmatches ArtistMatches { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Sony.Norraro.PlaylistGeneration.MusicInfoStore.LastFm
+{
+    public class GeoTopArtistsResponse
+    {
+	    public Topartists TopArtists { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Sony.Norraro.Playlists.Spotify.Model.History
+{
+    public enum TracklistHistorySaveMode
+    {
+        Automatic = 0,
+        Enabled = 1,
+        Disabled = 2
+    }
+}

@@ -1,0 +1,8 @@
+namespace Sony.Norraro.PlaylistSynchronization.Data
+{
+    public enum ChannelFlagType
+    {
+        Whitelist,
+        Blacklist
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Sony.Norraro.PlaylistSynchronization.Data
+{
+    public class PlaylistSynchronizationException : Exception
+    {
+        public PlaylistSynchronizationException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Sony.Norraro.SpotifyAnalytics
+{
+	public enum AnalyticsLogType
+	{
+		Started,
+		Finished
+	}
+}

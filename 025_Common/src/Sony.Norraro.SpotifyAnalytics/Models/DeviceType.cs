@@ -1,0 +1,9 @@
+namespace Sony.Norraro.SpotifyAnalytics.Models
+{
+	public enum DeviceType
+	{
+		Desktop,
+		Mobile,
+		Tablet
+	}
+}

@@ -1,0 +1,14 @@
+namespace Sony.Norraro.SpotifyAnalytics.Models
+{
+	public enum StreamOs
+	{
+		Windows,
+		Android,
+		iOS,
+		Mac,
+		Other,
+		Browser,
+		Linux,
+		Windows_Phone
+	}
+}

@@ -1,0 +1,12 @@
+namespace Sony.Norraro.SpotifyAnalytics.Models
+{
+	public enum StreamSource
+	{
+		Others_Playlist,
+		Search,
+		Artist,
+		Album,
+		Collection,
+		Other
+	}
+}

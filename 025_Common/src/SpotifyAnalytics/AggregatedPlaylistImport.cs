@@ -1,0 +1,6 @@
+namespace Sony.Norraro.SpotifyAnalytics
+{
+    class AggregatedPlaylistImport
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using Sony.Norraro.DbModel;
+
+namespace Sony.Norraro.Tasks.Tasks.EveryNoise
+{
+    [PetaPoco.TableName("tblSpotifyReleaseClusterRelease")]
+    public class EveryNoiseClusterRelease
+    {
+        public int ClusterId { get; set; }
+        public string AlbumId { get; set; }
+    }
+}
