@@ -90,6 +90,14 @@ namespace Sony.Norraro.Contracts.Definitions
         /// <summary>
         /// Represents Spotify regions data
         /// </summary>
-        SpotifyRegions
+        SpotifyRegions,
+
+        Application = Applications,
+
+        Globalization = Globalizations,
+
+        NewGlobalization = MarketGlobalization,
+
+        BuzzUser
     }
 }

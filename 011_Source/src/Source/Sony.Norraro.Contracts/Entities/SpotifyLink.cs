@@ -8,7 +8,7 @@ namespace Sony.Norraro.Contracts.Entities
     [Serializable]
     public class SpotifyLink : IEquatable<SpotifyLink>
     {
-        public SpotifyLink(string link, bool urlDecode = false)
+        public SpotifyLink(string link, bool urlDecode = false, bool sendMetrics = false)
         {
             if (urlDecode)
             {

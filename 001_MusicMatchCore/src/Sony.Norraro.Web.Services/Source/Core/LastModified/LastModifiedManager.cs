@@ -34,6 +34,8 @@ namespace Sony.Norraro.Core.LastModified
             _lastModifiedFactory.SetLastModifyDate(new Application { ID = applicationId }, entityType);
         }
 
+        public Task SetLastModifyDateAsync(EntityType entityType) => SetLastModifyDateAsync(null, entityType);
+
         public async Task SetLastModifyDateAsync(int? applicationId, EntityType entityType)
         {
             if (applicationId.HasValue)
