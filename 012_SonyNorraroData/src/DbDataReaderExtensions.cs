@@ -21,21 +21,64 @@ namespace Sony.Norraro.Database
             return Convert.ToInt32(reader.GetValue(reader.GetOrdinal(name)));
         }
 
+        public static long GetLong(this DbDataReader reader, string name)
+        {
+            return Convert.ToInt64(reader.GetValue(reader.GetOrdinal(name)));
+        }
+
         public static bool GetBoolean(this DbDataReader reader, string name)
         {
             return Convert.ToBoolean(reader.GetValue(reader.GetOrdinal(name)));
         }
 
+        public static DateTime GetDateTime(this DbDataReader reader, string name)
+        {
+            return Convert.ToDateTime(reader.GetValue(reader.GetOrdinal(name)));
+        }
+
+        public static DateTime GetUtcDateTime(this DbDataReader reader, string name)
+        {
+            return DateTime.SpecifyKind(reader.GetDateTime(name), DateTimeKind.Utc);
+        }
+
         public static int? GetIntOrDefault(this DbDataReader reader, string name)
         {
-            var ordinal = reader.GetOrdinal(name);
-            return reader.IsDBNull(ordinal) ? (int?)null : Convert.ToInt32(reader.GetValue(ordinal));
+            return reader.IsDBNull(name) ? (int?)null : reader.GetInt32(name);
         }
 
         public static long? GetLongOrDefault(this DbDataReader reader, string name)
         {
-            var ordinal = reader.GetOrdinal(name);
-            return reader.IsDBNull(ordinal) ? (long?)null : Convert.ToInt64(reader.GetValue(ordinal));
+            return reader.IsDBNull(name) ? (long?)null : reader.GetLong(name);
+        }
+
+        public static float? GetFloatOrDefault(this DbDataReader reader, string name)
+        {
+            return reader.IsDBNull(name) ? (float?)null : Convert.ToSingle(reader.GetValue(reader.GetOrdinal(name)));
+        }
+
+        public static DateTime? GetDateTimeOrDefault(this DbDataReader reader, string name)
+        {
+            return reader.IsDBNull(name) ? (DateTime?)null : reader.GetDateTime(name);
+        }
+
+        public static DateTime? GetUtcDateTimeOrDefault(this DbDataReader reader, string name)
+        {
+            return reader.IsDBNull(name) ? (DateTime?)null : reader.GetUtcDateTime(name);
+        }
+
+        public static int GetIntOrFallback(this DbDataReader reader, string name, int fallback = 0)
+        {
+            return reader.GetIntOrDefault(name) ?? fallback;
+        }
+
+        public static long GetLongOrFallback(this DbDataReader reader, string name, long fallback)
+        {
+            return reader.GetLongOrDefault(name) ?? fallback;
+        }
+
+        public static double GetDoubleOrFallback(this DbDataReader reader, string name, double fallback)
+        {
+            return reader.IsDBNull(name) ? fallback : Convert.ToDouble(reader.GetValue(reader.GetOrdinal(name)));
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Sony.Norraro.AdminSearch.Models
 
         public string PlaylistId { get; set; } //pk
 
-        [String(Analyzer = "asciifoldingAnalyzer", SearchAnalyzer = "asciifoldingAnalyzer")]
+        [Text(Analyzer = "asciifoldingAnalyzer", SearchAnalyzer = "asciifoldingAnalyzer")]
         public string Name { get; set; }
         public string ArtworkUrl { get; set; }
         public string Curator { get; set; }

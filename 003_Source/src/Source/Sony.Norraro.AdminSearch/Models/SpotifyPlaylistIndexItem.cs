@@ -12,7 +12,7 @@ namespace Sony.Norraro.AdminSearch.Models
 
         public string PlaylistUri { get; set; } //pk
 
-        [String(Analyzer = "asciifoldingAnalyzer", SearchAnalyzer = "asciifoldingAnalyzer")]
+        [Text(Analyzer = "asciifoldingAnalyzer", SearchAnalyzer = "asciifoldingAnalyzer")]
         public string Name { get; set; }
         public string Description { get; set; }
         public string Image { get; set; }
