@@ -9,5 +9,15 @@ namespace Sony.Norraro.Utility.Extensions
         {
             return source.Select((item, index) => new ItemIndex<T> { Item = item, Index = index + 1 });
         }
+
+        public static TValue GetValueOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key)
+        {
+            return dictionary.TryGetValue(key, out var value) ? value : default(TValue);
+        }
+
+        public static IEnumerable<T> FilterNull<T>(this IEnumerable<T> source) where T : class
+        {
+            return source.Where(item => item != null);
+        }
     }
 }

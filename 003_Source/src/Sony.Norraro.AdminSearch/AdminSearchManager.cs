@@ -178,12 +178,12 @@ namespace Sony.Norraro.AdminSearch
                 Tokenizer = "standard",
             };
 
-            if ((await ElasticClient.IndexExistsAsync(_elasticIndexName)).Exists)
+            if ((await ElasticClient.Indices.ExistsAsync(_elasticIndexName)).Exists)
             {
-                await ElasticClient.DeleteIndexAsync(_elasticIndexName);
+                await ElasticClient.Indices.DeleteAsync(_elasticIndexName);
             }
 
-            await ElasticClient.CreateIndexAsync(_elasticIndexName, c => c
+            await ElasticClient.Indices.CreateAsync(_elasticIndexName, c => c
                     .Settings(s => s.Analysis(analysis => analysis
                             .Analyzers(analyzers => analyzers
                                 .Custom(AsciifoldingAnalyzerName, ad => analyzer)
@@ -192,7 +192,7 @@ namespace Sony.Norraro.AdminSearch
                     )
             );
 
-            await ElasticClient.CreateIndexAsync(_elasticIndexName);
+            await ElasticClient.Indices.CreateAsync(_elasticIndexName);
 
             await ElasticClient.MapAsync<SpotifyPlaylistIndexItem>(m => m.AutoMap());
             await ElasticClient.MapAsync<AppleMusicPlaylistIndexItem>(m => m.AutoMap());

@@ -160,7 +160,7 @@ namespace Sony.Norraro.AppleMusic
                 ContainerId = containerId,
                 CountryCode = countryCode,
                 LatestDate = latestDate,
-                StreamsLatest = containerStreams.MaxBy(c => c.Date).Streams,
+                StreamsLatest = containerStreams.MaxBy(c => c.Date).First().Streams,
                 Streams7Days = containerStreams.Where(c => c.Date > latestDate.Date.AddDays(-7)).Sum(s => s.Streams),
                 Streams14Days = containerStreams.Where(c => c.Date > latestDate.Date.AddDays(-14)).Sum(s => s.Streams),
                 Streams28Days = containerStreams.Where(c => c.Date > latestDate.Date.AddDays(-28)).Sum(s => s.Streams),

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
+using System.Text;
 using Jose;
+using Newtonsoft.Json;
+using Org.BouncyCastle.Security;
 
 namespace Sony.Norraro.AppleMusic
 {
@@ -33,9 +36,12 @@ namespace Sony.Norraro.AppleMusic
             payload.Add("iss", _iss);
             payload.Add("iat", now);
             payload.Add("exp", expiration);
-            var ecdsa = CngKey.Import(Convert.FromBase64String(_privateKey), CngKeyBlobFormat.Pkcs8PrivateBlob);
+            var input = Base64Url.Encode(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(headers))) + "." + Base64Url.Encode(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(payload)));
+            var signer = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
+            signer.Init(true, PrivateKeyFactory.CreateKey(Convert.FromBase64String(_privateKey)));
+            signer.BlockUpdate(Encoding.ASCII.GetBytes(input), 0, input.Length);
 
-            return Jose.JWT.Encode(payload, ecdsa, JwsAlgorithm.ES256, headers);
+            return input + "." + Base64Url.Encode(signer.GenerateSignature());
         }
     }
 }

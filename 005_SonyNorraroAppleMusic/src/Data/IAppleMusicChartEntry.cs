@@ -6,7 +6,16 @@ namespace Sony.Norraro.AppleMusic.Data
         Albums = 2,
         MusicVideos = 3,
         PlaylistBased = 4,
-        Playlists = 5
+        Playlists = 5,
+        SongChart = Songs,
+        MostPlayed = Songs,
+        Top100MostPlayed = Songs,
+        Album = Albums,
+        AlbumChart = Albums,
+        MusicVideoChart = MusicVideos,
+        Playlist = PlaylistBased,
+        WeeklyTop20 = PlaylistBased,
+        PlaylistChart = Playlists
     }
 
     public interface IAppleMusicChartEntry

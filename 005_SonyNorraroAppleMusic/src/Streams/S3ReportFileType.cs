@@ -7,6 +7,14 @@ namespace Sony.Norraro.AppleMusic.Streams
         StreamsContainers = 2,
         StreamsContainerTracks = 3,
         Demographics = 4,
-        Unknown
+        Unknown,
+        Tracks = StreamsTracks,
+        Track = StreamsTracks,
+        Summary = StreamsSummary,
+        Playlists = StreamsContainers,
+        ContainerStream = StreamsContainers,
+        ContainerStreams = StreamsContainers,
+        PlaylistsSummary = StreamsContainerTracks,
+        TrackContainer = StreamsContainerTracks
     }
 }

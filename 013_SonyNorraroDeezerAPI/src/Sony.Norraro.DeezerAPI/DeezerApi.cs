@@ -26,11 +26,13 @@ namespace Sony.Norraro.DeezerAPI
         };
 
         private readonly IRateLimiter _rateLimiter;
+        private readonly DeezerApplicationCredentials _applicationCredentials;
 
         #endregion
 
-        public DeezerApi(IRateLimiter rateLimiter)
+        public DeezerApi(DeezerApplicationCredentials applicationCredentials, IRateLimiter rateLimiter)
         {
+            _applicationCredentials = applicationCredentials;
             _rateLimiter = rateLimiter;
         }
         /// <summary>

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using MySql.Data.MySqlClient;
 using PetaPoco.Business;
 using Sony.Norraro.Contracts.Abstractions;
-using Sony.Norraro.Contracts.Assets;
 using Sony.Norraro.Contracts.Definitions;
 using Sony.Norraro.Contracts.Entities;
 using Sony.Norraro.Database;

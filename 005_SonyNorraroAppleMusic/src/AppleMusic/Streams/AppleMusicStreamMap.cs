@@ -2,7 +2,7 @@ using CsvHelper.Configuration;
 
 namespace Sony.Norraro.AppleMusic.Streams
 {
-    public sealed class AppleMusicContentMap : CsvClassMap<AppleMusicContent>
+    public sealed class AppleMusicContentMap : ClassMap<AppleMusicContent>
     {
         public AppleMusicContentMap()
         {
@@ -11,7 +11,7 @@ namespace Sony.Norraro.AppleMusic.Streams
         }
     }
 
-    public sealed class AppleMusicStreamMap : CsvClassMap<AppleMusicStream>
+    public sealed class AppleMusicStreamMap : ClassMap<AppleMusicStream>
     {
         public AppleMusicStreamMap()
         {

@@ -13,7 +13,7 @@ namespace Sony.Norraro.AppleMusic.Streams
     {
         private static readonly object _ConsoleWriterLock = new object();
 
-        private readonly CsvConfiguration _csvConfiguration;
+        private readonly Configuration _csvConfiguration;
 
         private readonly List<int> _otherPlaylistsContainerSubTypes = new List<int>
         {
@@ -24,11 +24,11 @@ namespace Sony.Norraro.AppleMusic.Streams
 
         public AppleMusicStreamsAnalyzer()
         {
-            _csvConfiguration = new CsvConfiguration()
+            _csvConfiguration = new Configuration()
             {
                 HasHeaderRecord = true,
                 Delimiter = "\t",
-                WillThrowOnMissingField = false
+                MissingFieldFound = null
             };
             _csvConfiguration.RegisterClassMap<AppleMusicContentMap>();
             _csvConfiguration.RegisterClassMap<AppleMusicStreamMap>();

@@ -1,3 +1,4 @@
+using MoreLinq;
 using NLog;
 using Sony.Norraro.AppleMusic.Data;
 using Sony.Norraro.AppleMusic.Models;

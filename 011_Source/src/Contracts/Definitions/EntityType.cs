@@ -98,6 +98,26 @@ namespace Sony.Norraro.Contracts.Definitions
 
         NewGlobalization = MarketGlobalization,
 
-        BuzzUser
+        BuzzUser,
+
+        Playlist = Playlists,
+
+        EditorialPlaylist = Playlists,
+
+        Genre = Genres,
+
+        Setting = Settings,
+
+        PlaylistStat = PlaylistStats,
+
+        PlaylistCategory = PlaylistCategories,
+
+        PlaylistCategoryIcon = PlaylistCategoryIcons,
+
+        PromotedTrack = PromotedTracks,
+
+        Region = SpotifyRegions,
+
+        SpotifyUserCountry
     }
 }

@@ -3,6 +3,8 @@ namespace Sony.Norraro.Contracts.Entities
     public enum PersonalizationStatusChange
     {
         SetAsNotPersonalized,
-        SetAsPersonalized
+        SetAsPersonalized,
+        GotPersonalized = SetAsPersonalized,
+        NoLongerPersonalized = SetAsNotPersonalized
     }
 }

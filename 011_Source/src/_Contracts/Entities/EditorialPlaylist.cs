@@ -33,7 +33,7 @@ namespace Sony.Norraro.Contracts.Entities
             ApplicationID = sqlReader.GetInt32(8);
             if (!sqlReader.IsDBNull(6)) ImageFileName = sqlReader.GetString(6);
             if (!sqlReader.IsDBNull(10)) CountryCode = sqlReader.GetString(10);
-            DisplayName = sqlReader.GetString(11);
+            DisplayName = sqlReader.GetString(14);
             if (!sqlReader.IsDBNull(13)) SpotifyImageFileName = sqlReader.GetString(13);
             if (!sqlReader.IsDBNull(15)) BuzzCategoryId = sqlReader.GetInt32(15);
             if (!sqlReader.IsDBNull(16)) OwnerUsername = sqlReader.GetString(16);

@@ -1619,7 +1619,7 @@ namespace Sony.Norraro.Playlists.Spotify
         public async Task<List<PlaylistChangeHistoryEntry>> GetPlaylistChangesAsync(string playlistUri)
         {
             return PetaPocoRepository.ReadOnlyInstance
-                .Fetch<PlaylistChangeHistoryEntry>("SELECT * FROM tblSpotifyPlaylistChangeHistory WHERE playlistUri = @0", playlistUri);
+                .Fetch<PlaylistChangeHistoryEntry>("SELECT * FROM tblSpotifyPlaylistChangeHistory WHERE playlistId = @0", new SpotifyLink(playlistUri).ExtractPlaylistID());
         }
 
         public async Task<string> GetLegacyUriAsync(string playlistId)

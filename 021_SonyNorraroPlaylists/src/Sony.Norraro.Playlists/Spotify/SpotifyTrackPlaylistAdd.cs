@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Threading.Tasks;
-using Sony.Norraro.Contracts.Entities.sony.norraro.Contracts.Entities;
+using Sony.Norraro.Contracts.Definitions;
 
 namespace Sony.Norraro.Playlists.Spotify
 {
@@ -26,7 +26,7 @@ namespace Sony.Norraro.Playlists.Spotify
           " INNER JOIN tblSpotifyTrack2 AS t ON tl.TrackId = t.TrackId " +
           " INNER JOIN tblSpotifyPlaylist AS p ON p.playlistId = tl.playlistId " +
           " INNER JOIN tblSpotifyTrackArtist AS ta ON ta.TrackId = t.TrackId " +
-          $" LEFT JOIN tblPlaylistIgnoredPlaylist AS ip ON ip.playlistId = p.playlistUri AND ip.musicServiceId = {(int)ServiceType.Spotify} " +
+          $" LEFT JOIN tblPlaylistIgnoredPlaylist AS ip ON ip.playlistId = p.playlistUri AND ip.musicServiceId = {(int)MusicService.Spotify} " +
           " WHERE ta.ArtistId = @artistId AND p.removed = 0 AND ip.playlistId IS NULL " +
           " GROUP BY t.isrc, tl.playlistId " +
           ") AS pl " +
@@ -62,7 +62,7 @@ namespace Sony.Norraro.Playlists.Spotify
                                    " INNER JOIN tblSpotifyTrack2 AS t ON tl.TrackId = t.TrackId " +
                                    " INNER JOIN tblSpotifyPlaylist AS p ON p.playlistId = tl.playlistId " +
                                    " INNER JOIN tblSpotifyTrackAlbum AS ta ON ta.TrackId = t.TrackId " +
-                                   $" LEFT JOIN tblPlaylistIgnoredPlaylist AS ip ON ip.playlistId = p.playlistUri AND ip.musicServiceId = {(int)ServiceType.Spotify} " +
+                                   $" LEFT JOIN tblPlaylistIgnoredPlaylist AS ip ON ip.playlistId = p.playlistUri AND ip.musicServiceId = {(int)MusicService.Spotify} " +
                                    " WHERE ta.AlbumId = @albumId AND p.removed = 0 AND ip.playlistId IS NULL " +
                                    " GROUP BY t.isrc, tl.playlistId" +
                                    ") AS pl " +

@@ -11,7 +11,6 @@ using System.Data;
 using System.Data.Common;
 using System.Linq;
 using System.Threading.Tasks;
-using Sony.Norraro.Contracts.Entities.sony.norraro.Contracts.Entities;
 using Sony.Norraro.SpotifyWebAPI.Model;
 
 namespace Sony.Norraro.Playlists.Spotify
@@ -96,7 +95,7 @@ namespace Sony.Norraro.Playlists.Spotify
 
       return tracks.Values.ToArray();
     }
-    public bool? IsSonyByUrlAndUpc(IEnumerable<Track> spotifyTracks, IEnumerable<FullAlbumItem> albums, IEnumerable<string> upcs, string url)
+    public bool? IsSonyByUrlAndUpc(IEnumerable<SpotifyWebAPI.Model.Track> spotifyTracks, IEnumerable<FullAlbumItem> albums, IEnumerable<string> upcs, string url)
     {
 
       var sonyTrackByUrl = spotifyTracks.Where(x =>

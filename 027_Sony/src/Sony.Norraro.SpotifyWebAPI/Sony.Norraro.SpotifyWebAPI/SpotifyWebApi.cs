@@ -18,6 +18,8 @@ using Sony.Norraro.Contracts.Abstractions;
 using Sony.Norraro.Contracts.Entities;
 using Sony.Norraro.Utility;
 using Sony.Norraro.Utility.Extensions;
+using Artist = Sony.Norraro.SpotifyWebAPI.Model.Artist;
+using Track = Sony.Norraro.SpotifyWebAPI.Model.Track;
  
 namespace Sony.Norraro.SpotifyWebAPI
 {

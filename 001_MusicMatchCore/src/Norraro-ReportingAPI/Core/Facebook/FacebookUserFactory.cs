@@ -18,7 +18,7 @@ namespace Sony.Norraro.Core.Facebook
         {
                 using (var connection = DatabaseHandler.GetOpenConnection())
                 {
-                    var command = new MySqlCommand("INSERT INTO tblFacebookUser (intFacebookUserID, strEmail, strName, strJSON, intApplicationID) VALUES (@intFacebokUserID, @strEmail, @strName, @strJSON, @intApplicationID) ON DUPLICATE KEY UPDATE strEmail=@strEmail, strName=@strName, strJSON=@strJSON, intApplicationID=@intApplicationID", connection);
+                    var command = new MySqlCommand("INSERT INTO tblFacebookUser (intFacebookUserID, strEmail, strName, strJSON, intApplicationInstanceID) VALUES (@intFacebokUserID, @strEmail, @strName, @strJSON, @intApplicationID) ON DUPLICATE KEY UPDATE strEmail=@strEmail, strName=@strName, strJSON=@strJSON, intApplicationInstanceID=@intApplicationID", connection);
                     command.Parameters.AddWithValue("@intFacebokUserID", facebookUser.FacebookUserID);
                     command.Parameters.AddWithValue("@strEmail", facebookUser.EMail);
                     command.Parameters.AddWithValue("@strName", facebookUser.Name);

@@ -72,7 +72,7 @@ namespace Sony.Norraro.Core.SpotifyCharts
             string chartListTypeString = Enum.GetName(typeof(SpotifyChartsListType), listType)?.ToLower();
             var url = "https://www.spotifycharts.com/" + chartListTypeString + "/" + market + "/weekly/latest";
 
-            var browser = BrowsingContext.New(Configuration.Default.WithDefaultLoader());
+            var browser = BrowsingContext.New(AngleSharp.Configuration.Default.WithDefaultLoader());
 
             var document = await browser.OpenAsync(url);
 
@@ -175,19 +175,19 @@ namespace Sony.Norraro.Core.SpotifyCharts
             var resultData = new List<ChartItemCsv>();
 
             var stringReader = new StringReader(content);
-            var config = new CsvConfiguration
+            var config = new CsvHelper.Configuration.Configuration
             {
                 Delimiter = ",",
                 HasHeaderRecord = true
             };
 
-            var parser = new CsvFactory().CreateParser(stringReader, config);
+            var parser = new CsvHelper.Factory().CreateParser(stringReader, config);
             var csv = new CsvReader(parser);
             csv.Read();
 
             while (csv.Read())
             {
-                var columns = csv.CurrentRecord;
+                var columns = csv.Context.Record;
                 ChartItemCsv chartItemCsv;
                 if (listType == SpotifyChartsListType.Regional)
                 {

@@ -724,7 +724,7 @@ namespace Sony.Norraro.AppleMusic.Playlists
                 cmd.Parameters.AddWithValue("@appleMusicServiceId", (int)MusicService.AppleMusic);
                 cmd.Parameters.AddWithValue("@storefront", storefront);
                 cmd.Parameters.AddWithValue("@latestDate", currentTracklistDate);
-                cmd.Parameters.AddWithValue("@appleCuratorBuzzCategory", (int)StaticBuzzCategory.AppleCurators);
+                cmd.Parameters.AddWithValue("@appleCuratorBuzzCategory", (int)StaticBuzzCategory.AppleCurator);
 
                 using (var reader = await cmd.ExecuteReaderAsync())
                 {

@@ -4,7 +4,6 @@ using MySql.Data.MySqlClient;
 using PetaPoco.Business;
 using Polly;
 using Sony.Norraro.Contracts.Abstractions;
-using Sony.Norraro.Contracts.Constants;
 using Sony.Norraro.Contracts.Definitions;
 using Sony.Norraro.Contracts.Entities;
 using Sony.Norraro.Database;

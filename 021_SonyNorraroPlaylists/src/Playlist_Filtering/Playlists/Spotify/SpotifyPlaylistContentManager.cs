@@ -4,13 +4,10 @@ using PetaPoco.Business;
 using Sony.Norraro.Contracts.Definitions;
 using Sony.Norraro.Contracts.Entities;
 using Sony.Norraro.Database;
-using Sony.Norraro.Logging;
 using Sony.Norraro.Playlists.Spotify.Model;
-using Sony.Norraro.SpotifyWebAPI.Client;
 using Sony.Norraro.SpotifyWebAPI.Model;
 using Sony.Norraro.Utility;
 using Sony.Norraro.Utility.Extensions;
-using Sony.Norraro.Utility.Factory;
 using System.Data.Common;
 
 

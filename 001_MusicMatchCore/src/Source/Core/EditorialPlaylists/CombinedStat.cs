@@ -1,0 +1,9 @@
+namespace Sony.Norraro.Core.EditorialPlaylists
+{
+    using Sony.Norraro.Contracts.ViewModels;
+
+    public class CombinedStat : StatisticValue
+    {
+        public long Subscribers { get; set; }
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace Sony.Norraro.Utility.Extensions
+{
+    public static class SpotifyApiExtensions
+    {
+        public static async Task EnsureAllSuccessAsync(this IEnumerable<Task> tasks)
+        {
+            await Task.WhenAll(tasks);
+        }
+
+        public static IEnumerable<T> GetIndividualFlags<T>(this T flags) where T : struct, Enum
+        {
+            var value = Convert.ToInt64(flags);
+            return Enum.GetValues(typeof(T)).Cast<T>().Where(f => Convert.ToInt64(f) == 0 ? value == 0 : flags.HasFlag(f));
+        }
+    }
+}
