@@ -60,12 +60,14 @@ namespace Norraro.Tests
         [Fact]
         public void ErrorOutsideAWebRequestIsLoggedToTheDatabase()
         {
+            var message = "playlist import failed " + System.Guid.NewGuid();
             ErrorLoggingManager.Instance.CurrentApplicationName = "FoundationTests";
-            ErrorLoggingManager.Instance.LogError("playlist import failed");
+            ErrorLoggingManager.Instance.LogError(message);
 
             using (var connection = DatabaseHandler.GetOpenConnection())
             {
-                var command = new MySqlCommand("SELECT COUNT(*) FROM elmah_error WHERE Application = 'FoundationTests' AND Message = 'playlist import failed'", connection);
+                var command = new MySqlCommand("SELECT COUNT(*) FROM elmah_error WHERE Application = 'FoundationTests' AND Message = @message", connection);
+                command.Parameters.AddWithValue("@message", message);
                 Assert.Equal(1L, (long)command.ExecuteScalar());
             }
         }
