@@ -34,21 +34,22 @@ namespace Norraro.Tests
         {
             var manager = new SpotifyPlaylistManager(Services.Applications(), new SpotifyPlaylistFactory(), Services.NewCache());
             var added = new DateTime(2024, 3, 1, 10, 0, 0);
-            await manager.SetSpotifyTrackList("pl1", new List<UpdatePlaylistTrack>
+            var playlistId = Guid.NewGuid().ToString("N");
+            await manager.SetSpotifyTrackList(playlistId, new List<UpdatePlaylistTrack>
             {
                 new UpdatePlaylistTrack { Track = new GeneralSpotifyTrack { Id = "t1" }, PlaylistIndex = 0, Added = added },
                 new UpdatePlaylistTrack { Track = new GeneralSpotifyTrack { Id = "t2" }, PlaylistIndex = 1 }
             });
-            await manager.SetSpotifyTrackList("pl1", new List<UpdatePlaylistTrack>
+            await manager.SetSpotifyTrackList(playlistId, new List<UpdatePlaylistTrack>
             {
                 new UpdatePlaylistTrack { Track = new GeneralSpotifyTrack { Id = "t3" }, PlaylistIndex = 0, Added = added, EarliestAdded = added }
             });
-            var tracks = await manager.GetTrackListAsync("pl1");
+            var tracks = await manager.GetTrackListAsync(playlistId);
             Assert.Equal("t3", Assert.Single(tracks).Track.Id);
             Assert.Equal(added, tracks[0].EarliestAdded);
 
-            await manager.SavePlaylistChangeAsync("pl1", added, PlaylistChangeType.Name, "Old", "New");
-            var change = Assert.Single(await manager.GetPlaylistChangesAsync("https://open.spotify.com/playlist/pl1"));
+            await manager.SavePlaylistChangeAsync(playlistId, added, PlaylistChangeType.Name, "Old", "New");
+            var change = Assert.Single(await manager.GetPlaylistChangesAsync("https://open.spotify.com/playlist/" + playlistId));
             Assert.Equal(PlaylistChangeType.Name, change.ChangeType);
             Assert.Equal("New", change.NewValue);
         }
@@ -59,19 +60,23 @@ namespace Norraro.Tests
             var manager = new SpotifyChartsManager(new SpotifyChartsFactory(), Services.NewCache());
             var weeks = new[] { new DateTime(2024, 1, 5), new DateTime(2024, 1, 12), new DateTime(2024, 1, 19) };
             var positions = new[] { 40, 3, 7 };
+            var market = Guid.NewGuid().ToString("N");
+            var isrc = Guid.NewGuid().ToString("N");
             using (var connection = DatabaseHandler.GetOpenConnection())
             {
                 for (var i = 0; i < weeks.Length; i++)
                 {
-                    var command = new MySqlCommand("INSERT INTO tblSpotifyCharts (Market, Date, Position, Link, Songname, Artistname, Streams, Isrc, RegionalOrViral, DailyOrWeekly) VALUES ('se', @date, @position, 'https://open.spotify.com/track/x', 'Song', 'Artist', 1000, 'SEXYZ2400001', 0, 1)", connection);
+                    var command = new MySqlCommand("INSERT INTO tblSpotifyCharts (Market, Date, Position, Link, Songname, Artistname, Streams, Isrc, RegionalOrViral, DailyOrWeekly) VALUES (@market, @date, @position, 'https://open.spotify.com/track/x', 'Song', 'Artist', 1000, @isrc, 0, 1)", connection);
                     command.Parameters.AddWithValue("@date", weeks[i]);
                     command.Parameters.AddWithValue("@position", positions[i]);
+                    command.Parameters.AddWithValue("@market", market);
+                    command.Parameters.AddWithValue("@isrc", isrc);
                     command.ExecuteNonQuery();
-                    await manager.SetAvailableChartAsync("se", weeks[i], SpotifyChartsListType.Regional, SpotifyChartsTimeWindow.Weekly, 1);
+                    await manager.SetAvailableChartAsync(market, weeks[i], SpotifyChartsListType.Regional, SpotifyChartsTimeWindow.Weekly, 1);
                 }
             }
 
-            var summary = Assert.Single(Assert.Single(await manager.GetChartSummaryForTrackAsync("SEXYZ2400001")).Value);
+            var summary = Assert.Single((await manager.GetChartSummaryForTrackAsync(isrc))[market]);
             Assert.Equal(weeks[0], summary.EntryDate);
             Assert.Equal(40, summary.EntryPosition);
             Assert.Equal(3, summary.PeakPosition);
