@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using MySql.Data.MySqlClient;
@@ -6,6 +7,11 @@ namespace Sony.Norraro.Utility
 {
     public static class Maybe
     {
+        public static int? ToIntOrDefault(this string value)
+        {
+            return int.TryParse(value, out var result) ? result : (int?)null;
+        }
+
         public static string ToCommaSeparated(this string csv)
         {
             return ToCommaSeparated((csv ?? string.Empty).Split(',').Select(part => part.Trim()).Where(part => part.Length > 0));
@@ -14,6 +20,20 @@ namespace Sony.Norraro.Utility
         public static string ToCommaSeparated(this IEnumerable<string> values)
         {
             return string.Join(",", values.Select(value => "'" + MySqlHelper.EscapeString(value) + "'"));
+        }
+
+        public static string ToSingleString(string value)
+        {
+            return Extensions.MediaExtensions.ToSingleString(value);
+        }
+
+        public static IEnumerable<(DateTime From, DateTime To)> ToDateRange(DateTime start, DateTime end, int days)
+        {
+            for (var from = start; from <= end; from = from.AddDays(days))
+            {
+                var to = from.AddDays(days - 1);
+                yield return (from, to < end ? to : end);
+            }
         }
 
         public static string AddLimitIfNeeded(this string sql, int? offset, int? limit)

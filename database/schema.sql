@@ -1532,3 +1532,270 @@ CREATE TABLE `tblYouTubeChartEntry` (
   `ChannelTitle` VARCHAR(255) NULL,
   PRIMARY KEY (`ChartId`, `Position`)
 );
+
+-- 025_Common
+CREATE TABLE `tblSpotifyAnalyticsAccountStreamInfo` (
+  `AccountId` INT NOT NULL DEFAULT 0,
+  `Market` VARCHAR(255) NOT NULL,
+  `Date` DATETIME NOT NULL,
+  `TotalStreams` INT NOT NULL DEFAULT 0,
+  `DeviceDesktopStreams` INT NOT NULL DEFAULT 0,
+  `DeviceTabletStreams` INT NOT NULL DEFAULT 0,
+  `DeviceMobileStreams` INT NOT NULL DEFAULT 0,
+  `OSAndroidStreams` INT NOT NULL DEFAULT 0,
+  `OSiOSStreams` INT NOT NULL DEFAULT 0,
+  `OSWindowsStreams` INT NOT NULL DEFAULT 0,
+  `OSMacOSStreams` INT NOT NULL DEFAULT 0,
+  `OSOtherStreams` INT NOT NULL DEFAULT 0,
+  `SourcePlaylist` INT NOT NULL DEFAULT 0,
+  `SourceSearch` INT NOT NULL DEFAULT 0,
+  `SourceArtist` INT NOT NULL DEFAULT 0,
+  `SourceAlbum` INT NOT NULL DEFAULT 0,
+  `SourceCollection` INT NOT NULL DEFAULT 0,
+  `SourceOther` INT NOT NULL DEFAULT 0,
+  `StreamsFromSonyPlaylists` INT NOT NULL DEFAULT 0,
+  `StreamsFromLocalSonyPlaylists` INT NOT NULL DEFAULT 0,
+  `UniqueUsers` INT NOT NULL DEFAULT 0,
+  `UniqueUsersSourcePlaylist` INT NOT NULL DEFAULT 0,
+  `UniqueUsersSourceSearch` INT NOT NULL DEFAULT 0,
+  `UniqueUsersSourceArtist` INT NOT NULL DEFAULT 0,
+  `UniqueUsersSourceAlbum` INT NOT NULL DEFAULT 0,
+  `UniqueUsersSourceCollection` INT NOT NULL DEFAULT 0,
+  `UniqueUsersSourceOther` INT NOT NULL DEFAULT 0,
+  `UniqueUsersDeviceDesktop` INT NOT NULL DEFAULT 0,
+  `UniqueUsersDeviceMobile` INT NOT NULL DEFAULT 0,
+  `UniqueUsersDeviceTablet` INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (`AccountId`, `Market`, `Date`)
+);
+
+CREATE TABLE `tblSpotifyAnalyticsAccountDate` (
+  `AccountId` INT NOT NULL DEFAULT 0,
+  `Market` VARCHAR(255) NOT NULL,
+  `Date` DATETIME NOT NULL,
+  `LogType` INT NOT NULL DEFAULT 0,
+  `Version` INT NOT NULL DEFAULT 0,
+  `Timestamp` DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (`AccountId`, `Market`, `Date`, `LogType`, `Version`)
+);
+
+CREATE TABLE `tblSpotifyAnalyticsDate` (
+  `Date` DATETIME NOT NULL,
+  `DistributerId` INT NOT NULL DEFAULT 0,
+  `CountryCode` VARCHAR(255) NOT NULL,
+  `FileType` INT NOT NULL DEFAULT 0,
+  `Version` INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (`Date`, `DistributerId`, `CountryCode`, `FileType`, `Version`)
+);
+
+CREATE TABLE `tblSpotifyAnalyticsDatePlaylistProcessed` (
+  `CountryCode` VARCHAR(255) NOT NULL,
+  `DistributerId` INT NOT NULL DEFAULT 0,
+  `Date` DATETIME NOT NULL,
+  `AggregatedTimestamp` DATETIME NULL,
+  `CategoryStreamsSummary` DATETIME NULL,
+  PRIMARY KEY (`CountryCode`, `DistributerId`, `Date`)
+);
+
+CREATE TABLE `tblSpotifyAnalyticsAccountPlaylistCategoryStreamSummary` (
+  `AccountId` INT NOT NULL DEFAULT 0,
+  `Market` VARCHAR(255) NOT NULL,
+  `BuzzCategoryId` INT NOT NULL DEFAULT 0,
+  `Date` DATETIME NOT NULL,
+  `TotalListStreams` INT NOT NULL DEFAULT 0,
+  `LocalListStreams` INT NOT NULL DEFAULT 0,
+  `TotalListListeners` INT NOT NULL DEFAULT 0,
+  `LocalListListeners` INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (`AccountId`, `Market`, `BuzzCategoryId`, `Date`)
+);
+
+CREATE TABLE `tblSpotifyAnalyticsAccountPlaylistCategoryStreamSummary_temp` LIKE `tblSpotifyAnalyticsAccountPlaylistCategoryStreamSummary`;
+
+CREATE TABLE `tblSpotifyTrackStreams` (
+  `DistributerId` INT NOT NULL DEFAULT 0,
+  `Date` DATETIME NOT NULL,
+  `CountryCode` VARCHAR(16) NOT NULL,
+  `ReportCountryCode` VARCHAR(16) NOT NULL,
+  `Isrc` VARCHAR(32) NOT NULL,
+  `ReportDate` DATETIME NULL,
+  `DeviceTypePersonalComputer` INT NOT NULL DEFAULT 0,
+  `DeviceTypeCellPhone` INT NOT NULL DEFAULT 0,
+  `DeviceTypeTablet` INT NOT NULL DEFAULT 0,
+  `DeviceTypeGamingConsole` INT NOT NULL DEFAULT 0,
+  `DeviceTypeSmartTvDevice` INT NOT NULL DEFAULT 0,
+  `DeviceTypeConnectedAudioDevice` INT NOT NULL DEFAULT 0,
+  `DeviceTypeBuiltinCarApplication` INT NOT NULL DEFAULT 0,
+  `DeviceTypeOther` INT NOT NULL DEFAULT 0,
+  `DeviceOsAndroid` INT NOT NULL DEFAULT 0,
+  `DeviceOsBlackberry` INT NOT NULL DEFAULT 0,
+  `DeviceOsBrowser` INT NOT NULL DEFAULT 0,
+  `DeviceOsIos` INT NOT NULL DEFAULT 0,
+  `DeviceOsLinux` INT NOT NULL DEFAULT 0,
+  `DeviceOsMac` INT NOT NULL DEFAULT 0,
+  `DeviceOsOther` INT NOT NULL DEFAULT 0,
+  `DeviceOsWindows` INT NOT NULL DEFAULT 0,
+  `RepeatPlay` INT NOT NULL DEFAULT 0,
+  `ShufflePlay` INT NOT NULL DEFAULT 0,
+  `SourceAlbum` INT NOT NULL DEFAULT 0,
+  `SourceArtist` INT NOT NULL DEFAULT 0,
+  `SourceChart` INT NOT NULL DEFAULT 0,
+  `SourceCollection` INT NOT NULL DEFAULT 0,
+  `SourceOther` INT NOT NULL DEFAULT 0,
+  `SourceOthersPlaylist` INT NOT NULL DEFAULT 0,
+  `SourceRadio` INT NOT NULL DEFAULT 0,
+  `SourceSearch` INT NOT NULL DEFAULT 0,
+  `Streams` INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (`DistributerId`, `Isrc`, `Date`, `CountryCode`, `ReportCountryCode`)
+);
+
+CREATE TABLE `tblSpotifyTrackSkipSave` (
+  `DistributerId` INT NOT NULL DEFAULT 0,
+  `Date` DATETIME NOT NULL,
+  `CountryCode` VARCHAR(16) NOT NULL,
+  `Isrc` VARCHAR(32) NOT NULL,
+  `ReportDate` DATETIME NULL,
+  `ReportCountryCode` VARCHAR(16) NOT NULL,
+  `Saves` INT NOT NULL DEFAULT 0,
+  `Skips` INT NOT NULL DEFAULT 0,
+  `Streams` INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (`DistributerId`, `Isrc`, `Date`, `CountryCode`, `ReportCountryCode`)
+);
+
+CREATE TABLE `tblSpotifyTrackStreamDemographics` (
+  `DistributerId` INT NOT NULL DEFAULT 0,
+  `Date` DATETIME NOT NULL,
+  `CountryCode` VARCHAR(16) NOT NULL,
+  `Isrc` VARCHAR(32) NOT NULL,
+  `ReportDate` DATETIME NULL,
+  `ReportCountryCode` VARCHAR(16) NOT NULL,
+  `GenderFemaleAge_0_17` INT NOT NULL DEFAULT 0,
+  `GenderMaleAge_0_17` INT NOT NULL DEFAULT 0,
+  `GenderNeutralAge_0_17` INT NOT NULL DEFAULT 0,
+  `GenderUnknownAge_0_17` INT NOT NULL DEFAULT 0,
+  `GenderFemaleAge_18_22` INT NOT NULL DEFAULT 0,
+  `GenderMaleAge_18_22` INT NOT NULL DEFAULT 0,
+  `GenderNeutralAge_18_22` INT NOT NULL DEFAULT 0,
+  `GenderUnknownAge_18_22` INT NOT NULL DEFAULT 0,
+  `GenderFemaleAge_23_27` INT NOT NULL DEFAULT 0,
+  `GenderMaleAge_23_27` INT NOT NULL DEFAULT 0,
+  `GenderNeutralAge_23_27` INT NOT NULL DEFAULT 0,
+  `GenderUnknownAge_23_27` INT NOT NULL DEFAULT 0,
+  `GenderFemaleAge_28_34` INT NOT NULL DEFAULT 0,
+  `GenderMaleAge_28_34` INT NOT NULL DEFAULT 0,
+  `GenderNeutralAge_28_34` INT NOT NULL DEFAULT 0,
+  `GenderUnknownAge_28_34` INT NOT NULL DEFAULT 0,
+  `GenderFemaleAge_35_44` INT NOT NULL DEFAULT 0,
+  `GenderMaleAge_35_44` INT NOT NULL DEFAULT 0,
+  `GenderNeutralAge_35_44` INT NOT NULL DEFAULT 0,
+  `GenderUnknownAge_35_44` INT NOT NULL DEFAULT 0,
+  `GenderFemaleAge_45_59` INT NOT NULL DEFAULT 0,
+  `GenderMaleAge_45_59` INT NOT NULL DEFAULT 0,
+  `GenderNeutralAge_45_59` INT NOT NULL DEFAULT 0,
+  `GenderUnknownAge_45_59` INT NOT NULL DEFAULT 0,
+  `GenderFemaleAge_60_150` INT NOT NULL DEFAULT 0,
+  `GenderMaleAge_60_150` INT NOT NULL DEFAULT 0,
+  `GenderNeutralAge_60_150` INT NOT NULL DEFAULT 0,
+  `GenderUnknownAge_60_150` INT NOT NULL DEFAULT 0,
+  `GenderFemaleAge_unknown` INT NOT NULL DEFAULT 0,
+  `GenderMaleAge_unknown` INT NOT NULL DEFAULT 0,
+  `GenderNeutralAge_unknown` INT NOT NULL DEFAULT 0,
+  `GenderUnknownAge_unknown` INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (`DistributerId`, `Isrc`, `Date`, `CountryCode`, `ReportCountryCode`)
+);
+
+CREATE TABLE `tblSpotifyTrackListener` (
+  `DistributerId` INT NOT NULL DEFAULT 0,
+  `Date` DATETIME NOT NULL,
+  `CountryCode` VARCHAR(16) NOT NULL,
+  `Isrc` VARCHAR(32) NOT NULL,
+  `ReportDate` DATETIME NULL,
+  `ReportCountryCode` VARCHAR(16) NOT NULL,
+  `Listeners` INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (`DistributerId`, `Isrc`, `Date`, `CountryCode`, `ReportCountryCode`)
+);
+
+CREATE TABLE `tblSpotifyPlaylistTrackStream` (
+  `DistributerId` INT NOT NULL DEFAULT 0,
+  `Date` DATETIME NOT NULL,
+  `CountryCode` VARCHAR(16) NOT NULL,
+  `PlaylistUri` VARCHAR(255) NOT NULL,
+  `Isrc` VARCHAR(32) NOT NULL,
+  `ReportDate` DATETIME NULL,
+  `ReportCountryCode` VARCHAR(16) NOT NULL,
+  `DeviceTypePersonalComputer` INT NOT NULL DEFAULT 0,
+  `DeviceTypeCellPhone` INT NOT NULL DEFAULT 0,
+  `DeviceTypeTablet` INT NOT NULL DEFAULT 0,
+  `DeviceTypeGamingConsole` INT NOT NULL DEFAULT 0,
+  `DeviceTypeSmartTvDevice` INT NOT NULL DEFAULT 0,
+  `DeviceTypeConnectedAudioDevice` INT NOT NULL DEFAULT 0,
+  `DeviceTypeBuiltinCarApplication` INT NOT NULL DEFAULT 0,
+  `DeviceTypeOther` INT NOT NULL DEFAULT 0,
+  `DeviceOsAndroid` INT NOT NULL DEFAULT 0,
+  `DeviceOsBlackberry` INT NOT NULL DEFAULT 0,
+  `DeviceOsBrowser` INT NOT NULL DEFAULT 0,
+  `DeviceOsIos` INT NOT NULL DEFAULT 0,
+  `DeviceOsLinux` INT NOT NULL DEFAULT 0,
+  `DeviceOsMac` INT NOT NULL DEFAULT 0,
+  `DeviceOsOther` INT NOT NULL DEFAULT 0,
+  `DeviceOsWindows` INT NOT NULL DEFAULT 0,
+  `RepeatPlay` INT NOT NULL DEFAULT 0,
+  `ShufflePlay` INT NOT NULL DEFAULT 0,
+  `Streams` INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (`DistributerId`, `PlaylistUri`, `Isrc`, `Date`, `CountryCode`, `ReportCountryCode`)
+);
+
+CREATE TABLE `tblSpotifyPlaylistTrackListener` (
+  `DistributerId` INT NOT NULL DEFAULT 0,
+  `Date` DATETIME NOT NULL,
+  `CountryCode` VARCHAR(16) NOT NULL,
+  `PlaylistUri` VARCHAR(255) NOT NULL,
+  `Isrc` VARCHAR(32) NOT NULL,
+  `ReportDate` DATETIME NULL,
+  `ReportCountryCode` VARCHAR(16) NOT NULL,
+  `Listeners` INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (`DistributerId`, `PlaylistUri`, `Isrc`, `Date`, `CountryCode`, `ReportCountryCode`)
+);
+
+CREATE TABLE `tblSpotifyPlaylistStream` (
+  `DistributerId` INT NOT NULL DEFAULT 0,
+  `Date` DATETIME NOT NULL,
+  `CountryCode` VARCHAR(16) NOT NULL,
+  `PlaylistUri` VARCHAR(255) NOT NULL,
+  `ReportDate` DATETIME NULL,
+  `ReportCountryCode` VARCHAR(16) NOT NULL,
+  `DeviceTypePersonalComputer` INT NOT NULL DEFAULT 0,
+  `DeviceTypeCellPhone` INT NOT NULL DEFAULT 0,
+  `DeviceTypeTablet` INT NOT NULL DEFAULT 0,
+  `DeviceTypeGamingConsole` INT NOT NULL DEFAULT 0,
+  `DeviceTypeSmartTvDevice` INT NOT NULL DEFAULT 0,
+  `DeviceTypeConnectedAudioDevice` INT NOT NULL DEFAULT 0,
+  `DeviceTypeBuiltinCarApplication` INT NOT NULL DEFAULT 0,
+  `DeviceTypeOther` INT NOT NULL DEFAULT 0,
+  `DeviceOsAndroid` INT NOT NULL DEFAULT 0,
+  `DeviceOsBlackberry` INT NOT NULL DEFAULT 0,
+  `DeviceOsBrowser` INT NOT NULL DEFAULT 0,
+  `DeviceOsIos` INT NOT NULL DEFAULT 0,
+  `DeviceOsLinux` INT NOT NULL DEFAULT 0,
+  `DeviceOsMac` INT NOT NULL DEFAULT 0,
+  `DeviceOsOther` INT NOT NULL DEFAULT 0,
+  `DeviceOsWindows` INT NOT NULL DEFAULT 0,
+  `FreeListeners` INT NOT NULL DEFAULT 0,
+  `PaidListeners` INT NOT NULL DEFAULT 0,
+  `Listeners` INT NOT NULL DEFAULT 0,
+  `RepeatPlay` INT NOT NULL DEFAULT 0,
+  `ShufflePlay` INT NOT NULL DEFAULT 0,
+  `FreeStreams` INT NOT NULL DEFAULT 0,
+  `PaidStreams` INT NOT NULL DEFAULT 0,
+  `Streams` INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (`DistributerId`, `PlaylistUri`, `Date`, `CountryCode`, `ReportCountryCode`)
+);
+
+CREATE TABLE `tblSpotifyPlaylistListener` (
+  `DistributerId` INT NOT NULL DEFAULT 0,
+  `Date` DATETIME NOT NULL,
+  `CountryCode` VARCHAR(16) NOT NULL,
+  `PlaylistUri` VARCHAR(255) NOT NULL,
+  `ReportDate` DATETIME NULL,
+  `ReportCountryCode` VARCHAR(16) NOT NULL,
+  `Listeners` INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (`DistributerId`, `PlaylistUri`, `Date`, `CountryCode`, `ReportCountryCode`)
+);

@@ -34,7 +34,7 @@ namespace Sony.Norraro.Tasks.Tasks
             var processedDailyPlaylistSyncs = await SyncPlaylistsAsync(playlistSyncs);
 
             // Check if any new playlist syncs has been added or failed during the sync
-            var updatedPlaylistSyncs = _playlistSynchronizationManager.GetPlaylistSynchronizations(null, forceRefresh: true)
+            var updatedPlaylistSyncs = _playlistSynchronizationManager.GetPlaylistSynchronizations(null, onlyActive: true)
                 .ToList();
             var unprocessedPlaylistSyncs = updatedPlaylistSyncs.ExceptBy(processedDailyPlaylistSyncs, synchronization => synchronization.Id)
                                                                .ToList();

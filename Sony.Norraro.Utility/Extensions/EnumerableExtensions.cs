@@ -19,5 +19,10 @@ namespace Sony.Norraro.Utility.Extensions
         {
             return source.Where(item => item != null);
         }
+
+        public static IEnumerable<T> FilterNull<T>(this IEnumerable<T?> source) where T : struct
+        {
+            return source.Where(item => item.HasValue).Select(item => item.Value);
+        }
     }
 }

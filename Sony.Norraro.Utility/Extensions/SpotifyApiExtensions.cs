@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Sony.Norraro.ErrorLogging;
 
 namespace Sony.Norraro.Utility.Extensions
 {
@@ -10,6 +11,11 @@ namespace Sony.Norraro.Utility.Extensions
         public static async Task EnsureAllSuccessAsync(this IEnumerable<Task> tasks)
         {
             await Task.WhenAll(tasks);
+        }
+
+        public static void FireAndForget(this Task task)
+        {
+            task.ContinueWith(t => ErrorLoggingManager.Instance.LogError(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public static IEnumerable<T> GetIndividualFlags<T>(this T flags) where T : struct, Enum

@@ -1,5 +1,4 @@
 using Sony.Norraro.Contracts.Entities;
-using Sony.Norraro.Contracts.Enums;
 using System;
 
 namespace Sony.Norraro.PlaylistGeneration

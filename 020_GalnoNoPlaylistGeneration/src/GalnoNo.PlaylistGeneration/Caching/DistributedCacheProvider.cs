@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Sony.Norraro.Contracts.Definitions;
 using Sony.Norraro.Contracts.Entities;
 using Sony.Norraro.Contracts.Entities.Genre;
-using Sony.Norraro.Contracts.Exceptions;
 using Sony.Norraro.DistributedCaching;
 using Sony.Norraro.Utility.Extensions;
 

@@ -6,7 +6,6 @@ using Sony.Norraro.Contracts.Entities.Genre;
 using Sony.Norraro.Core.Blacklists;
 using Sony.Norraro.Core.SonyMusic;
 using Sony.Norraro.DistributedCaching;
-using Sony.Norraro.DistributedCaching.Helpers;
 using Sony.Norraro.Utility.Extensions;
 using System;
 using System.Collections.Concurrent;
@@ -15,7 +14,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using MoreLinq;
-using Sony.Norraro.Utility.ModelExtensions;
 using Logger = NLog.Logger;
 
 namespace Sony.Norraro.PlaylistGeneration
@@ -115,7 +113,7 @@ namespace Sony.Norraro.PlaylistGeneration
                           .OrderByDescending(t => t.Score).Take(1000).ToList();
             }
 
-            _distributedCacheHandler.PutList(cacheKey, trackSuggestions, expireAt: DateTime.UtcNow.AddDays(2));
+            _distributedCacheHandler.PutList(cacheKey, trackSuggestions, expiresAt: DateTime.UtcNow.AddDays(2));
 
             return trackSuggestions;
         }
@@ -380,7 +378,7 @@ namespace Sony.Norraro.PlaylistGeneration
                       .OrderByDescending(t => t.Score).Take(300).ToList();
             }
 
-            _distributedCacheHandler.PutList(cacheKey, trackSuggestions, expireAt: DateTime.UtcNow.AddDays(2));
+            _distributedCacheHandler.PutList(cacheKey, trackSuggestions, expiresAt: DateTime.UtcNow.AddDays(2));
 
             return trackSuggestions;
         }

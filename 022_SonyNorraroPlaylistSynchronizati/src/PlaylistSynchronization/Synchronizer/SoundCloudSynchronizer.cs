@@ -10,6 +10,7 @@ using Sony.Norraro.PlaylistSynchronization.Data;
 using Sony.Norraro.SoundCloud;
 using Sony.Norraro.SoundCloud.Model;
 using Sony.Norraro.Utility;
+using Track = Sony.Norraro.SoundCloud.Model.Track;
 
 namespace Sony.Norraro.PlaylistSynchronization.Synchronizer
 {

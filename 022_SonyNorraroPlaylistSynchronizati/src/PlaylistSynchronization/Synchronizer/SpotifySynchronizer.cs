@@ -227,7 +227,7 @@ namespace Sony.Norraro.PlaylistSynchronization.Synchronizer
         {
             var result = new List<TrackInPosition>();
             var allPlTrackItems = allPlaylistTrackItems != null ? allPlaylistTrackItems.ToList() : new List<PlaylistTrackItem>();
-            var trackLookup = sourcePlaylistTracks.Select(t => t.SpotifyUri).ToHashSet();
+            var trackLookup = Enumerable.ToHashSet(sourcePlaylistTracks.Select(t => t.SpotifyUri));
 
             foreach (var g in allPlTrackItems.Where(t => trackLookup.Contains(t.track.uri)).GroupBy(c => c.track.uri).Where(c => c.Count() > 1))
             {

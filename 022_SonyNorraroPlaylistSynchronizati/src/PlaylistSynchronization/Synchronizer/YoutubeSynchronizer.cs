@@ -5,8 +5,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using AngleSharp.Dom;
-using AngleSharp.Extensions;
-using AngleSharp.Parser.Html;
+using AngleSharp.Html.Parser;
 using MoreLinq;
 using NLog;
 using Sony.Norraro.Contracts;
@@ -207,7 +206,7 @@ namespace Sony.Norraro.PlaylistSynchronization.Synchronizer
         private List<PlaylistItem> GetTrackDuplicatesToRemove(List<PlaylistItem> allPlaylistTrackItems, List<SynchronizationTrack> sourceSynchronizationTracks)
         {
             var tracksToDelete = new List<PlaylistItem>();
-            var trackLookup = sourceSynchronizationTracks.Select(t => t.TrackId).ToHashSet();
+            var trackLookup = Enumerable.ToHashSet(sourceSynchronizationTracks.Select(t => t.TrackId));
 
             foreach (var byTrack in allPlaylistTrackItems.Where(i => trackLookup.Contains(i.snippet.resourceId.videoId)).GroupBy(g => g.snippet.resourceId.videoId).Where(c => c.Count() > 1))
             {
@@ -553,7 +552,7 @@ namespace Sony.Norraro.PlaylistSynchronization.Synchronizer
             try
             {
                 var parser = new HtmlParser();
-                var htmlDocument = parser.Parse(description);
+                var htmlDocument = parser.ParseDocument(description);
                 var anchorElements = htmlDocument.GetElementsByTagName("a");
 
                 foreach (var link in anchorElements)

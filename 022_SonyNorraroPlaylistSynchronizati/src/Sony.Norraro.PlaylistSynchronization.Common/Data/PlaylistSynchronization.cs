@@ -38,7 +38,9 @@ namespace Sony.Norraro.PlaylistSynchronization.Data
     {
         NoUpdate,
         UseSetting,
-        CopySource
+        CopySource,
+        None = NoUpdate,
+        KeepCurrentTarget = NoUpdate
     }
 
 }

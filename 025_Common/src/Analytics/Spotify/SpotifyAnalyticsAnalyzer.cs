@@ -64,7 +64,7 @@ namespace Sony.Norraro.SpotifyAnalytics
             var startTime = DateTime.Now;
             Console.WriteLine("Number of rows analyzed:");
             Console.Write(row);
-            var allPlaylists = inputData.AllPlaylistUris.ToHashSet();
+            var allPlaylists = Enumerable.ToHashSet(inputData.AllPlaylistUris);
 
             await streams.ForEachAsync(10, async line =>
             {
@@ -156,7 +156,7 @@ namespace Sony.Norraro.SpotifyAnalytics
             var startTime = DateTime.Now;
             Console.WriteLine("Number of rows analyzed:");
             Console.Write(row);
-            var existingPlaylists = inputData.AllPlaylistUris.ToHashSet();
+            var existingPlaylists = Enumerable.ToHashSet(inputData.AllPlaylistUris);
 
             Parallel.ForEach(streams, (line, pls, lineNumber) =>
             {

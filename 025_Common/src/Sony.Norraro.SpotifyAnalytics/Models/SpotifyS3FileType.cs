@@ -11,6 +11,13 @@ namespace Sony.Norraro.SpotifyAnalytics.Models
 		SaveSkips,
 		ListenerSummaryPlaylistTracks,
 		ListenerSummaryPlaylists,
-		ListenerSummaryTracks
+		ListenerSummaryTracks,
+		Playlist = Playlists,
+		PlaylistTrackStreams = Playlists,
+		TracksCountrySummary = Summary,
+		SaveAndSkips = SaveSkips,
+		PlaylistTrackListenerSummary = ListenerSummaryPlaylistTracks,
+		PlaylistListenerSummary = ListenerSummaryPlaylists,
+		TrackListenerSummary = ListenerSummaryTracks
 	}
 }

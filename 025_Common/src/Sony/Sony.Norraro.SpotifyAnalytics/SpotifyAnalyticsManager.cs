@@ -11,7 +11,6 @@ using Dapper;
 using MoreLinq;
 using MySql.Data.MySqlClient;
 using PetaPoco.Business;
-using Sony.Norraro.Contracts.Database;
 using Sony.Norraro.Contracts.Definitions;
 using Sony.Norraro.Contracts.Entities;
 using Sony.Norraro.Database;

@@ -209,7 +209,7 @@ namespace Sony.Norraro.Tasks.Tasks
             List<PlaylistUpdateReference> selectedWithNotUpdatedPlaylists = await _spotifyPlaylistManager.GetNotUpdatedPlaylistsAsync(DateTime.UtcNow);
             List<PlaylistUpdateReference> spotifyPlaylistUpdateReferencesForCurrentDay = await _spotifyPlaylistManager.GetUpdatedPlaylistsAsync(DateTime.UtcNow);
 
-            HashSet<string> updatedPlaylistLookup = spotifyPlaylistUpdateReferencesForCurrentDay.Select(p => p.PlaylistId).ToHashSet();
+            HashSet<string> updatedPlaylistLookup = Enumerable.ToHashSet(spotifyPlaylistUpdateReferencesForCurrentDay.Select(p => p.PlaylistId));
             var playlistsNotAddededToUpdate = editorialPlaylists
                 .Where(p => !updatedPlaylistLookup.Contains(p.SpotifyLink.ExtractPlaylistID()))
                 .ToList();
@@ -237,11 +237,10 @@ namespace Sony.Norraro.Tasks.Tasks
         private async Task<List<EditorialPlaylist>> FilterIgnoredPlaylistsAsync(List<EditorialPlaylist> playlists)
         {
             var ignoredPlaylists = await _ignoredPlaylistsManager.GetIgnoredPlaylistsAsync(null);
-            var ignoredSpotifyPlaylists = ignoredPlaylists
+            var ignoredSpotifyPlaylists = Enumerable.ToHashSet(ignoredPlaylists
                 .Where(p => p.MusicServiceId == (int) MusicService.Spotify)
                 .Select(p => p.PlaylistId)
-                .Distinct()
-                .ToHashSet();
+                .Distinct());
             return playlists.Where(p => !ignoredSpotifyPlaylists.Contains(p.SpotifyLinkUri)).ToList();
         }
 

@@ -194,11 +194,11 @@ namespace Sony.Norraro.Tasks.Tasks.SonyReleases
 
         public List<DalrefenUpcReleaseRow> ParseDalrefenUpcReleaseFile(Stream fileStream)
         {
-            CsvConfiguration config = new CsvConfiguration
+            Configuration config = new Configuration
             {
                 HasHeaderRecord = true, 
                 Delimiter = "\t", 
-                WillThrowOnMissingField = false,
+                MissingFieldFound = null,
             };
             config.RegisterClassMap<DalrefenUpcReleaseRowMap>();
             using (var reader = new StreamReader(fileStream))
@@ -261,7 +261,7 @@ namespace Sony.Norraro.Tasks.Tasks.SonyReleases
         }
     }
 
-    internal sealed class DalrefenUpcReleaseRowMap : CsvClassMap<DalrefenUpcReleaseRow>
+    internal sealed class DalrefenUpcReleaseRowMap : ClassMap<DalrefenUpcReleaseRow>
     {
         public DalrefenUpcReleaseRowMap()
         {

@@ -5,7 +5,6 @@ using Sony.Norraro.Contracts.Definitions;
 using Sony.Norraro.Contracts.Entities;
 using Sony.Norraro.Contracts.Entities.Genre;
 using Sony.Norraro.Database;
-using Sony.Norraro.ErrorLogging.Mediators;
 using Sony.Norraro.PlaylistGeneration.Data;
 using System;
 using System.Collections.Generic;

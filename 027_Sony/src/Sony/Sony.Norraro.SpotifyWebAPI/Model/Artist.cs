@@ -5,6 +5,7 @@ namespace Sony.Norraro.SpotifyWebAPI.Model
         public Followers followers { get; set; }
         public string id { get; set; }
         public string name { get; set; }
+        public int popularity { get; set; }
         public string uri { get; set; }
     }
 }

@@ -11,7 +11,6 @@ using Sony.Norraro.AppleMusic;
 using Sony.Norraro.AppleMusic.Data;
 using Sony.Norraro.AppleMusic.Models;
 using Sony.Norraro.AppleMusic.Playlists;
-using Sony.Norraro.Core.ParameterHandler;
 using Sony.Norraro.Core.ResponseCollector;
 using Sony.Norraro.Database;
 using Sony.Norraro.Tasks.Tasks.AppleMusic.Aggregation;

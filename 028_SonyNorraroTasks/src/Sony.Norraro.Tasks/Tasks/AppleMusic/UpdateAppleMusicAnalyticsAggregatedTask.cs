@@ -8,7 +8,6 @@ using Sony.Norraro.AppleMusic.Data.Streams;
 using Sony.Norraro.AppleMusic.Playlists;
 using Sony.Norraro.AppleMusic.Streams;
 using Sony.Norraro.Contracts.Abstractions;
-using Sony.Norraro.Tasks.Interfaces;
 using Sony.Norraro.Utility.Extensions;
 using System;
 using System.Collections.Concurrent;

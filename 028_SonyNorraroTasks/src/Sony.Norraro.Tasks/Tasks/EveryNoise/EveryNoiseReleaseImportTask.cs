@@ -1,7 +1,6 @@
 using AngleSharp;
 using AngleSharp.Dom;
-using AngleSharp.Dom.Html;
-using AngleSharp.Extensions;
+using AngleSharp.Html.Dom;
 using NLog;
 using Sony.Norraro.Contracts.Entities;
 using Sony.Norraro.Utility.Extensions;
@@ -46,7 +45,7 @@ namespace Sony.Norraro.Tasks.Tasks.EveryNoise
 
             List<EveryNoiseReleaseDate> fetchedReleaseDates = PetaPocoRepository.Instance.Fetch<EveryNoiseReleaseDate>();
 
-            var fetchedReleaseDatesDic = fetchedReleaseDates.Select(p => p.Date).Distinct().ToHashSet();
+            var fetchedReleaseDatesDic = Enumerable.ToHashSet(fetchedReleaseDates.Select(p => p.Date).Distinct());
 
             _logger.Info($"We have {fetchedReleaseDatesDic.Count()} days in database already.");
 

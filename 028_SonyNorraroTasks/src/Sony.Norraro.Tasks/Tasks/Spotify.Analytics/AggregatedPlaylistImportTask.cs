@@ -202,11 +202,11 @@ namespace Sony.Norraro.Tasks.Tasks.Spotify.Analytics
                 if (_norraroPlaylistData == null)
                 {
                     var playlistIds = await _spotifyPlaylistManager.GetAllPlaylistIdsAsync();
-                    var allPlaylists = playlistIds.ToHashSet();
+                    var allPlaylists = Enumerable.ToHashSet(playlistIds);
 
-                    var buzzUsers = (await _buzzAccountManager.GetBuzzUsersAsync(marketId: null, userType: (int)BuzzUserType.Sony))
+                    var buzzUsers = Enumerable.ToHashSet((await _buzzAccountManager.GetBuzzUsersAsync(marketId: null, userType: (int)BuzzUserType.Sony))
                         .Where(p => p.BuzzCategoryId == (int)StaticBuzzCategory.FilterSpotifyPlaylists || p.BuzzCategoryId == (int)StaticBuzzCategory.WorldwideNewMusic)
-                        .Select(p => p.Username).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
+                        .Select(p => p.Username), StringComparer.InvariantCultureIgnoreCase);
 
                     _norraroPlaylistData = new NorraroPlaylistData()
                     {

@@ -9,7 +9,6 @@ using Sony.Norraro.Spotify.Artists;
 using Sony.Norraro.Spotify.Artists.Data;
 using Sony.Norraro.SpotifyWebAPI;
 using Sony.Norraro.Utility.Extensions;
-using Sony.Norraro.Utility.Extensions.IEnumerableExt;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -11,7 +11,6 @@ using Sony.Norraro.ErrorLogging;
 using Sony.Norraro.SpotifyImages;
 using Sony.Norraro.SpotifyWebAPI;
 using Sony.Norraro.Utility.Extensions;
-using Sony.Norraro.Utility.Extensions.IEnumerableExt;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -76,7 +75,7 @@ namespace Sony.Norraro.Tasks.Tasks.Spotify
                     .GroupBy(b => SpotifyLink.ParseUserLink(b.Username).ExtractSpotifyUserName())
                     .ToDictionary(k => k.Key, v => v.ToList());
                 var existingEntityData = await _spotifyUserFollowersManager.GetFollowerDataAsync(DateTime.Today);
-                var usersWithExistingData = existingEntityData.Select(d => d.Username).ToHashSet();
+                var usersWithExistingData = Enumerable.ToHashSet(existingEntityData.Select(d => d.Username));
 
                 var spotifyUserLinks = allBuzzUsers
                     .Select(b => b.Username)

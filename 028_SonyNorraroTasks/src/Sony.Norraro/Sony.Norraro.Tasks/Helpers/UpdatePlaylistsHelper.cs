@@ -8,6 +8,7 @@ using Sony.Norraro.Playlists.Models;
 using Sony.Norraro.Playlists.Spotify;
 using Sony.Norraro.SpotifyWebAPI.Model;
 using Sony.Norraro.Utility.Extensions;
+using Track = Sony.Norraro.SpotifyWebAPI.Model.Track;
 
 namespace Sony.Norraro.Tasks.Helpers
 {

@@ -57,7 +57,7 @@ namespace Sony.Norraro.Tasks.Tasks.AppleMusic
 
             // Creating lookup hash
             var allExtHistoricTracklistsToday = _appleMusicPlaylistManager.GetHistoricTrackListsForDateAsync(currentUtcDate);
-            _historicTracklistLookup = allExtHistoricTracklistsToday.Select(p => new Tuple<string, string>(p.Storefront.ToLowerInvariant(), p.PlaylistId)).ToHashSet();
+            _historicTracklistLookup = Enumerable.ToHashSet(allExtHistoricTracklistsToday.Select(p => new Tuple<string, string>(p.Storefront.ToLowerInvariant(), p.PlaylistId)));
             _logger.Debug($"{allExtHistoricTracklistsToday.Count} existing historic tracklists for current date.");
 
             var appleMusicBuzzAccountsById = new Dictionary<string, BuzzUser>();

@@ -1,8 +1,6 @@
 using Flurl;
 using NLog;
 using PetaPoco.Business;
-using Sony.Norraro.Config;
-using Sony.Norraro.Contracts.Abstracts;
 using Sony.Norraro.Contracts.Entities;
 using Sony.Norraro.Core.Factory;
 using Sony.Norraro.Database;
@@ -14,7 +12,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Polly;
-using Sony.Core.S3;
 using System.Collections.Concurrent;
 
 namespace Sony.Norraro.Tasks.Tasks.SonyReleases

@@ -1,5 +1,4 @@
 using Sony.Norraro.Contracts.Entities;
-using Sony.Norraro.Core.Helpers;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -11,15 +10,11 @@ using PetaPoco.Business;
 using MoreLinq;
 using System.Linq;
 using System.Diagnostics;
-using Sony.Norraro.SpotifyWebAPI.Service;
-using Sony.Norraro.SpotifyWebAPI.Item;
-using Sony.Norraro.SpotifyWebAPI.TransportationObject;
 using Sony.Norraro.Utility.Extensions;
 using Sony.Norraro.Core.Factory;
 using Sony.Norraro.Core;
 using Sony.Norraro.Utility;
 using Sony.Norraro.DistributedCaching;
-using Sony.Norraro.Contracts.Classes.Spotify;
 
 namespace Sony.Norraro.Tasks.Tasks.Spotify.Analytics
 {

@@ -30,7 +30,7 @@ namespace Sony.Norraro.Tasks.Tasks.Spotify
 
             _logger = LogManager.GetLogger("ImportBuzzArtistPlaylists");
         }
-        public async Task<Contracts.Entities.ScheduledTaskLog> ExecuteAsync(Guid scheduledTaskLogId)
+        public async Task<ScheduledTaskLog> ExecuteAsync(Guid scheduledTaskLogId)
         {
             _logger.Debug("Begin ImportBuzzArtistPlaylists.");
 

@@ -42,11 +42,11 @@ namespace Sony.Norraro.Tasks.Tasks.Spotify
 
             _logger = LogManager.GetLogger("ImportBuzzPlaylists");
         }
-        public async Task<Contracts.Entities.ScheduledTaskLog> ExecuteAsync(Guid scheduledTaskLogId)
+        public async Task<ScheduledTaskLog> ExecuteAsync(Guid scheduledTaskLogId)
         {
             return await ImportBuzzPlaylistsAsync(scheduledTaskLogId);
         }
-        private async Task<Contracts.Entities.ScheduledTaskLog> ImportBuzzPlaylistsAsync(Guid scheduledTaskLogId)
+        private async Task<ScheduledTaskLog> ImportBuzzPlaylistsAsync(Guid scheduledTaskLogId)
         {
             ScheduledTaskLog taskLog = new ScheduledTaskLog();
 
@@ -57,7 +57,7 @@ namespace Sony.Norraro.Tasks.Tasks.Spotify
             var latestComplete = await _scheduledTaskManager.GetLatestFinishedLogAsync(nameof(ImportBuzzPlaylists));
 
             var ignoredPlaylists = await _ignoredPlaylistsManager.GetIgnoredPlaylistsAsync(MusicService.Spotify);
-            var ignoredPlaylistIds = ignoredPlaylists.Select(p => p.PlaylistId).Distinct().ToHashSet();
+            var ignoredPlaylistIds = Enumerable.ToHashSet(ignoredPlaylists.Select(p => p.PlaylistId).Distinct());
 
             try
             {

@@ -80,7 +80,7 @@ namespace Sony.Norraro.Tasks.Tasks.Spotify
             ConcurrentDictionary<int, List<EditorialPlaylist>> existingPlaylists)
         {
             var ignoredPlaylists = await _ignoredPlaylistsManager.GetIgnoredPlaylistsAsync(MusicService.Spotify);
-            var ignoredPlaylistsUris = ignoredPlaylists.Select(p => p.PlaylistId).Distinct().ToHashSet();
+            var ignoredPlaylistsUris = Enumerable.ToHashSet(ignoredPlaylists.Select(p => p.PlaylistId).Distinct());
             
             var importedPlaylists = 0;
             await importUsers.ForEachAsync(5, async user =>

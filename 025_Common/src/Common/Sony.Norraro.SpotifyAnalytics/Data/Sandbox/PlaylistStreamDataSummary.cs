@@ -1,6 +1,5 @@
 using System;
 using PetaPoco;
-using Sony.Norraro.Contracts.Attributes;
 
 namespace Sony.Norraro.SpotifyAnalytics.Data
 {

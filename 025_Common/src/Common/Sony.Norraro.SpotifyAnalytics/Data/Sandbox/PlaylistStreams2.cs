@@ -1,6 +1,5 @@
 using System;
 using PetaPoco;
-using Sony.Norraro.Contracts.Attributes;
 
 // ReSharper disable InconsistentNaming
 namespace Sony.Norraro.SpotifyAnalytics.Data

@@ -2,7 +2,6 @@ using MoreLinq;
 using NLog;
 using NodaTime;
 using PetaPoco.Business;
-using Sony.Norraro.Services.Common;
 using Sony.Norraro.Utility;
 using Sony.Norraro.Utility.Extensions;
 using System;

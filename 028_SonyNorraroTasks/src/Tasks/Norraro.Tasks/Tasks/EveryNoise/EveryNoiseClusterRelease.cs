@@ -1,4 +1,3 @@
-using Sony.Norraro.DbModel;
 
 namespace Sony.Norraro.Tasks.Tasks.EveryNoise
 {

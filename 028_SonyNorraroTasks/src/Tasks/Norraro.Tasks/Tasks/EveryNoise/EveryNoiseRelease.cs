@@ -1,5 +1,4 @@
 using System;
-using Sony.Norraro.DbModel;
 
 namespace Sony.Norraro.Tasks.Tasks.EveryNoise
 {

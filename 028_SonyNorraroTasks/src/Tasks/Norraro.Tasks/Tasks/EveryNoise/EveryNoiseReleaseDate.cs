@@ -1,6 +1,5 @@
 using System;
 using PetaPoco;
-using Sony.Norraro.DbModel;
 
 namespace Sony.Norraro.Tasks.Tasks.EveryNoise
 {

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using MoreLinq;
-using MusicMatch.Core.Exceptions;
 using MySql.Data.MySqlClient;
 using NLog;
 using Polly;

@@ -16,7 +16,6 @@ using Sony.Norraro.Core.Factory;
 using Sony.Norraro.Core.SpotifyBrowse;
 using Sony.Norraro.Core.SpotifyRegion;
 using Sony.Norraro.Database;
-using Sony.Norraro.Database.Compatibility;
 using Sony.Norraro.ErrorLogging;
 using Sony.Norraro.Playlists.Spotify;
 using Sony.Norraro.Playlists.Spotify.Model;
@@ -68,14 +67,14 @@ namespace Sony.Norraro.Tasks.Tasks.Spotify
 
             var existingDataLookup = new ConcurrentDictionary<string, HashSet<string>>(
                 existingData.GroupBy(g => g.Market)
-                    .ToDictionary(k => k.Key, v => v
+                    .ToDictionary(k => k.Key, v => Enumerable.ToHashSet(v
                         .Select(vi => vi.Category)
-                        .ToHashSet(StringComparer.InvariantCultureIgnoreCase)),
+                        , StringComparer.InvariantCultureIgnoreCase)),
                 StringComparer.InvariantCultureIgnoreCase);
 
             var buzzUsers = await _buzzAccountManager.GetBuzzUsersAsync(null, 1);
 
-            var buzzUserLookup = buzzUsers.Select(b => b.Username).ToHashSet();
+            var buzzUserLookup = Enumerable.ToHashSet(buzzUsers.Select(b => b.Username));
 
             if (!Directory.Exists(_FileDirectory))
             {

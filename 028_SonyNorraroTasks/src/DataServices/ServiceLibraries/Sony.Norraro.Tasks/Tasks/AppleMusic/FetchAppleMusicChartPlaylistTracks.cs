@@ -6,7 +6,6 @@ using Sentry;
 using Sony.Norraro.AppleMusic;
 using Sony.Norraro.AppleMusic.Data;
 using Sony.Norraro.AppleMusic.Models;
-using Sony.Norraro.AppleMusic.PlaylistGenerators;
 using Sony.Norraro.Core.ResponseCollector;
 using Sony.Norraro.Database;
 using Sony.Norraro.Tasks.Tasks.AppleMusic.Aggregation;
@@ -170,10 +169,9 @@ namespace Sony.Norraro.Tasks.Tasks.AppleMusic
             //There are overlaps so these parts are to not count them double
             var result = allPlaylistPosition;
             var mostPlayedPositions = positions.Where(p => p.Position < 100);
-            var playlistData = allPlaylistPosition
+            var playlistData = Enumerable.ToHashSet(allPlaylistPosition
                 .Select(p => new { p.Storefront, p.Date })
-                .Distinct()
-                .ToHashSet();
+                .Distinct());
             var notIncludedYet = mostPlayedPositions.Where(
                 p =>
                     !playlistData.Contains(

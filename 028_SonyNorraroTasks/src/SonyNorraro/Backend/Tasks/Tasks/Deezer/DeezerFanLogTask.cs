@@ -61,7 +61,7 @@ namespace Sony.Norraro.Tasks.Tasks.Deezer
             var deezerUsers = buzzUserIds.Union(deezerImportUsers.Select(u => u.UserId)).Distinct().ToList();
 
             var existingFanStats = await _deezerFanLogManager.GetDeezerUserFansStatsAsync(Today);
-            var existingFanStatsUsers = existingFanStats.Where(p => p.Fans != 0).Select(p => p.DeezerEntityId).Distinct().ToHashSet();
+            var existingFanStatsUsers = Enumerable.ToHashSet(existingFanStats.Where(p => p.Fans != 0).Select(p => p.DeezerEntityId).Distinct());
             deezerUsers = deezerUsers.Where(u => !existingFanStatsUsers.Contains(u)).ToList();
 
             await deezerUsers.ForEachAsync(10, async (userId) =>
@@ -121,7 +121,7 @@ namespace Sony.Norraro.Tasks.Tasks.Deezer
             _logger.Info($"Found {playlists.Count} deezer playlists in database");
 
             var existingFanStats = await _deezerFanLogManager.GetDeezerPlaylistFansStatsAsync(Today);
-            var existingFanStatsPlaylists = existingFanStats.Where(p => p.Fans != 0).Select(p => p.DeezerEntityId).Distinct().ToHashSet();
+            var existingFanStatsPlaylists = Enumerable.ToHashSet(existingFanStats.Where(p => p.Fans != 0).Select(p => p.DeezerEntityId).Distinct());
             playlists = playlists.Where(u => !existingFanStatsPlaylists.Contains(u.DeezerId)).ToList();
 
             var deezerPlaylistFanStats = new ConcurrentBag<DeezerFanStat>();

@@ -1,0 +1,6 @@
+namespace Sony.Norraro.Core.EditorialPlaylists
+{
+    public class EditorialPlaylistImportManager
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Sony.Norraro.Core.Releases
+{
+    public class DeezerReleaseManager
+    {
+    }
+}

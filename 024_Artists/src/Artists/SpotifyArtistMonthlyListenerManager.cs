@@ -1,0 +1,6 @@
+namespace Sony.Norraro.Spotify.Artists
+{
+    public class SpotifyArtistMonthlyListenerManager
+    {
+    }
+}

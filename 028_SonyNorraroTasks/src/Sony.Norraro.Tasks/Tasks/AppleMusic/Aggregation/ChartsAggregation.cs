@@ -1,0 +1,6 @@
+namespace Sony.Norraro.Tasks.Tasks.AppleMusic.Aggregation
+{
+    public class ChartsAggregation
+    {
+    }
+}

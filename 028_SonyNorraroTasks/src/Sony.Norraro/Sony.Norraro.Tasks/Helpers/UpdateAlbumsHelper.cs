@@ -1,0 +1,6 @@
+namespace Sony.Norraro.Tasks.Helpers
+{
+    public class UpdateAlbumsHelper
+    {
+    }
+}
