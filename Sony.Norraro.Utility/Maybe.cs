@@ -12,6 +12,11 @@ namespace Sony.Norraro.Utility
             return int.TryParse(value, out var result) ? result : (int?)null;
         }
 
+        public static long? ToLongOrDefault(this string value)
+        {
+            return long.TryParse(value, out var result) ? result : (long?)null;
+        }
+
         public static string ToCommaSeparated(this string csv)
         {
             return ToCommaSeparated((csv ?? string.Empty).Split(',').Select(part => part.Trim()).Where(part => part.Length > 0));
@@ -44,6 +49,14 @@ namespace Sony.Norraro.Utility
             }
 
             return sql + $" LIMIT {offset ?? 0}, {limit.Value}";
+        }
+
+        public static IEnumerable<List<T>> SplitList<T>(List<T> list, int size)
+        {
+            for (var i = 0; i < list.Count; i += size)
+            {
+                yield return list.GetRange(i, Math.Min(size, list.Count - i));
+            }
         }
     }
 }

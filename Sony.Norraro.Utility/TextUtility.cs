@@ -43,7 +43,7 @@ namespace Sony.Norraro.Utility
             return variations.Where(a => !string.IsNullOrWhiteSpace(a)).Distinct(StringComparer.InvariantCultureIgnoreCase).ToList();
         }
 
-        public static bool LooksLikeSpecifiedArtist(string candidate, string artist)
+        public static bool LooksLikeSpecifiedArtist(this string candidate, string artist)
         {
             var normalizedCandidate = NormalizeArtistName(candidate);
             return normalizedCandidate.Length > 0 && normalizedCandidate == NormalizeArtistName(artist);

@@ -1799,3 +1799,174 @@ CREATE TABLE `tblSpotifyPlaylistListener` (
   `Listeners` INT NOT NULL DEFAULT 0,
   PRIMARY KEY (`DistributerId`, `PlaylistUri`, `Date`, `CountryCode`, `ReportCountryCode`)
 );
+
+-- 020_GalnoNoPlaylistGeneration
+CREATE TABLE `tblArtist` (
+  `intID` INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  `strArtistName` VARCHAR(255) CHARACTER SET utf8 NOT NULL UNIQUE,
+  `strImageUrl` VARCHAR(255) NULL,
+  `strLastFMImageID` VARCHAR(255) NULL,
+  `blnHasSonyTracks` TINYINT(1) NOT NULL DEFAULT 0,
+  `intListeners` INT NOT NULL DEFAULT 0,
+  `intPlaycount` INT NOT NULL DEFAULT 0,
+  `datUpdated` DATETIME NULL
+);
+
+CREATE TABLE `tblArtistSimilarArtist` (
+  `strArtistName` VARCHAR(255) NOT NULL,
+  `strSimilarArtistName` VARCHAR(255) NOT NULL,
+  `fltScore` FLOAT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE `tblArtistTopTrack` (
+  `intArtistID` INT UNSIGNED NOT NULL,
+  `strTrackName` VARCHAR(255) NULL,
+  `strSpotifyUrl` VARCHAR(255) NULL,
+  `blnIsSonyTrack` TINYINT(1) NOT NULL DEFAULT 0,
+  `strTerritoryCodes` TEXT NULL,
+  `intOrder` INT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE `tblArtistExtendedTopTrack` (
+  `intArtistID` INT UNSIGNED NOT NULL,
+  `strTrackName` VARCHAR(255) NULL,
+  `strSpotifyUrl` VARCHAR(255) NULL,
+  `blnIsSonyTrack` TINYINT(1) NOT NULL DEFAULT 0,
+  `strTerritoryCodes` TEXT NULL,
+  `intOrder` INT NOT NULL DEFAULT 0,
+  `dblDanceability` DOUBLE NULL,
+  `dblEnergy` DOUBLE NULL,
+  `dblHotness` DOUBLE NULL,
+  `dblLoudness` DOUBLE NULL,
+  `intMode` INT NULL,
+  `dblTempo` DOUBLE NULL,
+  `dblArtistFamiliarity` DOUBLE NULL,
+  `dblArtistHotness` DOUBLE NULL,
+  `intFetchCodeVersion` INT NULL,
+  `datFetchDate` DATETIME NULL,
+  `strSongTypes` VARCHAR(255) NULL,
+  `intDuration` INT NULL,
+  `intDeezerID` BIGINT NULL,
+  `strISRC` VARCHAR(255) NULL,
+  `intServiceType` INT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE `tblGenreArtist` (
+  `intGenreID` INT NOT NULL,
+  `strArtistName` VARCHAR(255) NOT NULL,
+  `fltScore` FLOAT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE `tblTagTopTracks` (
+  `strTag` VARCHAR(255) NOT NULL,
+  `strArtistName` VARCHAR(255) NOT NULL,
+  `strName` VARCHAR(255) NOT NULL,
+  `strMBID` VARCHAR(255) NULL,
+  `fltScore` FLOAT NOT NULL DEFAULT 0,
+  PRIMARY KEY (`strTag`, `strArtistName`, `strName`)
+);
+
+CREATE TABLE `tblExtendedTopTracks` (
+  `strMBID` VARCHAR(255) NOT NULL PRIMARY KEY,
+  `strTrackName` VARCHAR(255) NULL,
+  `strArtistName` VARCHAR(255) NULL,
+  `blnIsSonyTrack` TINYINT(1) NOT NULL DEFAULT 0,
+  `dblDanceability` DOUBLE NULL,
+  `dblEnergy` DOUBLE NULL,
+  `dblHotness` DOUBLE NULL,
+  `dblLoudness` DOUBLE NULL,
+  `intMode` INT NULL,
+  `dblTempo` DOUBLE NULL,
+  `dblArtistFamiliarity` DOUBLE NULL,
+  `dblArtistHotness` DOUBLE NULL,
+  `datFetchDate` DATETIME NULL,
+  `strSongTypes` VARCHAR(255) NULL,
+  `intDeezerID` BIGINT NULL
+);
+
+CREATE TABLE `tblSpotifyTrack` (
+  `strMBID` VARCHAR(255) NOT NULL,
+  `strSpotifyUri` VARCHAR(255) NOT NULL,
+  `strTerritoryCodes` TEXT NULL,
+  `strTrackName` VARCHAR(255) NULL,
+  `strArtistName` VARCHAR(255) NULL,
+  `intDuration` INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (`strMBID`, `strSpotifyUri`)
+);
+
+CREATE TABLE `tblArtistTags` (
+  `strArtistName` VARCHAR(255) NOT NULL,
+  `strTagName` VARCHAR(255) NOT NULL,
+  `fltScore` FLOAT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE `tblTrackTags` (
+  `strArtistName` VARCHAR(255) NOT NULL,
+  `strTrackName` VARCHAR(255) NOT NULL,
+  `strTagName` VARCHAR(255) NOT NULL,
+  `fltScore` FLOAT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE `tblAutocompleteArtistsEchoNest` (
+  `strArtistName` VARCHAR(255) NOT NULL,
+  `strAlias` VARCHAR(255) NULL,
+  `dblFamiliarity` DOUBLE NOT NULL DEFAULT 0
+);
+
+-- 022_SonyNorraroPlaylistSynchronizati
+CREATE TABLE `tblPlaylistSynchronization` (
+  `Id` INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  `ApplicationId` INT NOT NULL DEFAULT 0,
+  `FromPlaylistId` VARCHAR(255) NULL,
+  `FromServiceType` INT NOT NULL DEFAULT 0,
+  `FromMusicServiceId` INT NOT NULL DEFAULT 0,
+  `ToPlaylistId` VARCHAR(255) NULL,
+  `ToServiceAccountId` INT NOT NULL DEFAULT 0,
+  `Title` VARCHAR(255) NULL,
+  `Description` TEXT NULL,
+  `LastUpdated` DATETIME NULL,
+  `TitleCopyMode` INT NOT NULL DEFAULT 0,
+  `DescriptionCopyMode` INT NOT NULL DEFAULT 0,
+  `AppendTrackList` TINYINT(1) NOT NULL DEFAULT 0,
+  `Active` TINYINT(1) NOT NULL DEFAULT 0,
+  `CreatedAt` DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  `SourceTitle` VARCHAR(255) NULL,
+  `SourceImage` VARCHAR(255) NULL,
+  `SourceTrackCount` INT NOT NULL DEFAULT 0,
+  `SynchronizedTrackCount` INT NOT NULL DEFAULT 0,
+  `Error` TINYINT(1) NOT NULL DEFAULT 0
+);
+
+CREATE TABLE `tblPlaylistSynchronizationInsertMedia` (
+  `Id` INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  `MediaId` VARCHAR(255) NULL,
+  `InsertPosition` INT NOT NULL DEFAULT 0,
+  `PlaylistSynchronizationId` INT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE `tblPlaylistSynchronizationLog` (
+  `PlaylistSynchronizationId` INT NOT NULL,
+  `Time` DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  `MadeChanges` TINYINT(1) NOT NULL DEFAULT 0,
+  `AddedTracks` INT NOT NULL DEFAULT 0,
+  `DeletedTracks` INT NOT NULL DEFAULT 0,
+  `DeletedDuplicates` INT NOT NULL DEFAULT 0,
+  `SourceTracks` INT NOT NULL DEFAULT 0,
+  `TargetTrackCount` INT NOT NULL DEFAULT 0,
+  `ErrorMessage` TEXT NULL,
+  `TriggeredManually` TINYINT(1) NOT NULL DEFAULT 0
+);
+
+CREATE TABLE `tblPlaylistSynchronizationTrack` (
+  `Id` INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  `ISRC` VARCHAR(255) NULL,
+  `ServiceType` INT NOT NULL DEFAULT 0,
+  `TrackId` VARCHAR(255) NULL,
+  `MatchDate` DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+
+CREATE TABLE `tblPlaylistSynchronizationFlaggedChannel` (
+  `Id` INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  `ChannelId` VARCHAR(255) NULL,
+  `FlagType` INT NOT NULL DEFAULT 0
+);

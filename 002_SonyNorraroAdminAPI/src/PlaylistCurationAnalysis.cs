@@ -1,6 +1,5 @@
 namespace Sony.Norraro.AdminAPI.ViewModels.PlaylistCuration
 {
-    using Sony.Norraro.Core.Definitions;
 
     public class PlaylistCurationAnalysis
     {

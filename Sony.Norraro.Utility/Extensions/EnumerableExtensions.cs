@@ -24,5 +24,10 @@ namespace Sony.Norraro.Utility.Extensions
         {
             return source.Where(item => item.HasValue).Select(item => item.Value);
         }
+
+        public static bool IsNullOrEmpty<T>(this IEnumerable<T> source)
+        {
+            return source == null || !source.Any();
+        }
     }
 }

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Nancy;
 using Nancy.ModelBinding;
-using Sony.Norraro.AdminAPI.Models;
 using Sony.Norraro.Contracts.Abstractions;
 using Sony.Norraro.Contracts.Definitions;
 using Sony.Norraro.Contracts.Entities;

@@ -21,7 +21,6 @@ using Sony.Norraro.AdminAPI.Modules.SpotifySpecific;
 using Sony.Norraro.AdminAPI.Modules.TrackPlaylistAdds.ViewModels;
 using Sony.Norraro.AdminAPI.ViewModels;
 using Sony.Norraro.AdminAPI.ViewModels.AppleMusic;
-using Sony.Norraro.AdminAPI.ViewModels.AppleMusic.Chart;
 using Sony.Norraro.AdminAPI.ViewModels.Spotify.Browse;
 using Sony.Norraro.AppleMusic.Data;
 using Sony.Norraro.AppleMusic.Data.Streams;

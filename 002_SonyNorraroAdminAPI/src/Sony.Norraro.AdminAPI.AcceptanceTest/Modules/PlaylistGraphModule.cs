@@ -14,7 +14,6 @@ using Sony.Norraro.Contracts.Definitions;
 using Sony.Norraro.Core.EditorialPlaylists;
 using Sony.Norraro.Core.SpotifyBrowse;
 using Sony.Norraro.Core.SpotifyBrowse.Data;
-using Sony.Norraro.MusicServices.Enums;
 using Sony.Norraro.Playlists.Spotify;
 using Sony.Norraro.Search;
 using Sony.Norraro.SpotifyAnalytics;

@@ -1,5 +1,4 @@
 using Sony.Norraro.AdminAPI.BusinessLogic;
-using Sony.Norraro.AdminAPI.Extensions;
 using Sony.Norraro.Buzz;
 using AutoMapper;
 using Nancy;
@@ -15,7 +14,6 @@ namespace Sony.Norraro.AdminAPI.Modules
     using Applications;
     using System.Collections.Generic;
     using Utility.Extensions;
-    using Applications.DataModel;
 
     public class ApplicationModule : BaseModule
     {

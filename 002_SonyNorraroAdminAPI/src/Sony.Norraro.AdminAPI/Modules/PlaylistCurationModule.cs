@@ -12,16 +12,11 @@ using Nancy.Responses;
 using Nancy.Security;
 using Sony.Norraro.ApiConsumer;
 using Sony.Norraro.Contracts.Abstractions;
-using Sony.Norraro.Core.Deezer;
 using Sony.Norraro.Core.EditorialPlaylists;
-using Sony.Norraro.Core.Moodagent;
 using Sony.Norraro.Core.SonyMusic;
-using Sony.Norraro.Core.Spotify;
-using Sony.Norraro.Core.Utilities;
 using Sony.Norraro.Tasks;
 using Sony.Norraro.Core.SpotifyBrowse.Data;
 using Sony.Norraro.Playlists.Spotify;
-using Sony.Norraro.SpotifyWebAPI.Exceptions;
 using Sony.Norraro.SpotifyWebAPI.Model;
 using Artist = Sony.Norraro.SpotifyWebAPI.Model.Artist;
 using Image = Sony.Norraro.SpotifyWebAPI.Model.Image;
@@ -31,10 +26,7 @@ using Sony.Norraro.Utility.Extensions;
 using Sony.Norraro.Buzz;
 using Sony.Norraro.SpotifyWebAPI;
 using Sony.Norraro.Core.SpotifyBrowse;
-using Sony.Norraro.Core.EditorialPlaylists.Interfaces;
 using Sony.Norraro.Contracts.Entities;
-using Sony.Norraro.Contracts.Entities.SpotifyAnalytics;
-using Sony.Norraro.Core.PlaylistContainer;
 
 namespace Sony.Norraro.AdminAPI.Modules
 {

@@ -1,14 +1,10 @@
 using System;
 using System.Dynamic;
-using MusicMatch.Core.Domain;
 using Sony.Norraro.AdminAPI.ViewModels;
 using Sony.Norraro.AdminSearch;
 using Sony.Norraro.AppleMusic.BestOfTheWeek;
 using Sony.Norraro.Contracts.Abstractions;
-using Sony.Norraro.Core.BestOfTheWeek;
 using Sony.Norraro.Core.Buzz;
-using Sony.Norraro.Core.MusicReleaseCalendar;
-using Sony.Norraro.MusicServices.Bema.Styles;
 using Sony.Norraro.NewMusicFriday;
 using Sony.Norraro.Search;
 using Sony.Norraro.Utility;

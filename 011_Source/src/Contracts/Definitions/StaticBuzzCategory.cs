@@ -12,6 +12,8 @@ namespace Sony.Norraro.Contracts.Definitions
         OtherUsers = 8,
         Artists = 9,
         Unknown = 10,
-        AppleCurator = 11
+        AppleCurator = 11,
+        WorldwideNewMusic = SonyMusic,
+        FilterSpotifyPlaylists = Spotify
     }
 }

@@ -86,7 +86,7 @@ namespace Sony.Norraro.Tasks.Tasks.SonyReleases
                             Regions = regionList.Select(s => new SonyUpcRegion {
                                                     Region = s, 
                                                     MusicService = musicService.Value,
-                                                    ReleaseType = SpotifyAnalyticsAccount.NonProgramming}).ToList(),
+                                                    ReleaseType = SpotifyAnalyticsAccount.Sony}).ToList(),
                             MusicService = musicService.Value,
                             Revoked = revoked
                         };
@@ -149,7 +149,7 @@ namespace Sony.Norraro.Tasks.Tasks.SonyReleases
                             Regions = regionList.Select(s => new SonyUpcRegion {
                                                     Region = s, 
                                                     MusicService = musicService,
-                                                    ReleaseType = SpotifyAnalyticsAccount.NonProgramming}).ToList()
+                                                    ReleaseType = SpotifyAnalyticsAccount.Sony}).ToList()
                         };
 
                         albums.Add(album);
@@ -254,7 +254,7 @@ namespace Sony.Norraro.Tasks.Tasks.SonyReleases
 
             if (partnerValue.Equals("iTunes", StringComparison.InvariantCultureIgnoreCase))
             {
-                return MusicService.Apple;
+                return MusicService.AppleMusic;
             }
 
             return null;

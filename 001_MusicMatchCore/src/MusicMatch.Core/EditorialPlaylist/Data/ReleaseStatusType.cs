@@ -4,6 +4,8 @@ namespace Sony.Norraro.Core.TopLists
     {
         Both,
         Frontline,
-        Catalog
+        Catalog,
+        All = Both,
+        NonFrontline = Catalog
     }
 }

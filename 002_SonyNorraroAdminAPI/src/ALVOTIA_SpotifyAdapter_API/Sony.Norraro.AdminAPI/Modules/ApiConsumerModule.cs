@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Nancy;
 using Nancy.ModelBinding;
 using Sony.Norraro.ApiConsumer;
-using Sony.Norraro.Bootstrap.Extensions;
 using Sony.Norraro.Contracts.Abstractions;
 
 namespace Sony.Norraro.AdminAPI.Modules

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Nancy;
 using Sony.Norraro.AdminAPI.Utility;
 using Sony.Norraro.AdminAPI.ViewModels.Spotify.Browse;
-using Sony.Norraro.Applications.Spotify.Factory;
 using Sony.Norraro.Bootstrap;
 using Sony.Norraro.Contracts.Abstractions;
 using Sony.Norraro.Contracts.Entities;

@@ -1,5 +1,4 @@
 using System;
-using Sony.Norraro.Core.Definitions.Entities;
 
 namespace Sony.Norraro.AdminAPI.ViewModels.AppleMusic
 {

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Sony.Norraro.Core.Definitions;
-using Sony.Norraro.Core.Definitions.Entities;
 
 namespace Sony.Norraro.AdminAPI.ViewModels.AppleMusic
 {

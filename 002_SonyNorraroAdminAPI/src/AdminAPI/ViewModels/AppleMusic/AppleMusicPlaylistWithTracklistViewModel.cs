@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using Sony.Norraro.Core.Definitions;
 using Sony.Norraro.Utility.Serialization;
 
 namespace Sony.Norraro.AdminAPI.ViewModels.AppleMusic

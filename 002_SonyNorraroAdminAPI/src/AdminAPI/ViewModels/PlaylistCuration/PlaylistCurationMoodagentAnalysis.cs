@@ -1,7 +1,6 @@
 namespace Sony.Norraro.AdminAPI.ViewModels.PlaylistCuration
 {
     using Sony.Norraro.AdminAPI.Modules;
-    using Sony.Norraro.Core.Moodagent;
 
     public class PlaylistCurationMoodagentAnalysis
     {

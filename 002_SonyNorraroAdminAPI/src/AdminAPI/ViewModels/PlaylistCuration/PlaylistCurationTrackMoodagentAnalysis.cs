@@ -1,4 +1,3 @@
-using Sony.Norraro.Core.Moodagent;
 
 namespace Sony.Norraro.AdminAPI.ViewModels.PlaylistCuration
 {

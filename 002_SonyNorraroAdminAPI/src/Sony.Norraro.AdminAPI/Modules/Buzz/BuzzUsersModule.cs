@@ -10,8 +10,6 @@ using System.Threading.Tasks;
 using AutoMapper;
 using Sony.Norraro.AdminAPI.ViewModels;
 using Sony.Norraro.Applications;
-using Sony.Norraro.Security;
-using Sony.Norraro.Core.Applications;
 using Sony.Norraro.Contracts.Entities.Buzz;
 using Sony.Norraro.Buzz;
 using Sony.Norraro.Core.Buzz;

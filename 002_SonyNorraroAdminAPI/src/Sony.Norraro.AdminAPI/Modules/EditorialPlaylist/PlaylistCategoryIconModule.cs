@@ -3,7 +3,6 @@ using Nancy.ModelBinding;
 using Sony.Norraro.Applications;
 using Sony.Norraro.Contracts.Entities;
 using Sony.Norraro.Core.EditorialPlaylists;
-using Sony.Norraro.Search.Services;
 
 namespace Sony.Norraro.AdminAPI.Modules.EditorialPlaylist
 {

@@ -3,7 +3,6 @@ using Nancy;
 using Nancy.ModelBinding;
 using Sony.Norraro.Core.EditorialPlaylists;
 using Sony.Norraro.AdminAPI.ViewModels;
-using Sony.Norraro.Contracts.Entities.EntityHelpers;
 using Sony.Norraro.Utility.Extensions;
 using System.Linq;
 using System.Collections.Generic;

@@ -4,9 +4,7 @@ using System.Collections.Generic;
 
 using Nancy;
 using Nancy.ModelBinding;
-using Sony.Norraro.AdminAPI.Modules.Base;
 
-using Sony.Norraro.ApiConsumer.Clients.SpotifyWebAPI;
 
 using Sony.Norraro.AppleMusic;
 using Sony.Norraro.AdminAPI.Utility;
@@ -23,7 +21,6 @@ using Sony.Norraro.Playlists;
 
 using Sony.Norraro.SpotifyWebAPI.Model;
 using Sony.Norraro.Contracts.Entities;
-using Sony.Norraro.Contracts.Interface;
 
 namespace Sony.Norraro.AdminAPI.Modules.SpotifySpecific
 {

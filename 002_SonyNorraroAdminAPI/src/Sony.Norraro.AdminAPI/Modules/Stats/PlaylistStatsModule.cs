@@ -1,20 +1,16 @@
 using AutoMapper;
 using Sony.Norraro.AdminAPI.Utility;
 using Sony.Norraro.AdminAPI.ViewModels;
-using Sony.Norraro.ContentManagement.Buzz;
 using Sony.Norraro.Contracts.Entities;
 using Sony.Norraro.Contracts.Entities.Buzz;
-using Sony.Norraro.Contracts.Entities.SpotifyAnalytics;
 using Sony.Norraro.Core.Buzz;
 using Sony.Norraro.Core.EditorialPlaylists;
-using Sony.Norraro.Core.EditorialPlaylistsContainer;
 using Sony.Norraro.Playlists.Spotify;
 using System;
 using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.Linq;
 using System.Threading.Tasks;
-using Sony.Norraro.AdminAPI.Contracts;
 using Sony.Norraro.Applications;
 
 namespace Sony.Norraro.AdminAPI.Modules.Stats

@@ -3,7 +3,6 @@ using Nancy.ModelBinding;
 using Sony.Norraro.AdminAPI.Modules.TrackPlaylistAdds.ViewModels;
 using Sony.Norraro.AdminAPI.ViewModels.Graph;
 using Sony.Norraro.Contracts.Abstractions;
-using Sony.Norraro.Contracts.Draggable;
 using Sony.Norraro.Playlists.Spotify;
 using Sony.Norraro.Utility;
 using System;

@@ -4,6 +4,10 @@ namespace Sony.Norraro.Playlists.Spotify.Model.History
     {
         Automatic = 0,
         Enabled = 1,
-        Disabled = 2
+        Disabled = 2,
+        Always = Enabled,
+        Never = Disabled,
+        Default = Automatic,
+        AccordingToBuzz = Automatic
     }
 }

@@ -32,7 +32,7 @@ namespace Sony.Norraro.Tasks.Tasks.AppleMusic
         private async Task UpdateBuzzAccountsAsync()
         {
             // 6 is the Apple platform!
-            var allAppleBuzzUsers = await _buzzAccountManager.GetBuzzUsersAsync(platformId: 6).ConfigureAwait(false);
+            var allAppleBuzzUsers = await _buzzAccountManager.GetBuzzUsersAsync(musicServiceId: 6).ConfigureAwait(false);
             var curators = _appleMusicCuratorManager.GetCurators();
             
             _logger.Debug($"Loaded {allAppleBuzzUsers.Count()} buzz users and {curators.Count} curators.");

@@ -22,6 +22,8 @@ using Sony.Norraro.Search;
 using Sony.Norraro.SpotifyWebAPI;
 using Sony.Norraro.SpotifyWebAPI.Model;
 using Sony.Norraro.Utility.Extensions;
+using Image = System.Drawing.Image;
+using Track = Sony.Norraro.Contracts.Entities.Track;
 
 namespace Sony.Norraro.Tasks.Tasks.PublicApi
 {

@@ -204,7 +204,7 @@ namespace Sony.Norraro.Tasks.Tasks.Spotify.Analytics
                     var playlistIds = await _spotifyPlaylistManager.GetAllPlaylistIdsAsync();
                     var allPlaylists = Enumerable.ToHashSet(playlistIds);
 
-                    var buzzUsers = Enumerable.ToHashSet((await _buzzAccountManager.GetBuzzUsersAsync(marketId: null, userType: (int)BuzzUserType.Sony))
+                    var buzzUsers = Enumerable.ToHashSet((await _buzzAccountManager.GetBuzzUsersAsync(buzzCategoryId: null, musicServiceId: (int)MusicService.Spotify))
                         .Where(p => p.BuzzCategoryId == (int)StaticBuzzCategory.FilterSpotifyPlaylists || p.BuzzCategoryId == (int)StaticBuzzCategory.WorldwideNewMusic)
                         .Select(p => p.Username), StringComparer.InvariantCultureIgnoreCase);
 

@@ -31,10 +31,10 @@ namespace Sony.Norraro.Tasks.Tasks.Spotify.Analytics
         {
             var spotifyAnalyticsAccountIds = new List<SpotifyAnalyticsAccount>()
             {
-                SpotifyAnalyticsAccount.SA1,
-                SpotifyAnalyticsAccount.SA2,
-                SpotifyAnalyticsAccount.SA3,
-                SpotifyAnalyticsAccount.SA4
+                SpotifyAnalyticsAccount.Sony,
+                SpotifyAnalyticsAccount.Orchard,
+                SpotifyAnalyticsAccount.SonyMusicEntertainmentJapan,
+                SpotifyAnalyticsAccount.SonyMusicEntertainmentJapanInternational
             };
 
             foreach (var spotifyAnalyticsAccountId in spotifyAnalyticsAccountIds)

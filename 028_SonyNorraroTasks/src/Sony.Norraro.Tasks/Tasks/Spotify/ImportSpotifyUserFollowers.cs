@@ -69,7 +69,7 @@ namespace Sony.Norraro.Tasks.Tasks.Spotify
                 _logger.Debug("Starting import of spotify user followers...");
 
                 // Get all buzzAccounts
-                var allBuzzUsers = await _buzzAccountManager.GetBuzzUsersAsync(pageSize: 1);
+                var allBuzzUsers = await _buzzAccountManager.GetBuzzUsersAsync(musicServiceId: 1);
 
                 var groupedBuzzUsers = allBuzzUsers
                     .GroupBy(b => SpotifyLink.ParseUserLink(b.Username).ExtractSpotifyUserName())

@@ -390,7 +390,7 @@ namespace Sony.Norraro.Tasks.Tasks.Spotify
 
         private async Task SetLastModifiedAsync()
         {
-            await this._lastModifiedManager.SetLastModifyDateAsync(null, EntityType.SpotifyPlaylistStatistics);
+            await this._lastModifiedManager.SetLastModifyDateAsync(null, EntityType.PlaylistStat);
         }
 
         private void MailLogFile()

@@ -55,7 +55,7 @@ namespace Sony.Norraro.Tasks.Tasks.SonyReleases
                 UpcBucket = "norraro-new-releases-upc",
                 IncomingFolder = "dalrefen-incoming/",
                 ProcessedFolder = "dalrefen-processed/",
-                SpotifyAnalyticsAccount = Contracts.Definitions.SpotifyAnalyticsAccount.DalrefenAdmin
+                SpotifyAnalyticsAccount = Contracts.Definitions.SpotifyAnalyticsAccount.SonyMusicEntertainmentJapan
             };
             var filesToProcess = await GetUpcFilesToProcessAsync(dalrefenSettingns);
             foreach (var file in filesToProcess)
@@ -133,7 +133,7 @@ namespace Sony.Norraro.Tasks.Tasks.SonyReleases
                 UpcBucket = "norraro-new-releases-upc",
                 IncomingFolder = "incoming/",
                 ProcessedFolder = "processed/",
-                SpotifyAnalyticsAccount = Contracts.Definitions.SpotifyAnalyticsAccount.SonyAdmin
+                SpotifyAnalyticsAccount = Contracts.Definitions.SpotifyAnalyticsAccount.Sony
             };
 
             _logger.Debug("Begin ImportISRCReleaseFilesAsync for Sony");

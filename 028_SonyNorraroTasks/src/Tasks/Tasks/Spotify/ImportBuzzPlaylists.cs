@@ -110,7 +110,7 @@ namespace Sony.Norraro.Tasks.Tasks.Spotify
             var importFrom = new List<string>();
             importFrom.AddRange(oldImportUsers.Select(p => p.SpotifyUserName));
 
-            var newImportUsers = await _buzzAccountManager.GetBuzzUsersAsync(hours: null, musicServiceId: (int)MusicService.Spotify);
+            var newImportUsers = await _buzzAccountManager.GetBuzzUsersAsync(buzzCategoryId: null, musicServiceId: (int)MusicService.Spotify);
             importFrom.AddRange(newImportUsers.Where(p => {
                 return p.ImportPlaylists;
             }).Select(p => p.Username));

@@ -4,7 +4,6 @@ using Nancy;
 using Sony.Norraro.AdminAPI.BusinessLogic;
 using Sony.Norraro.Core.EditorialPlaylists;
 using Sony.Norraro.AdminAPI.ViewModels;
-using Sony.Norraro.ContentManagement.Exceptions;
 using Sony.Norraro.Core.Factory;
 using Sony.Norraro.Applications;
 

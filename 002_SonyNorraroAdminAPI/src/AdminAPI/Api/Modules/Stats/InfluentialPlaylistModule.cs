@@ -2,7 +2,6 @@ using System.Linq;
 using Nancy;
 using Sony.Norraro.Applications;
 using Sony.Norraro.SpotifyWebAPI;
-using Sony.Norraro.Core.InfluentialPlaylists;
 
 namespace Sony.Norraro.AdminAPI.Modules.Stats
 {

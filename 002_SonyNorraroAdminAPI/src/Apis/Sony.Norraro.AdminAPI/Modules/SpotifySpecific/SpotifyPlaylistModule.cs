@@ -17,7 +17,6 @@ using Sony.Norraro.Core.EditorialPlaylists;
 using Sony.Norraro.DistributedCaching;
 using Sony.Norraro.ErrorLogging;
 using Sony.Norraro.Playlists.Spotify;
-using Sony.Norraro.Playlists.Spotify.Infrastructure.SongIdResolution;
 using Sony.Norraro.Playlists.Spotify.Model.History;
 using Sony.Norraro.Search;
 using Sony.Norraro.SpotifyAnalytics;

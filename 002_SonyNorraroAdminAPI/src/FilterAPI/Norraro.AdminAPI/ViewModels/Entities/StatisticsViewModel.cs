@@ -1,4 +1,3 @@
-using Sony.Norraro.Core.Templates.Data;
 using System.Collections.Generic;
 
 namespace Sony.Norraro.AdminAPI.ViewModels

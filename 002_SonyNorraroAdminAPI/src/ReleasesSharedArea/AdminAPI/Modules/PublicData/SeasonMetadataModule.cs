@@ -1,13 +1,7 @@
 using Nancy.Metadata.Modules;
 using Nancy.Metadata.Swagger.Core;
 using Nancy.Metadata.Swagger.Fluent;
-using Sony.Norraro.AdminAPI.Models.BindingModels.Index;
-using Sony.Norraro.AdminAPI.Models.BindingModels.Index.RemoteModels;
 using Sony.Norraro.AdminAPI.ViewModels;
-using Sony.Norraro.AdminAPI.ViewModels.Base;
-using Sony.Norraro.AdminAPI.ViewModels.Index;
-using Sony.Norraro.AdminAPI.ViewModels.Index.RemoteModels;
-using Sony.Norraro.AdminAPI.ViewModels.Result;
 
 namespace Sony.Norraro.AdminAPI.Modules.PublicData
 {

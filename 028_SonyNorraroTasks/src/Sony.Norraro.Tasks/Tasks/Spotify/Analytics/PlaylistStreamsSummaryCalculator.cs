@@ -59,9 +59,9 @@ namespace Sony.Norraro.Tasks.Tasks.Spotify.Analytics
             var accounts = new[]
             {
                 SpotifyAnalyticsAccount.Sony,
-                SpotifyAnalyticsAccount.SonyAuthenticated1,
-                SpotifyAnalyticsAccount.SonyAuthenticated2,
-                SpotifyAnalyticsAccount.SonyMusicNashville,
+                SpotifyAnalyticsAccount.Orchard,
+                SpotifyAnalyticsAccount.SonyMusicEntertainmentJapan,
+                SpotifyAnalyticsAccount.SonyMusicEntertainmentJapanInternational,
             };
 
             await uriOrIdList.ItemIndex().ForEachAsync(10, async playlist =>

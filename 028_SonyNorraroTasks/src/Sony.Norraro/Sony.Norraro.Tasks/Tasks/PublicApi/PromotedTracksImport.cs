@@ -143,7 +143,7 @@ namespace Sony.Norraro.Tasks.Tasks.PublicApi
 
             var promotedTrack = new PromotedTrack
             {
-                ServiceType = Contracts.Definitions.ServiceType.DeezerApi,
+                ServiceType = Contracts.Definitions.ServiceType.Deezer,
                 ApplicationId = app.ID,
                 ExtendedTrack = new ExtendedTrack
                 {
@@ -241,7 +241,7 @@ namespace Sony.Norraro.Tasks.Tasks.PublicApi
 
             var promotedTrack = new PromotedTrack
             {
-                ServiceType = Contracts.Definitions.ServiceType.SpotifyApi,
+                ServiceType = Contracts.Definitions.ServiceType.Spotify,
                 ApplicationId = app.ID,
             };
 

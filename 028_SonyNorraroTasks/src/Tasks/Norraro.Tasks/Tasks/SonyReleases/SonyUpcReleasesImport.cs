@@ -41,7 +41,7 @@ namespace Sony.Norraro.Tasks.Tasks.SonyReleases
                                        UpcBucket = "norraro-new-releases-upc",
                                        IncomingFolder = "incoming/",
                                        ProcessedFolder = "processed/",
-                                       SpotifyAnalyticsAccount = SpotifyAnalyticsAccount.SonyUK
+                                       SpotifyAnalyticsAccount = SpotifyAnalyticsAccount.Sony
                                    };
 
             await ImportAlbumUpcsUpdatesAsync(sonySettings);

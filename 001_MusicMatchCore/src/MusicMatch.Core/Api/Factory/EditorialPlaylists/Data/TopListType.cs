@@ -9,7 +9,12 @@ namespace Sony.Norraro.Core.TopLists
         TopPlaylistsAdded3Days = 2,
         TopPlaylistsAdded7Days = 4,
         TopPlaylistsAdded1Month = 8,
-        TopPlaylistsAdded3Month = 16
+        TopPlaylistsAdded3Month = 16,
+        All = TopPlaylists,
+        LastThreeDays = TopPlaylistsAdded3Days,
+        LastWeek = TopPlaylistsAdded7Days,
+        LastMonth = TopPlaylistsAdded1Month,
+        LastThreeMonths = TopPlaylistsAdded3Month
 
     }
 }

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using Newtonsoft.Json;
 using Sony.Norraro.AdminAPI.ViewModels.AppleMusic;
-using Sony.Norraro.AdminAPI.ViewModels.Editorial;
 
 namespace Sony.Norraro.AdminAPI.ViewModels.AppleMusic
 {

@@ -77,9 +77,9 @@ namespace Sony.Norraro.Tasks.Tasks.AppleMusic
                             {
                                 var chartId = await _chartManager.SaveChartAsync(
                                     conn,
-                                    chartPlaylist.DisplayStorefront,
-                                    songListType: ChartType.WeeklyTop20,
-                                    chartGroupString: "track_chart_playlist");
+                                    chartPlaylist.DisplayStorefront, null,
+                                    chartType: ChartType.WeeklyTop20,
+                                    chartName: "track_chart_playlist");
                                 await _chartManager.SaveSongChartAsync(conn, tran, chartId, playlistChartSongs);
                                 tran.Commit();
 

@@ -53,7 +53,7 @@ namespace Sony.Norraro.Tasks.Tasks.Deezer
             List<EditorialPlaylistDeezerImportUser> deezerImportUsers = _editorialPlaylistImportManager.GetDeezerImportUsers();
             _logger.Info($"Found {deezerImportUsers.Count} deezer editorial playlist import users in database");
 
-            IEnumerable<BuzzUser> buzzUsers = await _buzzAccountManager.GetBuzzUsersAsync(networkId: (int)SocialMediaNetwork.Deezer);
+            IEnumerable<BuzzUser> buzzUsers = await _buzzAccountManager.GetBuzzUsersAsync(musicServiceId: (int)Contracts.Definitions.MusicService.Deezer);
             List<long> buzzUserIds = buzzUsers.Select(u => u.Username.ToLongOrDefault()).FilterNull().ToList();
             _logger.Info($"Found {buzzUsers.Count()} deezer buzz users in database");
             Dictionary<string, BuzzUser> deezerBuzzUsersLookup = buzzUsers.ToDictionary(k => k.Username, v => v);

@@ -42,7 +42,7 @@ namespace Sony.Norraro.Tasks.Tasks.Deezer
         public async Task<ScheduledTaskLog> ExecuteAsync(System.Guid scheduledTaskLogId)
         {
             List<EditorialPlaylistDeezerImportUser> editorialPlaylistImportUsers = _editorialPlaylistImportManager.GetDeezerImportUsers();
-            var deezerUserIdsForBuzzUsers = (await _buzzAccountManager.GetBuzzUsersAsync(networkId: (int)SocialMediaNetwork.Deezer)).Select(d => d.Username.ToLongOrDefault()).FilterNull();
+            var deezerUserIdsForBuzzUsers = (await _buzzAccountManager.GetBuzzUsersAsync(musicServiceId: (int)Contracts.Definitions.MusicService.Deezer)).Select(d => d.Username.ToLongOrDefault()).FilterNull();
             var allDeezerUserIds = editorialPlaylistImportUsers.Select(u => u.UserId).Union(deezerUserIdsForBuzzUsers).Distinct().ToList();
 
             _logger.Info($"Begin fetching all playlists for {allDeezerUserIds.Count} users");

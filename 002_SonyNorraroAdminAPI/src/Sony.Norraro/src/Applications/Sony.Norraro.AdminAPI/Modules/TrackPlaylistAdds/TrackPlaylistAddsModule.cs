@@ -6,34 +6,20 @@ namespace Sony.Norraro.AdminAPI.Modules.TrackPlaylistAdds
     using Nancy.ModelBinding;
 
     using Sony.Norraro.AdminAPI.Modules.TrackPlaylistAdds.ViewModels;
-    using Sony.Norraro.AdminAPI.ViewModels.Apple;
     using Sony.Norraro.AdminAPI.ViewModels.Spotify.Analytics;
     using Sony.Norraro.AdminAPI.Utility;
-    using Sony.Norraro.AdminSearch.AppleMusic;
     using Sony.Norraro.Contracts.Abstractions;
     using Sony.Norraro.Contracts.Definitions;
     using Sony.Norraro.Contracts.Entities;
-    using Sony.Norraro.Contracts.Entities.SpotifyAnalytics;
     using Sony.Norraro.DistributedCaching;
-    using Sony.Norraro.DistributedCaching.CacheKeyProviders;
-    using Sony.Norraro.MusicServices.SpotifyAnalytics;
     using Sony.Norraro.Playlists.Spotify;
-    using Sony.Norraro.Utility.Extensions.ListExt;
     using System.Collections.Generic;
     using Sony.Norraro.Utility.Extensions;
     using Sony.Norraro.Playlists.Spotify.Model;
     using Sony.Norraro.Utility;
     using Sony.Norraro.Utility.Logging;
-    using Sony.Norraro.Contracts.Caching;
     using System.Linq.Expressions;
-    using Sony.Norraro.Utility.Integration;
-    using Sony.Norraro.MusicServices.Services.Apple;
-    using Sony.Norraro.MusicServices.Services.Apple.Mapper;
-    using Sony.Norraro.Search.Apple;
     using System;
-    using Sony.Norraro.MusicServices.SpotifyAnalytics.Mapper;
-    using Sony.Norraro.MusicServices.Services.Apple.Caching;
-    using Sony.Norraro.AppleMusic.Model.Sales;
 
     public class TrackPlaylistAddsModule : BaseModule
     {
