@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using MySql.Data.MySqlClient;
 
@@ -10,6 +11,31 @@ namespace Sony.Norraro.Utility
         public static int? ToIntOrDefault(this string value)
         {
             return int.TryParse(value, out var result) ? result : (int?)null;
+        }
+
+        public static int ToIntOrFallback(this string value, int defaultValue)
+        {
+            return ToIntOrDefault(value) ?? defaultValue;
+        }
+
+        public static bool ToBoolOrFallback(string value, bool defaultValue)
+        {
+            return bool.TryParse(value, out var result) ? result : defaultValue;
+        }
+
+        public static DateTime? ToDateTimeOrDefault(this string value)
+        {
+            return DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var result) ? result : (DateTime?)null;
+        }
+
+        public static DateTime ToDateTimeOrFallback(this string value, DateTime fallback)
+        {
+            return ToDateTimeOrDefault(value) ?? fallback;
+        }
+
+        public static TEnum? ToEnumOrDefault<TEnum>(this string value) where TEnum : struct
+        {
+            return Enum.TryParse(value, true, out TEnum result) && Enum.IsDefined(typeof(TEnum), result) ? result : (TEnum?)null;
         }
 
         public static long? ToLongOrDefault(this string value)

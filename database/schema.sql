@@ -1970,3 +1970,136 @@ CREATE TABLE `tblPlaylistSynchronizationFlaggedChannel` (
   `ChannelId` VARCHAR(255) NULL,
   `FlagType` INT NOT NULL DEFAULT 0
 );
+
+-- 028_SonyNorraroTasks, 008_SonyNorraroBootstrap
+
+CREATE TABLE `tblScheduledTask` (
+  `Id` INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  `Name` VARCHAR(255) NULL,
+  `ParameterId` VARCHAR(255) NULL,
+  KEY (`ParameterId`),
+  KEY (`Name`)
+);
+
+CREATE TABLE `tblScheduledTaskLog` (
+  `Id` CHAR(36) NOT NULL PRIMARY KEY,
+  `ScheduledTaskId` INT NOT NULL,
+  `Started` DATETIME NOT NULL,
+  `Finished` DATETIME NULL,
+  `Error` TINYINT(1) NOT NULL DEFAULT 0,
+  `ErrorMessage` TEXT NULL,
+  KEY (`ScheduledTaskId`, `Finished`)
+);
+
+CREATE TABLE `tblScheduledTaskDataLog` (
+  `Id` INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  `ScheduledTaskLogId` CHAR(36) NOT NULL,
+  `DataId` VARCHAR(255) NULL,
+  `Started` DATETIME NOT NULL,
+  `Finished` DATETIME NOT NULL,
+  `RepresentationDate` DATETIME NOT NULL,
+  `DataSource` VARCHAR(255) NULL,
+  `Rows` INT NOT NULL DEFAULT 0,
+  `FailedRows` INT NOT NULL DEFAULT 0,
+  `Error` TINYINT(1) NOT NULL DEFAULT 0,
+  `ErrorMessage` TEXT NULL,
+  KEY (`ScheduledTaskLogId`)
+);
+
+CREATE TABLE `tblSpotifyArtistMonthlyListenerLog` (
+  `ArtistId` VARCHAR(64) NOT NULL,
+  `Date` DATE NOT NULL,
+  `MonthlyListeners` BIGINT NOT NULL DEFAULT 0,
+  `MonthlyListenersDelta` BIGINT NOT NULL DEFAULT 0,
+  PRIMARY KEY (`ArtistId`, `Date`)
+);
+
+CREATE TABLE `tblEditorialPlaylistDeezerImportUser` (
+  `intId` INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  `intDeezerUserId` BIGINT NOT NULL DEFAULT 0,
+  `intApplicationId` INT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE `tblPlaylistHistoryExport` (
+  `Date` DATE NOT NULL,
+  `MusicServiceId` INT NOT NULL,
+  PRIMARY KEY (`Date`, `MusicServiceId`)
+);
+
+CREATE TABLE `tblSonyUPC` (
+  `UPC` VARCHAR(64) NOT NULL PRIMARY KEY,
+  `LabelId` INT NULL
+);
+
+CREATE TABLE `tblSonyUPCLabel` (
+  `Id` INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  `LabelName` VARCHAR(255) NOT NULL,
+  UNIQUE KEY (`LabelName`)
+);
+
+CREATE TABLE `tblSpotifyRelease` (
+  `Date` DATE NULL,
+  `AlbumUri` VARCHAR(255) NULL,
+  `ReleaseType` INT NULL,
+  `Title` VARCHAR(500) NULL,
+  `ArtistName` VARCHAR(500) NULL,
+  `ArtistRank` INT NULL,
+  `TrackCount` INT NULL,
+  KEY (`Date`),
+  KEY (`AlbumUri`)
+);
+
+CREATE TABLE `tblSpotifyReleaseDates` (
+  `Date` DATE NOT NULL PRIMARY KEY,
+  `Url` VARCHAR(500) NULL,
+  `Timestamp` DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+
+CREATE TABLE `tblSpotifyReleaseCluster` (
+  `Id` INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  `Date` DATE NOT NULL,
+  `Order` INT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE `tblSpotifyReleaseClusterGenre` (
+  `ClusterId` INT NOT NULL,
+  `Genre` VARCHAR(255) NOT NULL,
+  KEY (`ClusterId`)
+);
+
+CREATE TABLE `tblSpotifyReleaseClusterRelease` (
+  `ClusterId` INT NOT NULL,
+  `AlbumId` VARCHAR(255) NOT NULL,
+  KEY (`ClusterId`)
+);
+
+-- Settings read by 008 Bootstrapper (AppSettings keys of the same name override these rows).
+INSERT INTO tblBootstrap (strKey, strValue) VALUES
+('Cache-Prefix', 'norraro:'),
+('Redis-HostName', 'localhost'),
+('AWSRegion', 'eu-west-1'),
+('AWSAccessKey', 'LOCALACCESSKEY'),
+('AWSSecretKey', 'LOCALSECRETKEY'),
+('AwsBucketPrefix', ''),
+('CloudSearchSearchEndpoint', 'http://localhost:4572'),
+('ElasticSearchAdminEndpointUrl', 'http://localhost:9200'),
+('ElasticSearchAdminIndexName', 'norraro-admin'),
+('SpotifyWebApiClientId', 'SPOTIFY_CLIENT_ID'),
+('SpotifyWebApiClientSecret', 'SPOTIFY_CLIENT_SECRET'),
+('DeezerApplicationId', '100000'),
+('DeezerRedirectUrl', 'http://localhost/deezer/callback'),
+('LastFM-API-Key', 'LASTFM_API_KEY'),
+('LastFM-API-SecretKey', 'LASTFM_API_SECRET'),
+('AppleMusicPrivateKey', 'APPLE_MUSIC_PRIVATE_KEY'),
+('AppleMusicKid', 'APPLE_MUSIC_KID'),
+('AppleMusicIss', 'APPLE_MUSIC_ISS'),
+('TracklistHistoryExport-Bucket', 'norraro-tracklist-history-export'),
+('TracklistHistoryExport-BucketPath', 'tracklisthistory'),
+('TracklistHistoryExport-AccessKey', 'LOCALACCESSKEY'),
+('TracklistHistoryExport-SecretKey', 'LOCALSECRETKEY'),
+('UploadPlaylistsAndUsers-Bucket', 'norraro-filtr-export'),
+('UploadPlaylistsAndUsers-BucketPath', 'filtrexport'),
+('UploadPlaylistsAndUsers-AccessKey', 'LOCALACCESSKEY'),
+('UploadPlaylistsAndUsers-SecretKey', 'LOCALSECRETKEY'),
+('UploadApiResponse-Bucket', 'norraro-api-responses'),
+('UploadApiResponse-Region', 'eu-west-1');

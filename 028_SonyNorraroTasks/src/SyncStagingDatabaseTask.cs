@@ -70,8 +70,8 @@ namespace Sony.Norraro.Tasks.Tasks
             var userName = mySqlCon.UserID;
             var userPassword = mySqlCon.Password;
 
-            var mysqldumpPath = "C:\\Program Files\\MySQL\\MySQL Server 5.7\\bin\\mysqldump.exe";
-            var mysqlPath = "C:\\Program Files\\MySQL\\MySQL Server 5.7\\bin\\mysql.exe";
+            var mysqldumpPath = ConfigurationManager.AppSettings["MysqldumpPath"] ?? "mysqldump";
+            var mysqlPath = ConfigurationManager.AppSettings["MysqlPath"] ?? "mysql";
 
             List<string> mysqldumpArgs = new List<string>();
             mysqldumpArgs.Add("--host=" + host);

@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using Sony.Norraro.Contracts.Entities;
 
 namespace Sony.Norraro.Utility.Extensions
 {
@@ -28,6 +30,32 @@ namespace Sony.Norraro.Utility.Extensions
         public static bool IsNullOrEmpty<T>(this IEnumerable<T> source)
         {
             return source == null || !source.Any();
+        }
+
+        public static TValue? GetValueOrNull<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) where TValue : struct
+        {
+            return dictionary.TryGetValue(key, out var value) ? value : (TValue?)null;
+        }
+
+        public static IEnumerable<TResult> SelectWithPrevious<T, TResult>(this IEnumerable<T> source, Func<T, T, TResult> selector)
+        {
+            return source.Zip(source.Skip(1), selector);
+        }
+
+        public static PaginatedContent<T> Paginate<T>(this IEnumerable<T> source, int limit, int offset)
+        {
+            var items = source.ToList();
+            return items.Skip(offset).Take(limit).ToList().ExtendForPagination(limit, offset, items.Count);
+        }
+
+        public static PaginatedContent<T> ExtendForPagination<T>(this List<T> page, int limit, int offset, long total)
+        {
+            return new PaginatedContent<T> { Items = page, Pagination = new Pagination { Limit = limit, Offset = offset, Total = total } };
+        }
+
+        public static IEnumerable<T> AsEnumerable<T>(this T item)
+        {
+            yield return item;
         }
     }
 }

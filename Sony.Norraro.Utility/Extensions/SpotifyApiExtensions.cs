@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Sony.Norraro.ErrorLogging;
 
@@ -8,9 +9,9 @@ namespace Sony.Norraro.Utility.Extensions
 {
     public static class SpotifyApiExtensions
     {
-        public static async Task EnsureAllSuccessAsync(this IEnumerable<Task> tasks)
+        public static async Task EnsureAllSuccessAsync(this IEnumerable<Task> tasks, TaskScheduler scheduler = null)
         {
-            await Task.WhenAll(tasks);
+            await Task.WhenAll(tasks).ContinueWith(all => all.GetAwaiter().GetResult(), CancellationToken.None, TaskContinuationOptions.None, scheduler ?? TaskScheduler.Current);
         }
 
         public static void FireAndForget(this Task task)

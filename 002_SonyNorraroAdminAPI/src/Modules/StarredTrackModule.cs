@@ -92,7 +92,7 @@ namespace Sony.Norraro.AdminAPI.Modules
                 .OfType<string>()
                 .ToList();
 
-            IEnumerable<Track> tracks = await spotifyWebApi.GetAllTracksAsync( trackIds, null );
+            IEnumerable<SpotifyWebAPI.Model.Track> tracks = await spotifyWebApi.GetAllTracksAsync( trackIds, null );
             IEnumerable<string> albumIds = tracks.Select( x => x.album.id );
 
             IEnumerable<FullAlbumItem> albums = await spotifyWebApi.GetAllAlbumInfoAsync( albumIds, null, null );

@@ -16,11 +16,12 @@ using Newtonsoft.Json;
 using Sony.Norraro.AdminAPI.Config;
 using Sony.Norraro.AdminAPI.Modules;
 using Sony.Norraro.AdminAPI.Modules.AppleMusic;
-using Sony.Norraro.AdminAPI.Modules.Buzz.BuzzUserAccountModule;
+using static Sony.Norraro.AdminAPI.Modules.Buzz.BuzzUserAccountModule;
 using Sony.Norraro.AdminAPI.Modules.SpotifySpecific;
 using Sony.Norraro.AdminAPI.Modules.TrackPlaylistAdds.ViewModels;
 using Sony.Norraro.AdminAPI.ViewModels;
 using Sony.Norraro.AdminAPI.ViewModels.AppleMusic;
+using Sony.Norraro.AdminAPI.ViewModels.AppleMusic.Chart;
 using Sony.Norraro.AdminAPI.ViewModels.Spotify.Browse;
 using Sony.Norraro.AppleMusic.Data;
 using Sony.Norraro.AppleMusic.Data.Streams;
@@ -131,7 +132,7 @@ namespace Sony.Norraro.AdminAPI
                 c.CreateMap<ServiceAccountPostObject, ServiceAccount>();
                 c.CreateMap<PlaylistSynchronization.Data.PlaylistSynchronization, PlaylistSynchronizationViewModel>();
                 c.CreateMap<SimilarArtistMatch, string>()
-                    .ConvertUsing(artist => artist.Artist?.Name);
+                    .ConvertUsing((artist, _) => artist.Artist?.Name);
 
                 c.CreateMap<LocalSpotifyTrack, LocalSpotifyTrackViewModel>();
 

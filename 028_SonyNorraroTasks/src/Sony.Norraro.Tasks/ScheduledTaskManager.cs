@@ -41,7 +41,7 @@ namespace Sony.Norraro.Tasks
             using (var conn = await DatabaseHandler.GetOpenConnectionAsync())
             {
                 var dataLogCmd = new MySqlCommand(
-                    @"INSERT INTO tblScheduledTaskDataLog (ScheduledTaskLogId, DataId, Started, Finished, RepresentationDate, DataSource, Rows, FailedRows, Error, ErrorMessage) VALUES (@ScheduledTaskLogId, @dataId, @started, @finished, @representationDate, @dataSource, @rows, @failedRows, @error, @errorMessage) ",
+                    @"INSERT INTO tblScheduledTaskDataLog (ScheduledTaskLogId, DataId, Started, Finished, RepresentationDate, DataSource, `Rows`, FailedRows, Error, ErrorMessage) VALUES (@ScheduledTaskLogId, @dataId, @started, @finished, @representationDate, @dataSource, @rows, @failedRows, @error, @errorMessage) ",
                     conn);
                 dataLogCmd.Parameters.AddWithValue("@scheduledTaskLogId", dataLog.ScheduledTaskLogId);
                 dataLogCmd.Parameters.AddWithValue("@dataId", dataLog.DataId);
@@ -65,7 +65,7 @@ namespace Sony.Norraro.Tasks
             using (var conn = await DatabaseHandler.GetOpenConnectionAsync())
             {
                 var cmd = new MySqlCommand(
-                    @"UPDATE tblScheduledTaskDataLog SET Started = @started, Finished = @finished, RepresentationDate = @representationDate, DataSource = @dataSource, Rows = @rows, FailedRows = @failedRows, Error = @error, ErrorMessage = @errorMessage WHERE Id = @dataLogId",
+                    @"UPDATE tblScheduledTaskDataLog SET Started = @started, Finished = @finished, RepresentationDate = @representationDate, DataSource = @dataSource, `Rows` = @rows, FailedRows = @failedRows, Error = @error, ErrorMessage = @errorMessage WHERE Id = @dataLogId",
                     conn);
                 cmd.Parameters.AddWithValue("@dataLogId", dataLog.Id);
                 cmd.Parameters.AddWithValue("@started", dataLog.Started);

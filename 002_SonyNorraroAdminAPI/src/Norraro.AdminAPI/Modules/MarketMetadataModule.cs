@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Nancy.Metadata.Modules;
 using Nancy.Metadata.Swagger.Core;
 using Nancy.Metadata.Swagger.Fluent;
+using APIViewModels = Sony.Norraro.AdminAPI.Modules;
 
 namespace Sony.Norraro.AdminAPI.Modules
 {

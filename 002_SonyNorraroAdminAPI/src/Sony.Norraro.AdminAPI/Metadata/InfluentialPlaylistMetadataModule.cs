@@ -1,6 +1,7 @@
 using Nancy.Metadata.Modules;
 using Nancy.Metadata.Swagger.Core;
 using Nancy.Metadata.Swagger.Fluent;
+using Sony.Norraro.Core.InfluentialPlaylists;
 using System.Collections.Generic;
 
 namespace Sony.Norraro.AdminAPI.Modules.Stats

@@ -13,7 +13,7 @@ namespace Sony.Norraro.AdminAPI.Modules
     using System.Linq;
     using Applications;
     using System.Collections.Generic;
-    using Utility.Extensions;
+    using Norraro.Utility.Extensions;
 
     public class ApplicationModule : BaseModule
     {

@@ -13,6 +13,7 @@ using Nancy.Security;
 using Sony.Norraro.ApiConsumer;
 using Sony.Norraro.Contracts.Abstractions;
 using Sony.Norraro.Core.EditorialPlaylists;
+using Sony.Norraro.Core.Moodagent;
 using Sony.Norraro.Core.SonyMusic;
 using Sony.Norraro.Tasks;
 using Sony.Norraro.Core.SpotifyBrowse.Data;
@@ -20,7 +21,6 @@ using Sony.Norraro.Playlists.Spotify;
 using Sony.Norraro.SpotifyWebAPI.Model;
 using Artist = Sony.Norraro.SpotifyWebAPI.Model.Artist;
 using Image = Sony.Norraro.SpotifyWebAPI.Model.Image;
-using MoodagentEntity = Sony.Norraro.Contracts.Entities.Moodagent;
 using Sony.Norraro.Core.Buzz;
 using Sony.Norraro.Utility.Extensions;
 using Sony.Norraro.Buzz;
@@ -265,7 +265,7 @@ namespace Sony.Norraro.AdminAPI.Modules
             return paginatedContent;
         }
 
-        private static PlaylistCurationTrackItemViewModel BuildTrackItemViewModel(Track track, string region, FullAlbumItem fullAlbum)
+        private static PlaylistCurationTrackItemViewModel BuildTrackItemViewModel(SpotifyWebAPI.Model.Track track, string region, FullAlbumItem fullAlbum)
         {
             var trackViewModel = new PlaylistCurationTrackItemViewModel
             {
@@ -287,7 +287,7 @@ namespace Sony.Norraro.AdminAPI.Modules
             return trackViewModel;
         }
 
-        private static List<string> GetAvailableRegions(string region, Track track)
+        private static List<string> GetAvailableRegions(string region, SpotifyWebAPI.Model.Track track)
         {
             if (string.IsNullOrWhiteSpace(region)) return track.available_markets;
             return (track.is_playable ?? false) ? new List<string>() { region.ToUpperInvariant() } : new List<string>();

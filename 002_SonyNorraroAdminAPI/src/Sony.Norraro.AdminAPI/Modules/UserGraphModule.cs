@@ -9,7 +9,7 @@ using Sony.Norraro.Core.SpotifyUserFollowers;
 namespace Sony.Norraro.AdminAPI.Modules
 {
     using Utility;
-    using Buzz;
+    using Norraro.Buzz;
     using Contracts.Entities;
     using Sony.Norraro.Utility;
 

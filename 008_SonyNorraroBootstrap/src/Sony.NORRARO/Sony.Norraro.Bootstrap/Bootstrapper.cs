@@ -19,6 +19,7 @@ using Sony.Norraro.SpotifyWebAPI;
 using Sony.Norraro.YouTube.Api;
 using StackExchange.Redis;
 using StructureMap;
+using StructureMap.Pipeline;
 using PetaPoco;
 using System;
 using System.Collections.Generic;

@@ -10,6 +10,7 @@ namespace Sony.Norraro.Contracts.Definitions
         YouTube = 3,
         SoundCloud = 4,
         Groove = 5,
-        AppleMusic = 6
+        AppleMusic = 6,
+        SpotifyAnalytics = Spotify
     }
 }

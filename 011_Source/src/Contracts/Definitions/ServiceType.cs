@@ -9,6 +9,8 @@ namespace Sony.Norraro.Contracts.Definitions
         Deezer,
         YouTube,
         SoundCloud,
-        Groove
+        Groove,
+        Apple,
+        Unknown
     }
 }

@@ -8,6 +8,9 @@ namespace Sony.Norraro.Contracts.Definitions
         Sony = 1,
         Orchard = 2,
         SonyMusicEntertainmentJapan = 3,
-        SonyMusicEntertainmentJapanInternational = 4
+        SonyMusicEntertainmentJapanInternational = 4,
+        SonyMusic = Sony,
+        CurrentSony = Sony,
+        PrimarySrs = Sony
     }
 }

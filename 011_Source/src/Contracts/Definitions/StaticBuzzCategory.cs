@@ -14,6 +14,8 @@ namespace Sony.Norraro.Contracts.Definitions
         Unknown = 10,
         AppleCurator = 11,
         WorldwideNewMusic = SonyMusic,
-        FilterSpotifyPlaylists = Spotify
+        FilterSpotifyPlaylists = Spotify,
+        Editorial = SonyMusic,
+        NorraroSpotify = Spotify
     }
 }

@@ -110,7 +110,7 @@ namespace Sony.Norraro.AdminAPI.Modules.Buzz
 
         private async Task<IEnumerable<BuzzPlaylistViewModel>> GetBuzzPlaylistViewModelsAsync(BuzzImportUser buzzImportUser)
         {
-            var playlists = await _spotifyPlaylistManager.GetPlaylistsForUserAsync(buzzImportUser.SpotifyUserName);
+            var playlists = await _spotifyPlaylistManager.GetPlaylistsForUserAsync(buzzImportUser.SpotifyUserName, null);
             return playlists.Select(p =>
             {
                 var viewModel = new BuzzPlaylistViewModel
@@ -153,9 +153,9 @@ namespace Sony.Norraro.AdminAPI.Modules.Buzz
             return playlistStats;
         }
 
-        private async Task<List<EditorialPlaylist>> GetEditorialPlaylistsAsync(List<BuzzImportUser> companyUsers)
+        private async Task<List<Contracts.Entities.EditorialPlaylist>> GetEditorialPlaylistsAsync(List<BuzzImportUser> companyUsers)
         {
-            var playlists = new List<EditorialPlaylist>();
+            var playlists = new List<Contracts.Entities.EditorialPlaylist>();
             foreach (var buzzImportUser in companyUsers)
             {
                 var userPlaylists = await _editorialPlaylistManager.GetEditorialPlaylistsAsync(buzzImportUser.SpotifyUserName, buzzImportUser.ApplicationID);
@@ -164,7 +164,7 @@ namespace Sony.Norraro.AdminAPI.Modules.Buzz
             return playlists;
         }
 
-        private BuzzPlaylistViewModel BuildBuzzPlaylistViewModel(EditorialPlaylist playlist, EditorialPlaylistAttributes playlistAttribute)
+        private BuzzPlaylistViewModel BuildBuzzPlaylistViewModel(Contracts.Entities.EditorialPlaylist playlist, EditorialPlaylistAttributes playlistAttribute)
         {
             return new BuzzPlaylistViewModel
             {

@@ -9,6 +9,7 @@ namespace Sony.Norraro.AdminAPI.Modules.PublicData
 	using Sony.Norraro.Contracts.Abstractions;
 	using Sony.Norraro.Contracts.Entities;
 	using Sony.Norraro.Core.Factory;
+	using Sony.Norraro.Core.ImageCarousel;
 
 	public class CarouselImagesModule : BaseModule
 	{

@@ -32,7 +32,7 @@ namespace Sony.Norraro.AdminAPI.Modules.SpotifySpecific
             return Response.AsJson(datesByDay, HttpStatusCode.OK);
         }
 
-        public class TrackPlaylistSummaryViewModel
+        public partial class TrackPlaylistSummaryViewModel
         {
             public IEnumerable<TrackPlaylistOwnerCountViewModel> PlaylistCountByIsrc { get; set; }
             public IEnumerable<TrackPlaylistOwnerCountViewModel> PlaylistCountByTrackId { get; set; }

@@ -4,9 +4,9 @@ using Sony.Norraro.Utility.Extensions;
 
 namespace Sony.Norraro.AdminAPI.ViewModels.Graph
 {
-    public class GraphViewModelHelper
+    public static class GraphViewModelHelper
     {
-        public static IEnumerable<GraphEntry<int>> BuildDailyChange(List<GraphEntry<int>> stats)
+        public static IEnumerable<GraphEntry<int>> BuildDailyChange(this List<GraphEntry<int>> stats)
         {
             var result = stats.OrderBy(e=>e.Date).SelectWithPrevious((previous, current) =>
             {

@@ -1,6 +1,7 @@
 namespace Sony.Norraro.AdminAPI.ViewModels.PlaylistCuration
 {
     using Sony.Norraro.AdminAPI.Modules;
+    using Sony.Norraro.Core.Moodagent;
 
     public class PlaylistCurationMoodagentAnalysis
     {

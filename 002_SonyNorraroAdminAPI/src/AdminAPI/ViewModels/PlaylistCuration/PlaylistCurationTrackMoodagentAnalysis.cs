@@ -1,3 +1,4 @@
+using Sony.Norraro.Core.Moodagent;
 
 namespace Sony.Norraro.AdminAPI.ViewModels.PlaylistCuration
 {

@@ -77,7 +77,7 @@ namespace Sony.Norraro.AdminAPI.Modules.AppleMusic
                     .WithRequestParameter("country", "string", null, true, "Country", "query")
                     .WithRequestParameter("startDate", "string", null, false, "StartDate.", "query")
                     .WithRequestParameter("endDate", "string", null, false, "EndDate.", "query")
-                    .WithDefaultResponse<GraphViewModel<AppleMusicPlaylistModule.PlaylistTrackPositionSeriesViewModel>>()
+                    .WithDefaultResponse<GraphViewModel<SpotifySpecific.SpotifyPlaylistTrackGraphModule.PlaylistTrackPositionSeriesViewModel>>()
                 );
         }
     }

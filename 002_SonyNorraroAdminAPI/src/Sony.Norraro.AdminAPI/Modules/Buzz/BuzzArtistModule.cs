@@ -48,14 +48,14 @@ namespace Sony.Norraro.AdminAPI.Modules.Buzz
                     return HttpStatusCode.Conflict;
                 }
 
-                List<Artist> spotifyArtists = await spotifyWebApi.GetAllArtistsAsync(new List<string> { artistId });
+                List<SpotifyWebAPI.Model.Artist> spotifyArtists = await spotifyWebApi.GetAllArtistsAsync(new List<string> { artistId });
 
                 if (spotifyArtists == null || !spotifyArtists.Any())
                 {
                     return HttpStatusCode.BadRequest;
                 }
 
-                Artist spotifyArtist = spotifyArtists.First();
+                SpotifyWebAPI.Model.Artist spotifyArtist = spotifyArtists.First();
 
                 BuzzArtist addedArtist = buzzArtistManager.AddBuzzArtist(new BuzzArtist
                 {

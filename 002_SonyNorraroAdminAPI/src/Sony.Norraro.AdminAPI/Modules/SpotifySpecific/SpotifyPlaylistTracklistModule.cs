@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Nancy;
+using Sony.Norraro.AdminAPI.Helpers;
 using Sony.Norraro.Applications;
 using Sony.Norraro.Buzz;
 using Sony.Norraro.Core.SonyMusic;

@@ -65,7 +65,7 @@ namespace Sony.Norraro.AdminAPI.Modules.Stats
                         bool canParse = Int32.TryParse(id, out playlistIdInt);
                         if (canParse)
                         {
-                            EditorialPlaylist editorialPlaylist = await editorialPlaylistManager.GetEditorialPlaylistAsync(playlistIdInt);
+                            Contracts.Entities.EditorialPlaylist editorialPlaylist = await editorialPlaylistManager.GetEditorialPlaylistAsync(playlistIdInt);
                             string playlistIdString = editorialPlaylist.SpotifyLinkUri;
                             //System.Text.RegularExpressions.Regex for getting the data after the last colon.
                             System.Text.RegularExpressions.Regex reg = new System.Text.RegularExpressions.Regex("[^:]+$");

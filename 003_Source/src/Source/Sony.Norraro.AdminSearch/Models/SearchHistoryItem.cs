@@ -19,6 +19,7 @@ namespace Sony.Norraro.AdminSearch.Models
         Album = 1,
         Track = 2,
         Playlist = 3,
-        Artist = 4
+        Artist = 4,
+        None = 5
     }
 }

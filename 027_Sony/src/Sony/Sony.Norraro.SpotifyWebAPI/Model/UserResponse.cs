@@ -6,6 +6,7 @@ namespace Sony.Norraro.SpotifyWebAPI.Model
     {
         public string display_name { get; set; }
         public string id { get; set; }
+        public Followers followers { get; set; }
         public List<Image> images { get; set; }
     }
 

@@ -2,6 +2,7 @@ using System.Linq;
 using Nancy;
 using Sony.Norraro.Applications;
 using Sony.Norraro.SpotifyWebAPI;
+using Sony.Norraro.Core.InfluentialPlaylists;
 
 namespace Sony.Norraro.AdminAPI.Modules.Stats
 {

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using AutoMapper;
 using MoreLinq;
 using Nancy;
+using Sony.Norraro.AdminAPI.ViewModels.AppleMusic.Chart;
 using Sony.Norraro.AppleMusic;
 using Sony.Norraro.AppleMusic.Data;
 using Sony.Norraro.Contracts.Abstractions;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Hosting;
+using MoreLinq;
 using Nancy;
 using Nancy.ModelBinding;
 using Sony.Norraro.AdminAPI.Config;

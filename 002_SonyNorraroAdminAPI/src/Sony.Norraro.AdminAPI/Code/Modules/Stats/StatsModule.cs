@@ -88,7 +88,7 @@ namespace Sony.Norraro.AdminAPI.Modules.Stats
         private async Task<Response> GetPlaylistMarketCountryOverviewAsync(EditorialPlaylistManager editorialPlaylistManager,
                                                                            EditorialPlaylistStatsManager editorialPlaylistStatsManager)
         {
-            List<EditorialPlaylist> playlists = await editorialPlaylistManager.GetLightweightEditorialPlaylistsAsync();
+            List<Contracts.Entities.EditorialPlaylist> playlists = await editorialPlaylistManager.GetLightweightEditorialPlaylistsAsync();
 
             List<EditorialPlaylistWithStats> stats = await editorialPlaylistStatsManager.GetPlaylistStatsAsync(playlists);
 

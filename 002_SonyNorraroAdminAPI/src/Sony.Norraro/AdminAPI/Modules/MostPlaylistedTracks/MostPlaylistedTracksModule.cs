@@ -142,8 +142,8 @@ namespace Sony.Norraro.AdminAPI.Modules.MostPlaylistedTracks
             }
         }
 
-        private static Track GetSpotifyTrack(
-            Dictionary<string, Track> spotifyTracksDic,
+        private static SpotifyWebAPI.Model.Track GetSpotifyTrack(
+            Dictionary<string, SpotifyWebAPI.Model.Track> spotifyTracksDic,
             Dictionary<string, string> isrcTrackIdMapping, string isrc)
         {
             var spotifyId = isrcTrackIdMapping.GetValueOrDefault(isrc);

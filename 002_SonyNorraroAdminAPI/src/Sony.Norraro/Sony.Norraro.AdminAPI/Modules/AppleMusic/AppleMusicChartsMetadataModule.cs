@@ -1,5 +1,6 @@
 using Nancy.Metadata.Modules;
 using Nancy.Metadata.Swagger.Core;
+using Sony.Norraro.AdminAPI.ViewModels.AppleMusic.Chart;
 using Sony.Norraro.AppleMusic.Data;
 using System.Collections.Generic;
 using Nancy.Metadata.Swagger.Fluent;

@@ -57,18 +57,18 @@ namespace Sony.Norraro.AdminAPI.Modules.AppleMusic
 	}
 	public class AppleMusicLatestDateViewModel
 	{
-		[Newtonsoft.Json.JsonConverter(typeof(Utility.Serialization.DateNoTimeConverter))]
+		[Newtonsoft.Json.JsonConverter(typeof(Norraro.Utility.Serialization.DateNoTimeConverter))]
 		public DateTime Date { get; set; }
 	}
 	public class AppleMusicDateViewModel
 	{
-		[Newtonsoft.Json.JsonConverter(typeof(Utility.Serialization.DateNoTimeConverter))]
+		[Newtonsoft.Json.JsonConverter(typeof(Norraro.Utility.Serialization.DateNoTimeConverter))]
 		public DateTime Date { get; set; }
 		public List<int> Vendors { get; set; }
 	}
 	public class AppleMusicContainerStreamViewModel
 	{
-		[Newtonsoft.Json.JsonConverter(typeof(Utility.Serialization.DateNoTimeConverter))]
+		[Newtonsoft.Json.JsonConverter(typeof(Norraro.Utility.Serialization.DateNoTimeConverter))]
 		public DateTime Date { get; set; }
 		public string CountryCode { get; set; }
 		public string ReportVendorId { get; set; }

@@ -14,7 +14,7 @@ namespace Sony.Norraro.AdminAPI.Modules.Stats
         /// <summary>
         /// Gets or sets Editorial Playlist.
         /// </summary>
-        public EditorialPlaylist Playlist { get; set; }
+        public Contracts.Entities.EditorialPlaylist Playlist { get; set; }
 
         /// <summary>
         /// Gets or sets Model for Attributes of Editorial Playlist.

@@ -14,7 +14,12 @@ namespace Sony.Norraro.Core.TopLists
         LastThreeDays = TopPlaylistsAdded3Days,
         LastWeek = TopPlaylistsAdded7Days,
         LastMonth = TopPlaylistsAdded1Month,
-        LastThreeMonths = TopPlaylistsAdded3Month
+        LastThreeMonths = TopPlaylistsAdded3Month,
+        Today = TopPlaylists,
+        Last3Days = TopPlaylistsAdded3Days,
+        Last7Days = TopPlaylistsAdded7Days,
+        Last30Days = TopPlaylistsAdded1Month,
+        Last90Days = TopPlaylistsAdded3Month
 
     }
 }

@@ -210,10 +210,10 @@ namespace Sony.Norraro.AdminAPI.Modules.PlaylistContainer
                     var editorialPlaylists = await editorialPlaylistManager.GetEditorialPlaylistsByIdAsync(new List<string> { playlistWithMarket.PlaylistId });
                     if (editorialPlaylists != null)
                     {
-                        foreach (EditorialPlaylist editorialPlaylist in editorialPlaylists)
+                        foreach (Contracts.Entities.EditorialPlaylist editorialPlaylist in editorialPlaylists)
                         {
                             editorialPlaylist.CountryCode = playlistWithMarket.MarketCode;
-                            await editorialPlaylistManager.UpdateSpotifyFieldsAsync(editorialPlaylist, spotifyCountryCode: true);
+                            await editorialPlaylistManager.UpdateSpotifyFieldsAsync(editorialPlaylist, true);
                         }
                     }
                 }
