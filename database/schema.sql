@@ -2103,3 +2103,15 @@ INSERT INTO tblBootstrap (strKey, strValue) VALUES
 ('UploadPlaylistsAndUsers-SecretKey', 'LOCALSECRETKEY'),
 ('UploadApiResponse-Bucket', 'norraro-api-responses'),
 ('UploadApiResponse-Region', 'eu-west-1');
+
+-- 002_SonyNorraroAdminAPI
+
+CREATE TABLE `tblInfluentialPlaylist` (
+  `Market` VARCHAR(255) NOT NULL,
+  `Year` INT NOT NULL,
+  `Month` INT NOT NULL,
+  `Position` INT NOT NULL,
+  `PlaylistUri` VARCHAR(255) NOT NULL,
+  `PlaylistName` VARCHAR(255) NULL,
+  PRIMARY KEY (`Market`, `Year`, `Month`, `Position`)
+);

@@ -65,7 +65,7 @@ namespace Sony.Norraro.AdminAPI.Modules
                         viewModel = BuildSpotifyStreamsGraphViewModelFromCategory(spotifyBrowseCategory, browsePlaylists, startDate, endDate);
                         break;
                     case Buzz.Buzz.NorraroExclusive:
-                        var editorialPlaylist = await _editorialPlaylistStatsManager.GetEditorialPlaylistAsync(Guid.Parse(buzzCategoryGuid));
+                        var editorialPlaylist = await _editorialPlaylistStatsManager.GetEditorialPlaylistAsync(int.Parse(buzzCategoryGuid));
                         viewModel = await BuildSpotifyStreamsGraphViewModel(editorialPlaylist, startDate, endDate);
                         break;
                     case Buzz.Buzz.New:
@@ -162,7 +162,7 @@ namespace Sony.Norraro.AdminAPI.Modules
                         viewModel = BuildSpotifyFollowersGraphViewModelFromCategory(spotifyBrowseCategory, browsePlaylists, startDate, endDate, metric == "cumulative");
                         break;
                     case Buzz.Buzz.NorraroExclusive:
-                        var editorialPlaylist = await _editorialPlaylistStatsManager.GetEditorialPlaylistAsync(Guid.Parse(buzzCategoryGuid));
+                        var editorialPlaylist = await _editorialPlaylistStatsManager.GetEditorialPlaylistAsync(int.Parse(buzzCategoryGuid));
                         viewModel = BuildSpotifyFollowersGraphViewModel(editorialPlaylist);
                         break;
                     case Buzz.Buzz.New:
@@ -259,7 +259,7 @@ namespace Sony.Norraro.AdminAPI.Modules
                         listenerTotals = await _spotifyAnalyticsManager.RetrieveSonyListenerCountryTotalsForCategoryAsync(countryCode, buzzCategoryGuid);
                         break;
                     case Buzz.Buzz.NorraroExclusive:
-                        var editorialPlaylist = await _editorialPlaylistStatsManager.GetEditorialPlaylistAsync(Guid.Parse(buzzCategoryGuid));
+                        var editorialPlaylist = await _editorialPlaylistStatsManager.GetEditorialPlaylistAsync(int.Parse(buzzCategoryGuid));
                         var matchingStats = editorialPlaylist.Stats.FirstOrDefault(s => s.Region == countryCode);
                         listenerTotals = matchingStats == null ? new GraphEntry<uint>[] { } : new[]
                         {
@@ -331,7 +331,7 @@ namespace Sony.Norraro.AdminAPI.Modules
                        listenerTotals = await _spotifyAnalyticsManager.RetrieveSonyFollowerCountryTotalsForCategoryAsync(countryCode, buzzCategoryGuid);
                        break;
                    case Buzz.Buzz.NorraroExclusive:
-                       var editorialPlaylist = await _editorialPlaylistStatsManager.GetEditorialPlaylistAsync(Guid.Parse(buzzCategoryGuid));
+                       var editorialPlaylist = await _editorialPlaylistStatsManager.GetEditorialPlaylistAsync(int.Parse(buzzCategoryGuid));
                        var stat = editorialPlaylist.Stats
                            .FirstOrDefault(e => e.Date == editorialPlaylist.Stats.Max(s => s.Date) && e.Region == countryCode);
 

@@ -230,7 +230,7 @@ namespace Sony.Norraro.AdminAPI.Modules
 
             var albumUpcsMapping = albums.Select(a => new { upc = a.external_ids.upc, albumId = a.id });
             var albumUpcs = albumUpcsMapping.Select(u => u.upc).FilterNull().Distinct().ToList();
-            var sonyUpcs = await _sonyMusicManager.IsSonyAlbumAsync(albumUpcs, region: region);
+            var sonyUpcs = await _sonyMusicManager.IsSonyAlbumAsync(albumUpcs, market: region);
 
             var viewModels = trackRecommendationResponse.Results.Join(
                     allTracks, 

@@ -32,6 +32,8 @@ namespace Sony.Norraro.Buzz
         /// </summary>
         /// <returns></returns>
         public IEnumerable<BuzzCategory> GetBuzzCategories() => PetaPocoRepository.Instance.Fetch<BuzzCategory>();
+
+        public async Task<IEnumerable<BuzzCategory>> GetCategoriesAsync() => await Task.Run(() => GetBuzzCategories());
         
         /// <summary>
         /// Get a buzz category by its ID.

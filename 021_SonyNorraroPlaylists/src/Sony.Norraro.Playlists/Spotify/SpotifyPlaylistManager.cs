@@ -1698,6 +1698,65 @@ namespace Sony.Norraro.Playlists.Spotify
             }
         }
 
+        public async Task<SpotifyPlaylist> RetrievePlaylistAsync(string countryCode, string playlistId)
+        {
+            return await Task.Run(() => GetPlaylistById(playlistId));
+        }
+
+        public async Task<Dictionary<string, string>> GetMappingTrackIsrcAsync(IEnumerable<string> trackIds)
+        {
+            return await GetIsrcFromTrackIdAsync(trackIds);
+        }
+
+        public async Task<IEnumerable<TrackPlaylistSummary>> GetTracksCountByIsrcAsync(TrackPlaylistSummarySearch search)
+        {
+            return await GetTracksCountAsync(search, "t.ISRC", "INNER JOIN tblSpotifyTrack2 AS s ON s.ISRC = t.ISRC WHERE s.TrackId");
+        }
+
+        public async Task<IEnumerable<TrackPlaylistSummary>> GetTracksCountByTrackIdAsync(TrackPlaylistSummarySearch search)
+        {
+            return await GetTracksCountAsync(search, "t.TrackId", "WHERE t.TrackId");
+        }
+
+        private static async Task<List<TrackPlaylistSummary>> GetTracksCountAsync(TrackPlaylistSummarySearch search, string identifier, string trackFilter)
+        {
+            var results = new List<TrackPlaylistSummary>();
+            using (var conn = await DatabaseHandler.GetOpenReadOnlyConnectionAsync())
+            {
+                var cmd = new MySqlCommand(string.Empty, conn);
+                cmd.CommandText = $"SELECT tl.Identifier, p.BuzzCategoryId, COUNT(*) AS PlaylistCount, SUM(pf.Followers) AS Followers FROM (" +
+                                  $" SELECT {identifier} AS Identifier, tl.PlaylistId FROM tblSpotifyPlaylistTrackList2 AS tl" +
+                                  $" INNER JOIN tblSpotifyTrack2 AS t ON t.TrackId = tl.TrackId" +
+                                  $" {trackFilter} IN ({AddInParameters(cmd, "trackId", search.TrackIds ?? new List<string>())})" +
+                                  $" GROUP BY Identifier, tl.PlaylistId) AS tl" +
+                                  $" INNER JOIN tblSpotifyPlaylist AS p ON p.PlaylistId = tl.PlaylistId" +
+                                  $" LEFT JOIN tblSpotifyPlaylistFollowers AS pf ON pf.PlaylistId = p.PlaylistId" +
+                                  $" LEFT JOIN tblPlaylistIgnoredPlaylist AS ip ON ip.PlaylistId = p.PlaylistUri AND ip.MusicServiceId = {(int)MusicService.Spotify}" +
+                                  $" WHERE (@includeAll OR (p.Removed = 0 AND ip.PlaylistId IS NULL))" +
+                                  $" AND (@category IS NULL OR (p.BuzzCategoryId <=> @category) <> @exclude)" +
+                                  $" GROUP BY tl.Identifier, p.BuzzCategoryId";
+                cmd.Parameters.AddWithValue("@includeAll", search.IncludeAllPlaylists ?? false);
+                cmd.Parameters.AddWithValue("@category", search.PlaylistOwnerCategoryId);
+                cmd.Parameters.AddWithValue("@exclude", search.ExcludePlaylistOwner ?? false);
+
+                using (var reader = await cmd.ExecuteReaderAsync())
+                {
+                    while (await reader.ReadAsync())
+                    {
+                        results.Add(new TrackPlaylistSummary
+                        {
+                            Identifier = reader.GetString("Identifier"),
+                            BuzzCategoryId = reader.GetIntOrDefault("BuzzCategoryId"),
+                            PlaylistCount = reader.GetIntOrFallback("PlaylistCount", 0),
+                            Followers = reader.GetIntOrFallback("Followers", 0)
+                        });
+                    }
+                }
+            }
+
+            return results;
+        }
+
         public class PlaylistUpdateReference
         {
             public string PlaylistId { get; set; }

@@ -10,5 +10,7 @@ namespace Sony.Norraro.Core.EditorialPlaylists
         public uint Subscribers { get; set; }
 
         public DateTime Date { get; set; }
+
+        public string Region { get; set; }
     }
 }

@@ -110,12 +110,6 @@ namespace Sony.Norraro.AdminAPI.Utility
 
             return list;
         }
-
-        public static string RemoteIp(this Request request)
-        {
-            var forwardedFor = request.Headers["X-Forwarded-For"].FirstOrDefault();
-            return string.IsNullOrWhiteSpace(forwardedFor) ? request.UserHostAddress : forwardedFor.Split(',')[0].Trim();
-        }
     }
 
 }

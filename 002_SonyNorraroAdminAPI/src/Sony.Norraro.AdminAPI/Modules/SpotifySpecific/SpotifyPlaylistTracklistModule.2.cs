@@ -26,10 +26,10 @@ namespace Sony.Norraro.AdminAPI.Modules.SpotifySpecific
 {
     public partial class SpotifyPlaylistTracklistModule : BaseModule
     {
-        public SpotifyPlaylistTracklistModule(ISpotifyWebAPI spotifyWebApi, ISpotifyPlaylistManager spotifyPlaylistManager) : base("/admin/spotifyPlaylist")
+        private void RegisterAdminRoutes(SpotifyWebAPI.SpotifyWebApi spotifyWebApi, Playlists.Spotify.SpotifyPlaylistManager spotifyPlaylistManager)
         {
 
-            Get("tracklist/{id}", async (parameters, cx) =>
+            Get["/admin/spotifyPlaylist/tracklist/{id}", true] = async (parameters, cx) =>
             {
                 var id = Request.GetRequiredPlaylistId();
 
@@ -45,9 +45,9 @@ namespace Sony.Norraro.AdminAPI.Modules.SpotifySpecific
                 var matches = playlist.Paginate(count, offset);
 
                 return Response.AsJson(matches, HttpStatusCode.OK);
-            });
+            };
 
-            Get("tracklisthistory", async (parameters, cx) =>
+            Get["/admin/spotifyPlaylist/tracklisthistory", true] = async (parameters, cx) =>
             {
                 var trackUri = (string)Request.Query["trackUri"];
                 var isrc = (string)Request.Query["isrc"];
@@ -57,10 +57,10 @@ namespace Sony.Norraro.AdminAPI.Modules.SpotifySpecific
                     return HttpStatusCode.BadRequest;
                 }
 
-                IEnumerable<Track> tracks;
+                IEnumerable<SpotifyWebAPI.Model.Track> tracks;
                 if (String.IsNullOrWhiteSpace(isrc))
                 {
-                    var spotifyLink = new SpotifyLink(trackUri, isShortFormat: false);
+                    var spotifyLink = new SpotifyLink(trackUri, false);
                     tracks = await spotifyWebApi.GetAllTracksAsync(new List<String> { spotifyLink.ExtractTrackID() });
 
                     tracks = tracks.FilterNull().ToList();
@@ -113,7 +113,7 @@ namespace Sony.Norraro.AdminAPI.Modules.SpotifySpecific
                 var matches = historicPlaylistsTrackSummary.Paginate(count, offset);
 
                 return Response.AsJson(matches, HttpStatusCode.OK);
-            });
+            };
         }
     }
 }

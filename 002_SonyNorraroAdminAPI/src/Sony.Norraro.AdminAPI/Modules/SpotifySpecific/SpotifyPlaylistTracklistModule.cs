@@ -38,6 +38,8 @@ namespace Sony.Norraro.AdminAPI.Modules.SpotifySpecific
             _sonyMusicManager = sonyMusicManager;
             _distributedCacheHandler = distributedCacheHandler;
             _spotifyPlaylistManager = spotifyPlaylistManager;
+            RegisterAdminRoutes(spotifyWebApi, spotifyPlaylistManager);
+            SetupTrackListingRoutes();
 
             Get["GetSpotifyTracklistDates", "/spotifyPlaylist/tracklisthistory/dates", true] =
                 async (x, ct) =>
@@ -447,6 +449,19 @@ namespace Sony.Norraro.AdminAPI.Modules.SpotifySpecific
             }
 
             return trackPlaylistSummaryViewModels;
+        }
+
+        IEnumerable<TrackPlaylistSummaryViewModel> BuildHistoryOnlySummaryViewModels(IEnumerable<TrackPlaylistSummary> historicSummary,
+            IEnumerable<BuzzCategory> buzzCategories)
+        {
+            return historicSummary.GroupBy(p => p.Identifier).Select(g => new TrackPlaylistSummaryViewModel
+            {
+                TrackId = g.Key,
+                TotalPlaylistCountByTrackId = g.Sum(p => p.PlaylistCount),
+                PlaylistCountByTrackId = BuildPlaylistCountViewModelAsync(g, buzzCategories),
+                TotalPlaylistSubscribersByTrackId = g.Sum(p => p.Followers),
+                PlaylistSubscribersByTrackId = BuildPlaylistSubscriberViewModelAsync(g, buzzCategories)
+            }).ToList();
         }
 
         IEnumerable<TrackPlaylistChangeViewModel> BuildTrackPlaylistChangeViewModels(

@@ -29,14 +29,17 @@ namespace Sony.Norraro.Playlists.Spotify
 		private readonly DistributedCacheHandler _cacheHandler;
 		private readonly ISpotifyRegionManager _spotifyRegionManager;
         private readonly ISonyMusicManager _sonyMusicManager;
+        private readonly SpotifyPlaylistManager _spotifyPlaylistManager;
 
         public SpotifyPlaylistHistoricTrackListManager(DistributedCacheHandler cacheHandler,
 			ISpotifyRegionManager spotifyRegionManager,
-            ISonyMusicManager sonyMusicManager)
+            ISonyMusicManager sonyMusicManager,
+            SpotifyPlaylistManager spotifyPlaylistManager)
 		{
 			_cacheHandler = cacheHandler;
 			_spotifyRegionManager = spotifyRegionManager;
             _sonyMusicManager = sonyMusicManager;
+            _spotifyPlaylistManager = spotifyPlaylistManager;
         }
 
 		/// <summary>
@@ -1360,6 +1363,85 @@ namespace Sony.Norraro.Playlists.Spotify
         public void SetCustomTracklistHistoryMode(SpotifyPlaylistTracklistHistoryMode spotifyPlaylistTracklistHistoryMode)
         {
             PetaPocoRepository.Instance.Upsert<SpotifyPlaylistTracklistHistoryMode>(spotifyPlaylistTracklistHistoryMode);
+        }
+
+        public async Task<List<DateTime>> GetHistoricDateListAsync()
+        {
+            var dates = new List<DateTime>();
+
+            using (var conn = await DatabaseHandler.GetOpenReadOnlyConnectionAsync())
+            {
+                var cmd = new MySqlCommand("SELECT DISTINCT Date FROM tblSpotifyPlaylistTrackListHistoryDates2 ORDER BY Date DESC", conn);
+                using (DbDataReader reader = await cmd.ExecuteReaderAsync())
+                {
+                    while (await reader.ReadAsync())
+                    {
+                        dates.Add(reader.GetDateTime(0));
+                    }
+                }
+            }
+
+            return dates;
+        }
+
+        public async Task<IEnumerable<TracklistItem>> GetHistoricTracklistAsync(HistoricPlaylistTracklistSearch search)
+        {
+            var pageSize = search.PageSize ?? 50;
+            var tracklist = await GetHistoricTrackListAsync(search.PlaylistId, search.Date);
+            return tracklist.Skip(((search.Page ?? 1) - 1) * pageSize).Take(pageSize);
+        }
+
+        public async Task<PaginatedContent<HistoricTracklistPreviousTrack>> GetPlaylistsPreviousTracksAsync(HistoricPlaylistTracklistSearch search)
+        {
+            var pageSize = search.PageSize ?? 50;
+            return await GetPreviousTracksAsync(search.PlaylistId, pageSize, ((search.Page ?? 1) - 1) * pageSize);
+        }
+
+        public async Task<PaginatedContent<HistoricPlaylistsTrackSummary>> GetHistoricPlaylistsForTrackAsync(HistoricPlaylistTracklistSearch search)
+        {
+            var pageSize = search.PageSize ?? 50;
+            var isrc = (await _spotifyPlaylistManager.GetIsrcFromTrackIdAsync(new[] { search.TrackId })).GetValueOrDefault(search.TrackId);
+            var playlists = isrc == null
+                ? new List<HistoricPlaylistsTrackSummary>()
+                : await GetHistoricPlaylistsWithTrackSummaryAsync(isrc, string.Equals(search.Status, "previous", StringComparison.OrdinalIgnoreCase));
+            return playlists
+                .Where(p => string.IsNullOrWhiteSpace(search.Region) || string.Equals(p.SpotifyPlaylist.CountryCode, search.Region, StringComparison.OrdinalIgnoreCase))
+                .Paginate(pageSize, ((search.Page ?? 1) - 1) * pageSize);
+        }
+
+        public async Task<IEnumerable<TrackPlaylistSummary>> GetHistoricTrackPlaylistSummaryAsync(TrackPlaylistSummarySearch search)
+        {
+            return await GetPlaylistHistoricOnlySummaryByTrackIdAsync(search.TrackIds, search.Date == default(DateTime) ? (DateTime?)null : search.Date);
+        }
+
+        public async Task<HistoricTrackChanges> GetHistoricTrackChangesAsync(TrackPlaylistSummarySearch search)
+        {
+            var isrcs = (await _spotifyPlaylistManager.GetIsrcFromTrackIdAsync(search.TrackIds)).Values.Distinct().ToList();
+            if (!isrcs.Any())
+            {
+                return new HistoricTrackChanges { CurrentTrackChanges = new List<HistoricTrackChange>(), TotalPlaylistCountChange = new Dictionary<string, int>() };
+            }
+
+            return new HistoricTrackChanges
+            {
+                CurrentTrackChanges = (await GetHistoricPlaylistTrackChangeAsync(isrcs, search.Date))
+                    .Where(c => search.PlaylistOwnerCategoryId == null || c.BuzzCategoryId == search.PlaylistOwnerCategoryId),
+                TotalPlaylistCountChange = await GetTotalPlaylistTrackChangeAsync(isrcs, search.Date)
+            };
+        }
+
+        public async Task<List<TrackPositionChange>> TrackPositionChangesAsync(HistoricPlaylistTracklistSearch search)
+        {
+            var isrc = (await _spotifyPlaylistManager.GetIsrcFromTrackIdAsync(new[] { search.TrackId })).GetValueOrDefault(search.TrackId);
+            var playlistIds = search.PlaylistIds ?? new List<string> { search.PlaylistId };
+            return isrc == null
+                ? new List<TrackPositionChange>()
+                : await GetHistoricTrackPositionChangeAsync(isrc, playlistIds, search.CompareDate ?? DateTime.Today.AddDays(-30), search.EvalDate ?? DateTime.Today);
+        }
+
+        public async Task<List<PlaylistTrackListDistribution>> GetTracklistDistributionByPlaylistIdsAsync(HistoricPlaylistTracklistSearch search)
+        {
+            return await _spotifyPlaylistManager.GetTrackListKpiAsync(search.PlaylistIds ?? new List<string> { search.PlaylistId }, search.Region);
         }
     }
 }

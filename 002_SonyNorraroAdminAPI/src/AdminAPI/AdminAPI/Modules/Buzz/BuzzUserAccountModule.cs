@@ -4,6 +4,7 @@ using Nancy.Metadata.Modules;
 using Nancy.ModelBinding;
 using Newtonsoft.Json;
 using Sony.Norraro.AdminAPI.Config;
+using Sony.Norraro.AdminAPI.Filters;
 using Sony.Norraro.AdminAPI.Utility;
 using Sony.Norraro.Applications;
 using Sony.Norraro.Buzz;

@@ -341,7 +341,7 @@ namespace Sony.Norraro.AdminAPI.Modules.SpotifySpecific
             if(runOnAspNetThreadPool)
                 await tasks.EnsureAllSuccessAsync();
             else
-                await tasks.EnsureAllSuccessAsync(TaskScheduler.FromCurrentSynchronizationContext());
+                await tasks.EnsureAllSuccessAsync(TaskScheduler.Current);
 
             var playlistViewModels = BuildViewModelWithOwner(playlists, buzzUsers, buzzCategories);
             return playlistViewModels;

@@ -8,7 +8,6 @@ namespace Sony.Norraro.AdminAPI.ViewModels.AppleMusic
     {
         [JsonProperty("owner")]
         [DisplayName("Owner Information")]
-        [BuzzOwnerViewModelConverter]
         BuzzOwnerViewModel Owner { get; set; }
 
         [JsonProperty("curatorId")]

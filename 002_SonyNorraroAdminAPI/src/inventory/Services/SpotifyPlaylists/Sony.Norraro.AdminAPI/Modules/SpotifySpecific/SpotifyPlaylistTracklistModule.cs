@@ -16,8 +16,8 @@ namespace Sony.Norraro.AdminAPI.Modules.SpotifySpecific
 {
     public partial class SpotifyPlaylistTracklistModule : BaseModule
     {
-        SpotifyPlaylistHistoricTrackListManager historicTrackListManager = new SpotifyPlaylistHistoricTrackListManager();
-        SpotifyPlaylistManager spotifyPlaylistManager = new SpotifyPlaylistManager();
+        SpotifyPlaylistHistoricTrackListManager historicTrackListManager => _historicTrackListManager;
+        SpotifyPlaylistManager spotifyPlaylistManager => _spotifyPlaylistManager;
 
         void SetupTrackListingRoutes()
         {
@@ -102,11 +102,11 @@ namespace Sony.Norraro.AdminAPI.Modules.SpotifySpecific
                 {
                     Task.Run(async () =>
                     {
-                        historicPlaylistTrackChange = await historicTrackListManager.GetPlaylistSummaryByTrackIdAsync(trackIds);
+                        historicPlaylistTrackChange = await historicTrackListManager.GetHistoricPlaylistTrackChangeAsync(isrcs, startDate.Value);
                     }),
                     Task.Run(async () =>
                     {
-                        totalPlaylistTrackChange = await historicTrackListManager.GetPlaylistSummaryByISRCAsync(isrcs);
+                        totalPlaylistTrackChange = await historicTrackListManager.GetTotalPlaylistTrackChangeAsync(isrcs, startDate.Value);
                     }),
                     Task.Run(() =>
                     {
@@ -114,7 +114,7 @@ namespace Sony.Norraro.AdminAPI.Modules.SpotifySpecific
                     })
                 };
 
-                await taskList.EnsureAllSuccessAsync(TaskScheduler.FromCurrentSynchronizationContext());
+                await taskList.EnsureAllSuccessAsync(TaskScheduler.Current);
 
                 var response = BuildTrackPlaylistChangeViewModels(trackIds, isrcsMapping, startDate.Value, historicPlaylistTrackChange, buzzCategories, totalPlaylistTrackChange);
 
