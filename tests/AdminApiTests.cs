@@ -69,6 +69,18 @@ namespace Norraro.Tests
         }
 
         [Fact]
+        public async Task BuzzUserIsAddedToTheMarketOfItsPath()
+        {
+            var region = Guid.NewGuid().ToString("N").Substring(0, 6);
+            var market = new JObject { ["name"] = "Chile", ["cultureInfo"] = "es-CL", ["spotifyRegionCode"] = region, ["active"] = true };
+            Assert.Equal(HttpStatusCode.OK, (await SendAsync(HttpMethod.Post, "/Markets/", market.ToString())).Status);
+
+            var user = new JObject { ["companyName"] = "Label", ["spotifyUserName"] = "label_" + region };
+            Assert.Equal(HttpStatusCode.OK, (await SendAsync(HttpMethod.Post, $"/{region}/buzz/users", user.ToString())).Status);
+            Assert.Contains((await SendAsync(HttpMethod.Get, $"/{region}/buzz/users")).Body, u => (string)u["spotifyUserName"] == "label_" + region);
+        }
+
+        [Fact]
         public async Task TagCategoryIsAddedOnceAndAnIdIsRefused()
         {
             var name = "Moods " + Guid.NewGuid().ToString("N");

@@ -41,7 +41,7 @@ namespace Norraro.Tests
 
             Assert.Equal(2, Convert.ToInt32(Scalar("SELECT TotalPlaylists FROM tblSpotifyPlaylistTrackToplistTotal WHERE isrc = @0", isrc)));
             Assert.NotNull(LatestLog("SpotifyMostPlaylistedTrackTask", "Finished"));
-            Assert.Equal(false, Convert.ToBoolean(LatestLog("SpotifyMostPlaylistedTrackTask", "Error")));
+            Assert.False(Convert.ToBoolean(LatestLog("SpotifyMostPlaylistedTrackTask", "Error")));
             Assert.True(Convert.ToInt32(Scalar("SELECT d.Rows FROM tblScheduledTaskDataLog d WHERE d.ScheduledTaskLogId = @0", LatestLog("SpotifyMostPlaylistedTrackTask", "Id"))) >= 1);
         }
 
