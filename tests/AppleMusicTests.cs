@@ -43,7 +43,7 @@ namespace Norraro.Tests
         [Fact]
         public async Task SongChartIsSavedInPositionOrderWithIsrcs()
         {
-            var manager = new AppleMusicChartManager();
+            var manager = Services.Get<AppleMusicChartManager>();
             var storefront = Guid.NewGuid().ToString("N").Substring(0, 8);
             long chartId;
             using (var connection = await DatabaseHandler.GetOpenConnectionAsync())

@@ -4,7 +4,9 @@ using System.Linq;
 using MySql.Data.MySqlClient;
 using Sony.Norraro.Contracts.Definitions;
 using Sony.Norraro.Contracts.Entities;
+using Sony.Norraro.Applications;
 using Sony.Norraro.Database;
+using Sony.Norraro.DistributedCaching;
 using Sony.Norraro.ErrorLogging;
 using Sony.Norraro.Globalization.v3;
 using Xunit;
@@ -16,12 +18,12 @@ namespace Norraro.Tests
         [Fact]
         public void ApplicationRoundTripsThroughNorraroMapperAndFallsBack()
         {
-            var manager = Services.Applications();
+            var manager = Services.Get<ApplicationInstanceManager>();
             var saved = manager.SaveApplication(new Application { Name = "Chile", CultureInfo = new CultureInfo("es-CL"), SpotifyRegionCode = "CL", Active = true, Services = new List<string> { "spotify", "deezer" } });
             manager.SaveApplication(new Application { Name = "Latin", CultureInfo = new CultureInfo("es-MX"), SpotifyRegionCode = "Latin", Active = true });
             manager.SaveApplication(new Application { Name = "Global", CultureInfo = new CultureInfo("en-US"), SpotifyRegionCode = "GLOBAL", Active = true, FallbackApplication = true });
 
-            var fresh = Services.Applications();
+            var fresh = Services.Get<ApplicationInstanceManager>();
             var chile = fresh.GetApplication(saved.ID);
             Assert.Equal("es-CL", chile.CultureInfo.Name);
             Assert.Equal(new[] { "spotify", "deezer" }, chile.Services);
@@ -33,7 +35,7 @@ namespace Norraro.Tests
         [Fact]
         public void MarketTranslationIsStoredThenUpdated()
         {
-            var handler = new MarketGlobalizationHandler(new MarketGlobalizationFactory(), Services.NewCache(), Services.LastModified());
+            var handler = Services.Get<MarketGlobalizationHandler>();
             handler.SetKey(new MarketGlobalizationKey { Key = "title", Context = "home", ApiConsumerId = 7, DefaultValue = "Hello" });
             handler.SetTranslation("title", "home", 7, 3, "Hola");
             Assert.Equal("Hola", handler.GetTranslation("title", "home", 3).Value);
@@ -47,13 +49,14 @@ namespace Norraro.Tests
         [Fact]
         public void LongListIsCachedInChunksAndLostWithAnyChunk()
         {
-            var cache = Services.NewCache();
+            var cache = Services.Get<DistributedCacheHandler>();
+            var key = "tracks" + System.Guid.NewGuid();
             var items = Enumerable.Range(1, 123).Select(i => "track" + i).ToList();
-            cache.PutList("tracks", items);
-            Assert.Equal(items, cache.GetList<string>("tracks"));
+            cache.PutList(key, items);
+            Assert.Equal(items, cache.GetList<string>(key));
 
-            cache.Remove("Range:tracks|1");
-            Assert.Null(cache.GetList<string>("tracks"));
+            cache.Remove($"Range:{key}|1");
+            Assert.Null(cache.GetList<string>(key));
             Assert.Null(cache.GetList<string>("missing"));
         }
 

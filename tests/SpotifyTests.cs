@@ -32,7 +32,7 @@ namespace Norraro.Tests
         [Fact]
         public async Task TracklistIsReplacedAndChangesAreFoundByUri()
         {
-            var manager = new SpotifyPlaylistManager(Services.Applications(), new SpotifyPlaylistFactory(), Services.NewCache());
+            var manager = Services.Get<SpotifyPlaylistManager>();
             var added = new DateTime(2024, 3, 1, 10, 0, 0);
             var playlistId = Guid.NewGuid().ToString("N");
             await manager.SetSpotifyTrackList(playlistId, new List<UpdatePlaylistTrack>
@@ -57,7 +57,7 @@ namespace Norraro.Tests
         [Fact]
         public async Task ChartSummaryGivesEntryPeakCurrentAndPreviousPositions()
         {
-            var manager = new SpotifyChartsManager(new SpotifyChartsFactory(), Services.NewCache());
+            var manager = Services.Get<SpotifyChartsManager>();
             var weeks = new[] { new DateTime(2024, 1, 5), new DateTime(2024, 1, 12), new DateTime(2024, 1, 19) };
             var positions = new[] { 40, 3, 7 };
             var market = Guid.NewGuid().ToString("N");

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Threading.Tasks;
-using Sony.Norraro.Bootstrap;
 using Sony.Norraro.PlaylistSynchronization;
 using Sony.Norraro.PlaylistSynchronization.Synchronizer;
 using Sony.Norraro.YouTube.Api;
@@ -14,9 +12,9 @@ namespace Norraro.Tests
             new SearchItem { id = new Id { videoId = id }, snippet = new Snippet { title = title, channelTitle = channel, channelId = id } };
 
         [Fact]
-        public async Task YouTubeMatchSkipsKaraokeAndCoversAndPrefersTheOfficialChannel()
+        public void YouTubeMatchSkipsKaraokeAndCoversAndPrefersTheOfficialChannel()
         {
-            var synchronizer = (await new Bootstrapper().InitializeAsync()).GetInstance<YoutubeSynchronizer>();
+            var synchronizer = Services.Get<YoutubeSynchronizer>();
             var track = new GenericTrack { Name = "Dancing On My Own - Radio Edit", Artists = new List<string> { "Robyn" } };
             var videos = new List<SearchItem>
             {
