@@ -81,6 +81,23 @@ namespace Norraro.Tests
         }
 
         [Fact]
+        public async Task ContentPageKeepsItsBlocksInTheOrderGiven()
+        {
+            var region = Guid.NewGuid().ToString("N").Substring(0, 6);
+            var market = new JObject { ["name"] = "Peru", ["cultureInfo"] = "es-PE", ["spotifyRegionCode"] = region, ["active"] = true };
+            Assert.Equal(HttpStatusCode.OK, (await SendAsync(HttpMethod.Post, "/Markets/", market.ToString())).Status);
+            var first = (await SendAsync(HttpMethod.Post, $"/content/{region}/Blocks/", new JObject { ["heading"] = "First", ["dynamicContent"] = new JObject { ["link"] = "x" } }.ToString())).Body["id"];
+            var second = (await SendAsync(HttpMethod.Post, $"/content/{region}/Blocks/", new JObject { ["heading"] = "Second" }.ToString())).Body["id"];
+            var page = new JObject { ["pageKey"] = "home", ["pageName"] = "Home" };
+            var pageId = (await SendAsync(HttpMethod.Post, $"/content/{region}/spotify/Pages", page.ToString())).Body["id"];
+
+            var ordered = await SendAsync(HttpMethod.Put, $"/content/{region}/spotify/Pages/{pageId}/blocks", new JObject { ["ids"] = new JArray(second, first) }.ToString());
+            Assert.Equal(new[] { "Second", "First" }, ordered.Body["contentBlocks"].Select(b => (string)b["heading"]));
+            Assert.Equal("x", (string)ordered.Body["contentBlocks"][1]["dynamicContent"]["link"]);
+            Assert.Equal(HttpStatusCode.BadRequest, (await SendAsync(HttpMethod.Post, $"/content/{region}/spotify/Pages", page.ToString())).Status);
+        }
+
+        [Fact]
         public async Task TagCategoryIsAddedOnceAndAnIdIsRefused()
         {
             var name = "Moods " + Guid.NewGuid().ToString("N");
