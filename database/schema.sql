@@ -127,7 +127,13 @@ CREATE TABLE `tblEditorialPlaylist` (
   `strSpotifyDescription` TEXT NULL,
   `strDisplayName` VARCHAR(255) NULL,
   `intBuzzCategoryId` INT NULL,
-  `strOwnerUsername` VARCHAR(255) NULL
+  `strOwnerUsername` VARCHAR(255) NULL,
+  `intPlaylistThemeId` INT NULL,
+  `blnRemoved` TINYINT(1) NOT NULL DEFAULT 0,
+  `intSubscribers` INT NOT NULL DEFAULT 0,
+  `intPrevSubscribers` INT NOT NULL DEFAULT 0,
+  `datLastUpdated` DATETIME NULL,
+  `blnImageOverride` TINYINT(1) NOT NULL DEFAULT 0
 );
 
 CREATE TABLE `tblGenre` (
@@ -141,7 +147,8 @@ CREATE TABLE `tblGenre` (
 
 CREATE TABLE `tblGenreCategory` (
   `intID` INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
-  `strName` VARCHAR(255) NULL
+  `strName` VARCHAR(255) NULL,
+  `intApplicationID` INT NOT NULL DEFAULT 1
 );
 
 CREATE TABLE `tblGenreGlobalization` (
@@ -161,7 +168,8 @@ CREATE TABLE `EditorialPlaylistNew` (
   `ID` INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
   `ApplicationID` INT NOT NULL DEFAULT 0,
   `DisplayName` VARCHAR(255) NULL,
-  `SpotifyPriorityLevel` INT NOT NULL DEFAULT 0
+  `SpotifyPriorityLevel` INT NOT NULL DEFAULT 0,
+  `Removed` TINYINT(1) NOT NULL DEFAULT 0
 );
 
 CREATE TABLE `tblSpotifyPersonalizedPlaylist` (
@@ -263,7 +271,8 @@ CREATE TABLE `BuzzUser` (
   `Subscribers` INT NULL,
   `PlaylistSubscribers` BIGINT NULL,
   `Image` VARCHAR(255) NULL,
-  `Error` TINYINT(1) NOT NULL DEFAULT 0
+  `Error` TINYINT(1) NOT NULL DEFAULT 0,
+  FULLTEXT (`DisplayName`, `Username`)
 );
 
 CREATE TABLE `tblSpotifyUserCountry` (
@@ -294,7 +303,8 @@ CREATE TABLE `tblSpotifyPlaylist` (
   `Public` TINYINT(1) NOT NULL DEFAULT 0,
   `Removed` TINYINT(1) NOT NULL DEFAULT 0,
   `UpdateDate` DATETIME NULL,
-  `TrackLatestAdded` DATETIME NULL
+  `TrackLatestAdded` DATETIME NULL,
+  `SaveTracklist` TINYINT(1) NOT NULL DEFAULT 0
 );
 
 CREATE TABLE `tblServiceAccount` (
@@ -527,15 +537,6 @@ CREATE TABLE `tblEditorialPlaylistGenre` (
   `strGenreName` VARCHAR(255) NOT NULL,
   `intScore` INT NOT NULL DEFAULT 0
 );
-
-ALTER TABLE `tblEditorialPlaylist` ADD COLUMN `intPlaylistThemeId` INT NULL;
-ALTER TABLE `tblEditorialPlaylist` ADD COLUMN `blnRemoved` TINYINT(1) NOT NULL DEFAULT 0;
-ALTER TABLE `tblEditorialPlaylist` ADD COLUMN `intSubscribers` INT NOT NULL DEFAULT 0;
-ALTER TABLE `tblEditorialPlaylist` ADD COLUMN `intPrevSubscribers` INT NOT NULL DEFAULT 0;
-ALTER TABLE `tblEditorialPlaylist` ADD COLUMN `datLastUpdated` DATETIME NULL;
-ALTER TABLE `tblEditorialPlaylist` ADD COLUMN `blnImageOverride` TINYINT(1) NOT NULL DEFAULT 0;
-
-ALTER TABLE `tblGenreCategory` ADD COLUMN `intApplicationID` INT NOT NULL DEFAULT 1;
 
 CREATE TABLE `tblPromotedTrack` (
   `intId` INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
@@ -777,9 +778,6 @@ CREATE TABLE `tblPlaylistMarket` (
 );
 
 -- 021_SonyNorraroPlaylists
-ALTER TABLE `tblSpotifyPlaylist` ADD COLUMN `SaveTracklist` TINYINT(1) NOT NULL DEFAULT 0;
-
-ALTER TABLE `EditorialPlaylistNew` ADD COLUMN `Removed` TINYINT(1) NOT NULL DEFAULT 0;
 
 CREATE TABLE `tblPlaylistIgnoredPlaylist` (
   `PlaylistId` VARCHAR(255) NOT NULL,
@@ -1013,8 +1011,6 @@ CREATE TABLE `tblAdminSearchHistory` (
   `Source` VARCHAR(255) NULL,
   `Timestamp` DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
-
-ALTER TABLE `BuzzUser` ADD FULLTEXT (`DisplayName`, `Username`);
 
 -- 005_SonyNorraroAppleMusic
 CREATE TABLE `tblAppleMusicSong` (
