@@ -53,9 +53,9 @@ namespace Sony.Norraro.Utility
             return string.Join(",", values.Select(value => "'" + MySqlHelper.EscapeString(value) + "'"));
         }
 
-        public static string ToSingleString(string value)
+        public static string ToSingleString(this string value)
         {
-            return Extensions.MediaExtensions.ToSingleString(value);
+            return MySqlHelper.EscapeString(value ?? string.Empty);
         }
 
         public static IEnumerable<(DateTime From, DateTime To)> ToDateRange(DateTime start, DateTime end, int days)

@@ -1,12 +1,41 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Sony.Norraro.Contracts.Entities;
+using Sony.Norraro.Utility.ConsoleUtility;
 
 namespace Sony.Norraro.Utility.Extensions
 {
     public static class EnumerableExtensions
     {
+        public static async Task ForEachAsync<T>(this IEnumerable<T> source, int maxParallel, Func<T, Task> body, ConsoleProgressBarCount progress = null)
+        {
+            using (var semaphore = new SemaphoreSlim(maxParallel))
+            {
+                await Task.WhenAll(source.Select(async item =>
+                {
+                    await semaphore.WaitAsync();
+                    try
+                    {
+                        await body(item);
+                        progress?.Increment();
+                    }
+                    finally
+                    {
+                        semaphore.Release();
+                    }
+                }));
+            }
+        }
+
+        public static IEnumerable<T> GetIndividualFlags<T>(this T flags) where T : struct, Enum
+        {
+            var value = Convert.ToInt64(flags);
+            return Enum.GetValues(typeof(T)).Cast<T>().Where(f => Convert.ToInt64(f) == 0 ? value == 0 : flags.HasFlag(f));
+        }
+
         public static IEnumerable<ItemIndex<T>> ItemIndex<T>(this IEnumerable<T> source)
         {
             return source.Select((item, index) => new ItemIndex<T> { Item = item, Index = index + 1 });

@@ -7,7 +7,7 @@ using Sony.Norraro.ErrorLogging;
 
 namespace Sony.Norraro.Utility.Extensions
 {
-    public static class SpotifyApiExtensions
+    public static class TaskExtensions
     {
         public static async Task EnsureAllSuccessAsync(this IEnumerable<Task> tasks, TaskScheduler scheduler = null)
         {
@@ -17,12 +17,6 @@ namespace Sony.Norraro.Utility.Extensions
         public static void FireAndForget(this Task task)
         {
             task.ContinueWith(t => ErrorLoggingManager.Instance.LogError(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
-        }
-
-        public static IEnumerable<T> GetIndividualFlags<T>(this T flags) where T : struct, Enum
-        {
-            var value = Convert.ToInt64(flags);
-            return Enum.GetValues(typeof(T)).Cast<T>().Where(f => Convert.ToInt64(f) == 0 ? value == 0 : flags.HasFlag(f));
         }
     }
 }
